@@ -1,0 +1,7 @@
+namespace MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
+
+public enum CreateOrderMode
+{
+    BeforePayment = 0,
+    AfterPayment = 2,
+}

@@ -1,0 +1,94 @@
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Xml.Serialization;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
+using Microsoft.AspNetCore.Http;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Data;
+using Nop.Services.Catalog;
+using Nop.Services.Configuration;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Payments;
+using Nop.Services.Security;
+using Microsoft.Extensions.Primitives;
+using Microsoft.AspNetCore.Http.Extensions;
+using Nop.Services.Discounts;
+using Nop.Services.Orders;
+using Nop.Web.Framework.Extensions;
+
+namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
+
+/// <summary>
+/// Represents payment manager implementation
+/// </summary>
+public partial class NetopiaPaymentManager : INetopiaPaymentManager
+{
+    /// <summary>
+    /// Gets NETOPIA payment items
+    /// </summary>
+    /// <param name="cart">Shopping cart</param>
+    /// <returns>Products</returns>
+    public async Task<List<NtpProduct>> GetNetopiaProductsAsync(NetopiaCartQuote quote, IList<ShoppingCartItem> cart, Customer customer)
+    {
+        var products = new List<NtpProduct>();
+        var language = await GetLanguageByIdAsync(quote.LanguageId);
+
+        foreach (var cartItem in cart)
+        {
+
+            var product = await _productService.GetProductByIdAsync(cartItem.ProductId);
+            if (product is null)
+                continue;
+
+            var qty = cartItem.Quantity < 1 ? 1 : cartItem.Quantity;
+
+            var (subTotal, _, _, _) = await _shoppingCartService.GetSubTotalAsync(cartItem, true);
+            var (price, taxRate) = await _taxService.GetProductPriceAsync(product, subTotal, true, customer);
+
+            var priceConverted = quote.Currency != null && quote.Rate != 1.0m ? await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, quote.Currency) : price;
+            var priceConvertedPerUnit = priceConverted / qty;
+            var taxValue = await AmountInDecimalAsync(priceConvertedPerUnit, quote.Currency);
+
+            var name = await _localizationService.GetLocalizedAsync(product, x => x.Name, language?.Id ?? 0);
+            var code = !string.IsNullOrWhiteSpace(product.Sku) ? product.Sku : $"product-{product.Id}";
+
+            var attr = await GetProductCustomString(product.Id, language?.Id ?? 0);
+            products.Add(CreateNetopiaAorderItem(name, code, attr, taxValue, 0m, taxRate));
+        }
+
+        return products;
+    }
+
+    public async Task<List<NtpProduct>> GetNetopiaProductsAsync(Order order, int languageId, decimal rate, Currency currency)
+    {
+        var products = new List<NtpProduct>();
+
+        var items = await _orderService.GetOrderItemsAsync(order.Id);
+
+        foreach (var item in items)
+        {
+            // get product by id
+            var product = await _productService.GetProductByIdAsync(item.ProductId);
+            var name = product != null
+                ? await _localizationService.GetLocalizedAsync(product, x => x.Name, languageId)
+                : null;
+            var code = !string.IsNullOrWhiteSpace(product?.Sku)
+                ? product.Sku
+                : $"product-{item.ProductId}";
+
+            var taxValue = await AmountInDecimalAsync(item.UnitPriceInclTax * rate, currency);
+
+            var attr = await GetProductCustomString(item.ProductId, languageId);
+            products.Add(CreateNetopiaAorderItem(name, code, attr, taxValue, item.UnitPriceExclTax * rate, null));
+        }
+
+        return products;
+    }
+}

@@ -1,0 +1,145 @@
+using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Requests;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Shipping;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Catalog;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Orders;
+using Nop.Services.Plugins;
+using Nop.Services.Shipping;
+using Nop.Services.Stores;
+using Nop.Web.Framework.Models.Extensions;
+
+namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
+
+public partial class NetopiaPaymentManager : INetopiaPaymentManager
+{
+    private async Task<(Order Order, IList<string> Warnings, bool CartChanged)> PrepareOrderGuidCheckoutAsync(NetopiaTransaction transaction)
+    {
+        var warnings = new List<string>();
+        var order = await _orderService.GetOrderByGuidAsync(transaction.OrderGuid);
+        if (order != null)
+            return (order, warnings, false);
+
+        var customer = await _customerService.GetCustomerByIdAsync(transaction.CustomerId);
+        if (customer == null || customer.Deleted)
+        {
+            warnings.Add(string.Format(
+                await _localizationService.GetResourceAsync("ShoppingCart.CannotLoadCustomer"),
+                transaction.CustomerId));
+            return (null, warnings, false);
+        }
+
+        var store = await _storeService.GetStoreByIdAsync(transaction.StoreId)
+            ?? await _storeContext.GetCurrentStoreAsync();
+
+        var cartChanged = false;
+        var order2 = await WithWorkingCurrencyAsync(customer, transaction.LanguageId, transaction.CurrencyId, async () =>
+        {
+            var processPaymentRequest = new ProcessPaymentRequest
+            {
+                OrderGuid = transaction.OrderGuid,
+                OrderGuidGenerationEnabled = false,
+                StoreId = transaction.StoreId,
+                CustomerId = transaction.CustomerId,
+                PaymentMethodSystemName = transaction.PaymentMethodSystemName,
+                OrderTotal = transaction.OrderTotal,
+                CurrencyCode = transaction.CurrencyCode,
+                CustomerLanguageId = transaction.LanguageId,
+                CustomerTaxDisplayTypeId = (int)transaction.CustomerTaxDisplayType
+            };
+
+            return await PlaceOrderAtPaymentCallbackAsync(
+                customer,
+                store,
+                processPaymentRequest,
+                warnings,
+                changed =>
+                {
+                    cartChanged = changed;
+                    return Task.CompletedTask;
+                });
+        });
+
+        return (order2, warnings, cartChanged);
+    }
+    private async Task<NetopiaTransaction> FindOrderStatusTransactionAsync(string netopiaOrderId, string ntpId)
+    {
+        var transaction = await _transactionService.GetTransactionByNetopiaOrderIdAsync(netopiaOrderId);
+        if (transaction != null)
+            return transaction;
+
+        return await _transactionService.GetTransactionByNtpIdAsync(ntpId);
+    }
+    private async Task<(NetopiaTransaction Source, string NtpId, string NetopiaOrderId)> ResolveCodeAsync(Order order)
+    {
+        var transactions = await _transactionService.GetTransactionsByOrderIdAsync(order.Id);
+        transactions = transactions
+            .Concat(await _transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid))
+            .ToList();
+
+        var source = transactions
+            .FirstOrDefault(t => t.Status == NetopiaTransactionStatus.Authorized && !string.IsNullOrWhiteSpace(t.NtpId));
+
+        if (source != null)
+            return (source, source.NtpId, source.NetopiaOrderId);
+
+        if (!string.IsNullOrWhiteSpace(order.AuthorizationTransactionCode))
+            return (null, order.AuthorizationTransactionCode.Trim(), order.AuthorizationTransactionId?.Trim());
+
+        return (null, null, null);
+    }
+
+    private async Task<string> GetMappedCategoryNameAsync(int productId, int languageId)
+    {
+        try
+        {
+            var productCategories = await _categoryService.GetProductCategoriesByProductIdAsync(productId);
+            var categoryId = productCategories?.FirstOrDefault()?.CategoryId ?? 0;
+            Category category = categoryId > 0
+                ? await _categoryService.GetCategoryByIdAsync(categoryId)
+                : null;
+
+            return NetopiaTextHelper.Truncate(
+                category == null
+                    ? null
+                    : await _localizationService.GetLocalizedAsync(category, entity => entity.Name, languageId),
+                NetopiaDefaults.ProductCategoryMaxLength) ?? NetopiaDefaults.DefaultProductCategory;
+        }
+        catch
+        {
+            return NetopiaDefaults.DefaultProductCategory;
+        }
+    }
+
+    private async Task<decimal> GetPricingOrderTotalAsync(NetopiaTransaction transaction, Order order)
+    {
+        var primaryCurrency = await GetPrimaryStoreCurrencyAsync();
+        var orderCurrency = await _currencyService.GetCurrencyByCodeAsync(transaction.CurrencyCode) ?? primaryCurrency;
+        var orderTotal = order.OrderTotal;
+
+        if (!string.Equals(transaction.CurrencyCode, primaryCurrency?.CurrencyCode, StringComparison.OrdinalIgnoreCase))
+        {
+            var storeRate = string.Equals(order.CustomerCurrencyCode, transaction.CurrencyCode, StringComparison.OrdinalIgnoreCase)
+                && order.CurrencyRate > 0
+                ? order.CurrencyRate
+                : transaction.CurrencyRate > 0
+                    ? transaction.CurrencyRate
+                    : 1m;
+
+            orderTotal *= storeRate;
+        }
+
+        return await RoundPriceAsync(orderTotal, orderCurrency);
+    }
+}

@@ -1,0 +1,135 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
+using Nop.Core.Domain.Orders;
+
+namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
+
+/// <inheritdoc cref="INetopiaPaymentManager"/>
+public partial class NetopiaPaymentManager : INetopiaPaymentManager
+{
+    #region Void
+
+    private async Task<bool> VoidIfFullyRefundedAsync(NetopiaTransaction transaction, NetopiaPaymentData data, string reason, Order order)
+    {
+        var settings = await LoadSettingsAsync(transaction.StoreId);
+        var amount = NetopiaAmount.Format(transaction.Amount, transaction.CurrencyCode);
+        var networkId = !string.IsNullOrWhiteSpace(transaction.NtpId) ? transaction.NtpId : data?.NtpId;
+        var msg = $"NETOPIA.VoidIfFullyRefunded. NTP orderId {transaction.NetopiaOrderId}, amount {amount}. Reason: {reason}. networkId: {networkId}.";
+
+        if (!settings.AutoRefundUnusedPayments || string.IsNullOrWhiteSpace(networkId) || !HasCredentials(settings))
+        {
+            await logger.ErrorAsync("NETOPIA.Void. Automatic void was not completed. " + msg);
+
+            if (order != null)
+                await SaveOrderNoteAsync(order, msg, false, false);
+
+            return false;
+        }
+
+        var refunds = await netopiaTransactionService.GetRefundsByTransactionIdAsync(transaction.Id);
+        if (refunds.Any(r => r.Status != NetopiaRefundStatus.Rejected))
+        {
+            await LogAsync($"NETOPIA.Refund. Void requested for NTP order {DescribeTransaction(transaction)}, but NTP has an existing refund for the order. Void NOT attempted. Refunds: {string.Join(", ", refunds.Select(r => r.Id + ":" + r.Status))}.");
+            return true;
+        }
+
+        // An authorization that was never captured can be voided outright.
+        if (data != null && data.IsAuthorized)
+        {
+            try
+            {
+                var voidResponse = await netopiaApiClient.VoidAsync(settings, networkId);
+                if (!IsOneOf(voidResponse, new[] { 4 }))
+                    throw new NetopiaException(NetopiaError.Api, GetApiMessage(voidResponse), voidResponse?.Error?.Code, null);
+
+                transaction.Note = reason + ". Authorization voided.";
+                await netopiaTransactionService.UpdateTransactionAsync(transaction);
+
+                await logger.WarningAsync($"NETOPIA.VoidIfFullyRefunded. Authorization voided for {DescribeTransaction(transaction)}, amount {amount}. Reason for void: {reason}.");
+
+                if (order != null)
+                    await SaveOrderNoteAsync(order, $"NETOPIA.VoidIfFullyRefunded. NTP orderId {DescribeTransaction(transaction)}, amount {amount}. Void reason: {reason}. Authorization voided.", false, false);
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                var error = ex is NetopiaException netopiaEx ? DescribeError("void", netopiaEx) : ex.Message;
+
+                await logger.ErrorAsync($"NETOPIA.VoidIfFullyRefunded. Void failed for {DescribeTransaction(transaction)}, amount {amount}, {reason}. Error: {error}. Please check the order manually.", ex);
+
+                if (order != null)
+                    await SaveOrderNoteAsync(order, msg + " Void failed: " + error, false, false);
+
+                return false;
+            }
+        }
+
+        var remaining = NetopiaAmount.Round(transaction.Amount - transaction.RefundedAmount);
+        if (remaining <= decimal.Zero)
+            return true;
+
+        var refund = new NetopiaRefund
+        {
+            TransactionId = transaction.Id,
+            OrderId = transaction.OrderId,
+            StoreId = transaction.StoreId,
+            NtpId = networkId,
+            NetopiaOrderId = transaction.NetopiaOrderId,
+            Amount = remaining,
+            CurrencyCode = transaction.CurrencyCode
+        };
+        refund.AmountPrimary = transaction.CurrencyRate > decimal.Zero
+            ? NetopiaAmount.Round(remaining / transaction.CurrencyRate)
+            : remaining;
+        refund.Status = NetopiaRefundStatus.Requested;
+        refund.Source = "AutoVoid";
+        refund.Message = reason;
+
+        await netopiaTransactionService.InsertRefundAsync(refund);
+
+        try
+        {
+            var creditResponse = await netopiaApiClient.CreditAsync(settings, networkId, remaining);
+            if (!IsOneOf(creditResponse, new[] { 8 }))
+                throw new NetopiaException(NetopiaError.Api, GetApiMessage(creditResponse), creditResponse?.Error?.Code, null);
+
+            refund.Status = NetopiaRefundStatus.Completed;
+            refund.Message = reason + ". NTP credited without fallback.";
+            await netopiaTransactionService.UpdateRefundAsync(refund);
+
+            transaction.RefundedAmount += remaining;
+            transaction.Status = NetopiaTransactionStatus.Refunded;
+            transaction.Note = reason + ". NTP credited without fallback.";
+            await netopiaTransactionService.UpdateTransactionAsync(transaction);
+
+            await logger.WarningAsync($"NETOPIA.VoidIfFullyRefunded. Remaining amount credited for {DescribeTransaction(transaction)}, amount {amount}. Reason for credit: {reason}.");
+
+            if (order != null)
+                await SaveOrderNoteAsync(order, $"NETOPIA.VoidIfFullyRefunded. NTP orderId {DescribeTransaction(transaction)}, amount {amount}. Reason: {reason}. Remaining amount credited.", false, false);
+
+            return true;
+        }
+        catch (Exception ex)
+        {
+            var isTransport = ex is NetopiaException transportEx && transportEx.IsTransport;
+            var error = ex is NetopiaException netopiaEx ? DescribeError("credit", netopiaEx) : ex.Message;
+
+            refund.Status = isTransport ? NetopiaRefundStatus.Pending : NetopiaRefundStatus.Rejected;
+            refund.Message = reason + ". NTP rejected credit request: " + error;
+            await netopiaTransactionService.UpdateRefundAsync(refund);
+
+            await logger.ErrorAsync("NETOPIA.Void. Automatic void was not completed. " + msg + " Credit failed: " + error, ex);
+
+            if (order != null)
+                await SaveOrderNoteAsync(order, msg + " Credit failed: " + error, false, false);
+
+            return false;
+        }
+    }
+    #endregion
+}

@@ -1,0 +1,57 @@
+using System;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+using Nop.Core;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
+using Microsoft.AspNetCore.Http.Features;
+using Nop.Services.Catalog;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Security;
+using Nop.Services.Customers;
+using Nop.Services.Messages;
+using Nop.Services.Common;
+using Nop.Services.Directory;
+
+namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
+{
+    public partial class NetopiaPaymentManager : INetopiaPaymentManager
+    {
+        public async Task<NetopiaTransaction> UpdateTransactionDataAsync(NetopiaTransaction transaction, NetopiaPaymentData data)
+        {
+            using var h = await Helpers.NetopiaOrderLock.LockAsync(transaction.OrderGuid, NetopiaDefaults.OrderLockWaitMs);
+            
+            var current = await _netopiaTransactionService.GetTransactionByIdAsync(transaction.Id);
+            if (current is null)
+            {
+                return transaction;
+            }
+            
+            UpdateTransaction(current, data);
+            
+            await _netopiaTransactionService.UpdateTransactionAsync(current);
+            
+            return current;
+        }
+        
+        public async Task<NetopiaPaymentData> GetPaymentDataAsync(NetopiaTransaction transaction, NetopiaPaymentSettings settings, string ntpId, string netopiaOrderId)
+        {
+            try
+            {
+                if (transaction != null)
+                {
+                    return await GetPaymentDataAsync(transaction);
+                }
+                
+                return await BuildPaymentDataAsync(settings, ntpId, netopiaOrderId);
+            }
+            catch (Exception ex)
+            {
+                await LogWarningAsync($"GetPaymentDataAsync: Failed to retrieve cache {ntpId}. Error: {ex.Message}");
+                return null;
+            }
+        }
+    }
+}

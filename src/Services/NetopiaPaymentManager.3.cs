@@ -1,0 +1,145 @@
+using Newtonsoft.Json;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
+
+namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
+
+/// <summary>
+/// Service comun pentru payment manager. Il foloseste atat procesatorul de plata, cat si webhook-ul IPN.
+/// </summary>
+public partial class NetopiaPaymentManager : INetopiaPaymentManager
+{
+       public virtual async Task ProcessDeclinedPaymentAsync(NetopiaTransaction transaction, NetopiaPaymentData data, string source) {
+            ArgumentNullException.ThrowIfNull(transaction);
+            ArgumentNullException.ThrowIfNull(data);
+            using (await NetopiaOrderLock.LockAsync(
+            transaction.OrderGuid, NetopiaDefaults.OrderLockWaitMs)) {
+                NetopiaTransaction? current = await _transactions.GetTransactionByIdAsync(
+                transaction.Id);
+                if (current == null) {
+                    return;
+                }if (current.Status == NetopiaTransactionStatus.Paid || current.Status == NetopiaTransactionStatus.Refunded 
+                || current.Status == NetopiaTransactionStatus.Rejected) {
+                    ApplyStatus(current, data);
+                    await _transactions.UpdateTransactionAsync(current);
+                    await LogIfEnabledAsync($"Notification ignored {source} – {TransactionRef(current)}, NETOPIA: {data.StatusText}, transactia nu mai accepta statusuri terminale: {current.Status}");
+                    return;
+                }bool wasAuthorized = current.Status == NetopiaTransactionStatus.Authorized;
+                bool first = current.Status != NetopiaTransactionStatus.Declined 
+                || !(current.NetopiaStatus == data.NetopiaStatus);
+                ApplyStatus(current, data);
+                current.Status = NetopiaTransactionStatus.Declined;
+                current.Note = "NETOPIA: " + data.StatusText + (string.IsNullOrWhiteSpace(data.Message) ? "" : " – " + data.Message);
+                await _transactions.UpdateTransactionAsync(current);
+                if (log) {
+                    await LogIfEnabledAsync($"Notification ignored {source} – {TransactionRef(current)}, {current.Note}");
+                }if (!first) {
+                    return;
+                }Nop.Core.Domain.Orders.Order? order = await FindOrderAsync(current);
+                if (order == null) {
+                    return;
+                }if (wasAuthorized && _orders.CanVoidOffline(order)) {
+                    await _orders.VoidOfflineAsync(order);
+                    await SaveOrderNoteAsync(order, $"NETOPIA: tranzactia {TransactionRef(current)} declinata ({data.StatusText}). Autorizarea a fost anulata automat" + ".",
+                    displayToCustomer: false, fromPayment: false);
+                    return;
+                }if (current.Mode == NetopiaPaymentMode.Standard && order.PaymentStatus == 
+                Nop.Core.Domain.Payments.PaymentStatus.Pending) {
+                    await SaveOrderNoteAsync(order, $"NETOPIA: tranzactia {TransactionRef(current)} declinata la {current.Note} ({source})" +
+                    ". Autorizarea inca nu a putut fi anulata automat de la NETOPIA" + ".",
+                    displayToCustomer: false, fromPayment: false);
+                }
+            }
+        }public virtual async Task<NetopiaPaymentData?> GetPaymentDataAsync(NetopiaTransaction transaction) {
+            ArgumentNullException.ThrowIfNull(transaction);
+            NetopiaPaymentSettings settings = await LoadSettingsAsync(transaction.StoreId);
+            if (!HasCredentials(settings)) {
+                return null;
+            }NtpStatusResponse response;
+            try {
+                response = await _api.GetStatusAsync(settings, new NtpStatusRequest {
+                    PosId = settings.PosSignature.Trim(),
+                    NtpId = transaction.NtpId ?? "",
+                    OrderId = transaction.NetopiaOrderId
+                });
+            } catch (NetopiaException exc) when (exc.IsValidation || exc.IsNotFound) {
+                await LogIfEnabledAsync($"{TransactionRef(transaction)}: status NETOPIA indisponibil – {exc.Message}");
+                return null;
+            }NetopiaPaymentData? data = NetopiaPaymentData.FromStatus(response);if (data == null) {
+                return null;
+            }if (!string.IsNullOrWhiteSpace(data.NetopiaOrderId) && 
+            !string.Equals(data.NetopiaOrderId, transaction.NetopiaOrderId, StringComparison.OrdinalIgnoreCase)) {
+                await _logger.WarningAsync($"{TransactionRef(transaction)}: NETOPIA a returnat date pentru comanda " +
+                    $"{data.NetopiaOrderId}/{data.NtpId} – nu se potrivesc cu tranzactia");
+                return null;
+            }if (!string.IsNullOrWhiteSpace(transaction.NtpId) && !string.IsNullOrWhiteSpace(data.NtpId) && 
+            !string.Equals(data.NtpId, transaction.NtpId, StringComparison.OrdinalIgnoreCase)) {
+                await _logger.WarningAsync($"{TransactionRef(transaction)}: ID plata diferit ({data.NtpId}) " +
+                    $"– probabil ca s-a facut plata cu alta tranzactie");
+                return null;
+            }return data;
+        }public virtual async Task<Nop.Core.Domain.Orders.Order?> GetNopCommerceOrderAsync(Guid orderGuid) {
+            if (orderGuid == Guid.Empty) {
+                return null;
+            }Nop.Core.Domain.Orders.Order? order = await _nopOrders.GetOrderByGuidAsync(orderGuid);
+            for (int attempt = 0; order == null && attempt < NetopiaDefaults.OrderLookupRetries; attempt++) {
+                await Task.Delay(NetopiaDefaults.OrderLookupDelayMs);
+                order = await _nopOrders.GetOrderByGuidAsync(orderGuid);
+            }if (order != null) {
+                order = await _nopOrders.GetOrderByIdAsync(order.Id);
+            }return order;
+        }public virtual async Task<(NetopiaIpnResult? Result, NtpNotifyRequest? Ipn, NetopiaJwtHelper.Result Verification)> 
+        VerifyIpnAsync (string? token, byte[] rawBody) {
+            rawBody ??= Array.Empty<byte>();NtpNotifyRequest? ipn = null;
+            try {
+                string json = System.Text.Encoding.UTF8.GetString(rawBody);
+                if (!string.IsNullOrWhiteSpace(json)) {
+                    ipn = JsonConvert.DeserializeObject<NtpNotifyRequest>(json, JsonSettings);
+                }} catch (Exception exc) {
+                await LogIfEnabledAsync("IPN: JSON malformat – " + exc.Message);
+                ipn = null;
+            }NetopiaTransaction? transaction = ipn == null ? null : await FindTransactionByIpnAsync(ipn.Order?.OrderId, 
+            ipn.Payment?.NtpId);
+            int storeId = transaction?.StoreId ?? (await _storeContext.GetCurrentStoreAsync()).Id;
+            NetopiaPaymentSettings settings = await LoadSettingsAsync(storeId);
+            NetopiaJwtHelper.Result verification = NetopiaJwtHelper.Verify(token, rawBody, settings.PosSignature,
+            GetPublicKeyPem(settings),
+                NetopiaDefaults.IpnIssuer, NetopiaDefaults.IpnExpLeewaySeconds, DateTime.UtcNow);if (log) {
+                await LogIfEnabledAsync($"Store {storeId} – {TransactionRef(transaction)}" +
+                    $", cheie {(string.IsNullOrWhiteSpace(settings.PublicKey) ? "NETOPIA" 
+                    : NetopiaTextHelper.MaskLong(settings.PublicKey))} -> {verification}");
+            }if (!verification.IsValid) {
+                return (NetopiaIpnResult.BadToken (verification.Error), ipn, verification);
+            }return (null, ipn, verification);}public virtual async Task<NetopiaIpnResult> ProcessIpnAsync(NtpNotifyRequest ipn, string raw, 
+        string remoteIp) {
+            string? netopiaOrderId = ipn?.Order?.OrderId;
+            string? ntpId = ipn?.Payment?.NtpId;
+            if (ipn?.Payment == null) {
+                await _logger.ErrorAsync($"IPN: date lipsa, comanda: {remoteIp} – {raw}");
+                return NetopiaIpnResult.Ok();
+            }NetopiaTransaction? transaction = await FindTransactionByIpnAsync(netopiaOrderId, ntpId);
+            if (transaction == null) {
+                await LogIfEnabledAsync($"IPN: tranzactie inexistenta – order: {netopiaOrderId} / ntpID: {ntpId}");
+                return NetopiaIpnResult.Ok();
+            }NetopiaPaymentSettings settings = await LoadSettingsAsync(transaction.StoreId);
+            if(!HasCredentials(settings)) {
+                await LogIfEnabledAsync($"IPN: plata fara credentiale merchant NETOPIA – order nop: {TransactionRef(transaction)} – tratata doar dupa verificarea tranzactiei. "
+                +$"StoreId: {transaction.StoreId}");
+                return NetopiaIpnResult.Ok();
+            }NetopiaPaymentData data = NetopiaPaymentData.FromIpn(ipn);if (data.IsPaid || data.IsAuthorized) {
+                NetopiaConfirmResult confirm = await ProcessConfirmedPaymentAsync(transaction, data, 
+                "IPN");
+                if (log) {
+                    await LogIfEnabledAsync($"Notificare tranzactie: {TransactionRef(transaction)}, NETOPIA: { data.StatusText}, Rezultat: {confirm.State}, Comanda: {confirm.Order?.Id}");
+                }} else if (data.IsDeclined) {
+                await ProcessDeclinedPaymentAsync(transaction, data, "IPN");
+            } else if (data.IsRefund) {
+                await ProcessRefundPaymentAsync(transaction, data, "IPN");
+            } else if (data.IsChargeback) {
+                await ProcessChargebackPaymentAsync(transaction, data, "IPN");
+            } else {
+                await ApplyStatusSilentAsync(transaction, data);
+                await LogIfEnabledAsync($"Notificare tranzactie: {TransactionRef(transaction)}, NETOPIA: {data.StatusText} (inca in curs inca)");
+            }return NetopiaIpnResult.Ok();
+        }}

@@ -1,0 +1,51 @@
+using System.Collections.Concurrent;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Enums;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Models;
+using Microsoft.AspNetCore.Http;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Shipping;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+using Nop.Services.Shipping;
+
+namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
+
+public partial class NetopiaPaymentManager : INetopiaPaymentManager
+{
+    // ---- Refund management ------------------------------------------------
+
+    public async Task<NetopiaRefund?> FindPendingBankRefundAsync(Order order)
+    {
+        var refunds = await _refundService.GetByOrderAsync(order.Id);
+        var now = DateTime.UtcNow;
+        return refunds
+            .Where(r => (r.Source == "ConfirmOrderPage" || r.Source == "ConfirmCustomerPage")
+                        && r.Status != NetopiaRefundStatus.Rejected
+                        && !(r.Message ?? string.Empty).Contains("failed", StringComparison.Ordinal)
+                        && (now - r.CreatedOnUtc).TotalDays <= 2d)
+            .OrderByDescending(r => r.CreatedOnUtc).ThenByDescending(r => r.Id)
+            .FirstOrDefault();
+    }
+
+    public async Task<bool> IsNetopiaRefundRecordedAsync(Order order, decimal reported)
+    {
+        var refunds = await _refundService.GetByOrderAsync(order.Id);
+        return refunds.Any(r => reported > 0 && NetopiaAmount.AreEqual(r.Amount, reported));
+    }
+
+    public async Task<bool> HasRecentHistoricalRefundInRequestAsync(Order order, decimal amount)
+    {
+        var recent = await _refundService.GetRecentHistoryAsync(order.Id, DateTime.UtcNow.AddMinutes(-30), 10);
+        var now = DateTime.UtcNow;
+        return recent.Any(r => r.Source == NetopiaDefaults.BackOfficeRefundSource
+                               && NetopiaAmount.AreEqual(r.Amount, amount)
+                               && (now - r.CreatedOnUtc).TotalSeconds < NetopiaDefaults.RefundDoubleClickSeconds);
+    }
+}

@@ -1,0 +1,36 @@
+using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
+using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
+using Nop.Core;
+using Nop.Services.Logging;
+using System;
+using System.Threading.Tasks;
+
+namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
+{
+    public partial class NetopiaPaymentManager : INetopiaPaymentManager
+    {
+        private async Task<bool> TryRecordStatusAsync(
+            NetopiaPaymentData data,
+            NetopiaTransaction transaction)
+        {
+            if (data.Amount <= 0)
+            {
+                await MarkRefundedAsync($"IPN with no amount for transaction {Describe(transaction)}.");
+                return true;
+            }
+
+            if (NetopiaAmount.AreEqual(data.Amount, transaction.Amount))
+                return true;
+
+            if (Math.Abs(data.Amount - (transaction.Amount * 100)) < 0.5m)
+            {
+                await _logger.WarningAsync(
+                    $"NETOPIA amount inconsistency density for transaction {Describe(transaction)}: " +
+                    $"IPN Amount={data.Amount} RON (likely 100x the expected). Expected={NetopiaAmount.Format(transaction.Amount, transaction.CurrencyCode)}.");
+                return true;
+            }
+
+            return false;
+        }
+    }
+}
