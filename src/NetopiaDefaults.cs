@@ -216,7 +216,7 @@ vMU4lsUyKxVDKokFaTbIIjO6QMR+cvCtxZ5nGk=
     /// <summary>
     /// Schedule Task type
     /// </summary>
-    public static string TaskType => "MelveVo.Plugin.Payments.NETOPIAPayments.NetopiaReconcileTask, MelveVoNETOPIAPayments";
+    public static string TaskType => "MelveVo.Plugin.Payments.NETOPIAPayments.NetopiaReconciliationTask, MelveVoNETOPIAPayments";
 
     /// <summary>
     /// Schedule Task name
@@ -342,4 +342,53 @@ vMU4lsUyKxVDKokFaTbIIjO6QMR+cvCtxZ5nGk=
     /// Default language
     /// </summary>
     public static string DefaultLanguage => "ro";
+
+    /// <summary>
+    /// Token replaced by the order number in the payment description
+    /// </summary>
+    public static string OrderNumberTemplate => "{orderGuid}";
+
+    /// <summary>
+    /// Token replaced by the store name in the payment description
+    /// </summary>
+    public static string StoreNameTemplate => "{storeName}";
+
+    /// <summary>
+    /// Default payment description
+    /// </summary>
+    public static string DefaultDescriptionTemplate => "Payment " + OrderNumberTemplate;
+
+    public static string Space => " ";
+
+    /// <summary>
+    /// Product category sent when a product has none
+    /// </summary>
+    public static string DefaultProductCategory => "Products";
+
+    /// <summary>
+    /// Source recorded for refunds asked from the back office
+    /// </summary>
+    public static string BackOfficeRefundSource => "Api";
+
+    /// <summary>
+    /// View locations
+    /// </summary>
+    public static class Forms
+    {
+        public static string ViewExtension => ".cshtml";
+        public static string ThemesRoot => "/Themes/";
+        public static string ViewsFolder => "/Views/";
+        public static string DefaultThemeViewsPath => "/Themes/DefaultClean/Views/";
+        public static string PluginViewsRoot => "/Views/";
+    }
+
+    /// <summary>
+    /// Masks for secrets shown in the log
+    /// </summary>
+    public static class Mask
+    {
+        public static string StarPadding => "****";
+        public static string FullMask => "******";
+        public static string Ellipsis => "...";
+    }
 }
