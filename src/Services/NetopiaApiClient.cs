@@ -99,7 +99,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             }
 
             string baseUrl = GetBaseUrl(settings);
-            string url = $"{baseUrl}{path}";
+            string url = $"{baseUrl}/{path}";
             string? jsonBody = body != null ? JsonConvert.SerializeObject(body, _jsonRequestSettings) : null;
 
             if (_showDebugInfo)
