@@ -27,4 +27,5 @@ public class NetopiaPaymentSettings : ISettings
     public bool AdditionalFeePercentage { get; set; }
     public bool showDebugInfo { get; set; }
     public string SerialNumber { get; set; }
+    public DateTime TrialStartUtc { get; set; }
 }

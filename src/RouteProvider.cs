@@ -16,7 +16,6 @@ public class RouteProvider : BaseRouteProvider, IRouteProvider
     public void RegisterRoutes(IEndpointRouteBuilder endpointRouteBuilder)
     {
         var lang = GetLanguageRoutePattern();
-        lang += "/";
         endpointRouteBuilder.MapControllerRoute(NetopiaDefaults.IpnRoute, NetopiaDefaults.IpnUrl, new { controller = "NetopiaPayment", action = "Ipn" });
         endpointRouteBuilder.MapControllerRoute(NetopiaDefaults.RedirectHandlerRoute, lang + NetopiaDefaults.RedirectHandlerUrl, new { controller = "NetopiaPayment", action = "RedirectHandler" });
         endpointRouteBuilder.MapControllerRoute(NetopiaDefaults.StartPaymentRoute, lang + NetopiaDefaults.StartPaymentUrl, new { controller = "NetopiaPayment", action = "StartPayment" });

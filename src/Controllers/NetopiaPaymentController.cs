@@ -421,7 +421,7 @@ public class NetopiaPaymentController : BasePaymentController
                 await _localizationService.GetResourceAsync("Plugins.ZENDATRA.Payments.Netopia.BackToCart"));
         }
 
-        var backToCheckout = differentCustomer ? null : Url.RouteUrl("OrderDetails");
+        var backToCheckout = differentCustomer ? null : Url.RouteUrl("Checkout");
         var backToCheckoutText = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.Payments.Netopia.BackToPaymentPage");
 
         var backUrl = order is not null ? (differentCustomer ? null : OrderUrl(order.Id)) : backToCheckout;
@@ -452,7 +452,7 @@ public class NetopiaPaymentController : BasePaymentController
                             t.Status == NetopiaTransactionStatus.OrderFailed ||
                             t.Status == NetopiaTransactionStatus.Expired ||
                             t.Status == NetopiaTransactionStatus.Declined ||
-                            (t.Status == NetopiaTransactionStatus.NotStarted && !string.IsNullOrWhiteSpace(t.NtpId)))
+                            (t.Status == NetopiaTransactionStatus.Created && !string.IsNullOrWhiteSpace(t.NtpId)))
                 .Take(5).ToList();
 
             // The transaction row of the newest order attempt decides a declared decline.

@@ -361,10 +361,10 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Controllers
 
             try
             {
-                var response = await apiClient.GetNtpStatusAsync(settings, HttpContext.RequestAborted);
+                var response = await apiClient.GetStatusAsync(settings, new NtpStatusRequest { PosId = settings.PosSignature });
                 SuccessNotification(await localizationService.GetResourceAsync("Plugins.ZENDATRA.NopPaymentNetopia.ConnectionSuccess"));
                 await zendatraLogger.LogMessageAsync(
-                    $"NTP current status. pos: {response.PosId}, status: {response.Status}, sessionId: {response.SessionId}, amount: {response.Amount}, currency: {response.Currency}.");
+                    $"NTP current status. pos: {settings.PosSignature}, status: {response.Payment?.Status}, ntpId: {response.Payment?.NtpId}, amount: {response.Payment?.Amount}, currency: {response.Payment?.Currency}.");
             }
             catch (NetopiaException exception) when (exception.HttpStatusCode == 404)
             {

@@ -9,8 +9,8 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Data
     {
         public Dictionary<Type, string> TableNames => new Dictionary<Type, string>
         {
-            { typeof(NetopiaTransaction), "MelveVo_NetopiaTransaction" },
-            { typeof(NetopiaRefund), "MelveVo_NetopiaRefund" },
+            { typeof(NetopiaTransaction), "ZENDATRA_NetopiaTransaction" },
+            { typeof(NetopiaRefund), "ZENDATRA_NetopiaRefund" },
         };
 
         /// <summary>

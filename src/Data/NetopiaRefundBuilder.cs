@@ -11,17 +11,19 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Data
         public override void MapEntity(CreateTableExpressionBuilder table)
         {
             table
+                .WithColumn(nameof(NetopiaRefund.TransactionId)).AsInt32()
                 .WithColumn(nameof(NetopiaRefund.OrderId)).AsInt32()
-                .WithColumn(nameof(NetopiaRefund.NetopiaTransactionId)).AsInt32()
-                .WithColumn(nameof(NetopiaRefund.CustomerId)).AsInt32()
-                .WithColumn(nameof(NetopiaRefund.RefundReference)).AsString(64).Nullable()
-                .WithColumn(nameof(NetopiaRefund.GatewayOperationId)).AsString(64).Nullable()
+                .WithColumn(nameof(NetopiaRefund.StoreId)).AsInt32()
+                .WithColumn(nameof(NetopiaRefund.NtpId)).AsString(64).Nullable()
+                .WithColumn(nameof(NetopiaRefund.NetopiaOrderId)).AsString(64).Nullable()
                 .WithColumn(nameof(NetopiaRefund.Amount)).AsDecimal(18, 4)
-                .WithColumn(nameof(NetopiaRefund.GatewayCurrency)).AsString(3).Nullable()
-                .WithColumn(nameof(NetopiaRefund.RefundedAmount)).AsDecimal(18, 4)
-                .WithColumn(nameof(NetopiaRefund.GatewayStatus)).AsInt32()
-                .WithColumn(nameof(NetopiaRefund.GatewayRrn)).AsString(20).Nullable()
-                .WithColumn(nameof(NetopiaRefund.ErrorMessage)).AsString(500).Nullable();
+                .WithColumn(nameof(NetopiaRefund.CurrencyCode)).AsString(3).Nullable()
+                .WithColumn(nameof(NetopiaRefund.AmountPrimary)).AsDecimal(18, 4)
+                .WithColumn(nameof(NetopiaRefund.StatusId)).AsInt32()
+                .WithColumn(nameof(NetopiaRefund.Source)).AsString(50).Nullable()
+                .WithColumn(nameof(NetopiaRefund.Message)).AsString(500).Nullable()
+                .WithColumn(nameof(NetopiaRefund.CreatedOnUtc)).AsDateTime2()
+                .WithColumn(nameof(NetopiaRefund.UpdatedOnUtc)).AsDateTime2();
         }
     }
 }

@@ -24,7 +24,7 @@ public class SchemaMigration : Migration
 
         if (!Schema.Table("ZENDATRA_NetopiaTransaction").Index("UQ_NetopiaTransaction_ntpID").Exists())
             Create.Index("UQ_NetopiaTransaction_ntpID")
-                .OnTable("ZENDATRA_NetopiaTransaction").OnColumn(nameof(NetopiaTransaction.NetopiaPaymentId)).Ascending()
+                .OnTable("ZENDATRA_NetopiaTransaction").OnColumn(nameof(NetopiaTransaction.NtpId)).Ascending()
                 .WithOptions().Unique();
 
         if (!Schema.Table("ZENDATRA_NetopiaTransaction").Index("IX_NetopiaTransaction_OrderId").Exists())
@@ -33,11 +33,11 @@ public class SchemaMigration : Migration
 
         if (!Schema.Table("ZENDATRA_NetopiaTransaction").Index("IX_NetopiaTransaction_Status").Exists())
             Create.Index("IX_NetopiaTransaction_Status")
-                .OnTable("ZENDATRA_NetopiaTransaction").OnColumn(nameof(NetopiaTransaction.Status)).Ascending().WithOptions().NonClustered();
+                .OnTable("ZENDATRA_NetopiaTransaction").OnColumn(nameof(NetopiaTransaction.StatusId)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table("ZENDATRA_NetopiaTransaction").Index("IX_NetopiaTransaction_Origin").Exists())
             Create.Index("IX_NetopiaTransaction_Origin")
-                .OnTable("ZENDATRA_NetopiaTransaction").OnColumn(nameof(NetopiaTransaction.Origin)).Ascending().WithOptions().NonClustered();
+                .OnTable("ZENDATRA_NetopiaTransaction").OnColumn(nameof(NetopiaTransaction.ModeId)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table("ZENDATRA_NetopiaTransaction").Index("IX_NetopiaTransaction_CreatedOnUtc").Exists())
             Create.Index("IX_NetopiaTransaction_CreatedOnUtc")
@@ -45,13 +45,13 @@ public class SchemaMigration : Migration
 
         if (!Schema.Table("ZENDATRA_NetopiaTransaction").Index("IX_NetopiaTransaction_Dashboard").Exists())
             Create.Index("IX_NetopiaTransaction_Dashboard")
-                .OnTable("ZENDATRA_NetopiaTransaction").OnColumn(nameof(NetopiaTransaction.Status)).Ascending()
+                .OnTable("ZENDATRA_NetopiaTransaction").OnColumn(nameof(NetopiaTransaction.StatusId)).Ascending()
                 .OnColumn(nameof(NetopiaTransaction.CreatedOnUtc)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table("ZENDATRA_NetopiaTransaction").Index("IX_NetopiaTransaction_Analytics").Exists())
             Create.Index("IX_NetopiaTransaction_Analytics")
-                .OnTable("ZENDATRA_NetopiaTransaction").OnColumn(nameof(NetopiaTransaction.PaymentMethod)).Ascending()
-                .OnColumn(nameof(NetopiaTransaction.Status)).Ascending().WithOptions().NonClustered();
+                .OnTable("ZENDATRA_NetopiaTransaction").OnColumn(nameof(NetopiaTransaction.NetopiaMethod)).Ascending()
+                .OnColumn(nameof(NetopiaTransaction.StatusId)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table("ZENDATRA_NetopiaRefund").Index("IX_NetopiaRefund_OrderId").Exists())
             Create.Index("IX_NetopiaRefund_OrderId")
@@ -59,7 +59,7 @@ public class SchemaMigration : Migration
 
         if (!Schema.Table("ZENDATRA_NetopiaRefund").Index("IX_NetopiaRefund_Status").Exists())
             Create.Index("IX_NetopiaRefund_Status")
-                .OnTable("ZENDATRA_NetopiaRefund").OnColumn(nameof(NetopiaRefund.Status)).Ascending().WithOptions().NonClustered();
+                .OnTable("ZENDATRA_NetopiaRefund").OnColumn(nameof(NetopiaRefund.StatusId)).Ascending().WithOptions().NonClustered();
     }
 
     /// <summary>Drops the plugin tables.</summary>

@@ -39,10 +39,10 @@ public interface INetopiaPaymentManager
     Task<NetopiaCartQuote> BuildCartQuoteAsync(IList<ShoppingCartItem> cart, Customer customer, Store store,
         NetopiaPaymentSettings settings);
 
-    Task<(NetopiaTransaction transaction, string redirectUrl)> StartForOrderAsync(Order order, Customer customer,
+    Task<(NetopiaTransaction transaction, string paymentUrl)> StartForOrderAsync(Order order, Customer customer,
         string returnUrl, string cancelUrl);
 
-    Task<(NetopiaTransaction transaction, string redirectUrl)> StartForCartAsync(NetopiaCartQuote quote,
+    Task<(NetopiaTransaction transaction, string paymentUrl)> StartForCartAsync(NetopiaCartQuote quote,
         IList<ShoppingCartItem> cart, Customer customer, Store store, string returnUrl, string cancelUrl);
 
     Task<NetopiaConfirmResult> ProcessConfirmedPaymentAsync(NetopiaTransaction transaction, NetopiaPaymentData data,
@@ -52,7 +52,7 @@ public interface INetopiaPaymentManager
 
     Task<NetopiaPaymentData> GetPaymentDataAsync(NetopiaTransaction transaction);
 
-    Task<(NetopiaIpnResult result, NtpNotifyRequest ipn, NetopiaJwtHelper.Result jwt)> VerifyIpnAsync(string token,
+    Task<(NetopiaIpnResult Result, NtpNotifyRequest Ipn, NetopiaJwtHelper.Result Verification)> VerifyIpnAsync(string token,
         byte[] rawBody);
 
     Task<NetopiaIpnResult> ProcessIpnAsync(NtpNotifyRequest ipn, string raw, string remoteIp);

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Configuration;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 using Newtonsoft.Json;

@@ -43,7 +43,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             notification.Message = (notification.Message + "; notification received").Trim();
             await _transactionService.UpdateRefundAsync(notification);
 
-            CopyProgress(current, data);
+            ApplyDataToTransaction(current, data);
             if (applyDelta)
             {
                 current.RefundedAmount += notification.Amount;
@@ -54,8 +54,8 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
                 if (notification.Source == "Admin")
                 {
-                    var adminOrder = await FindOrderAsync(current);
-                    await LogRefundCompletedInAdminAsync(
+                    var adminOrder = await GetOrderByTransactionAsync(current);
+                    await ApplyRefundAsync(
                         adminOrder,
                         current,
                         notification.Amount,
@@ -69,8 +69,8 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
             // We do NOT touch order.OrderStatus here.
 
-            await LogInfoAsync(
-                $"[NetopiaPlugin] {source}: {FormatOrderRef(current)} refund #{notification.Id} " +
+            await LogAsync(
+                $"[NetopiaPlugin] {source}: {DescribeTransaction(current)} refund #{notification.Id} " +
                 $"({NetopiaAmount.Format(notification.Amount, notification.CurrencyCode)}, source={notification.Source})" +
                 $"{(applyDelta ? " delta-applied" : "")}.");
 
@@ -81,14 +81,14 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         //reconciles the transaction status.
         if (remaining <= NetopiaDefaults.AmountTolerance)
         {
-            CopyProgress(current, data);
+            ApplyDataToTransaction(current, data);
             if (current.Status == NetopiaTransactionStatus.Paid)
                 current.Status = NetopiaTransactionStatus.Refunded;
 
             await _transactionService.UpdateTransactionAsync(current);
 
-            await LogInfoAsync(
-                $"[NetopiaPlugin] {source}: {FormatOrderRef(current)} reconciled (refunded amount already synced)");
+            await LogAsync(
+                $"[NetopiaPlugin] {source}: {DescribeTransaction(current)} reconciled (refunded amount already synced)");
 
             return;
         }
@@ -101,17 +101,17 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         //4.1. Check if there is a duplicate notification.
         if (refunds.Any(r => r.Status == NetopiaRefundStatus.Completed && r.Amount == amount))
         {
-            await LogInfoAsync(
-                $"[NetopiaPlugin] {source}: {FormatOrderRef(current)} duplicate notification, refund of {NetopiaAmount.Format(amount, current.CurrencyCode)} already known - ignored");
+            await LogAsync(
+                $"[NetopiaPlugin] {source}: {DescribeTransaction(current)} duplicate notification, refund of {NetopiaAmount.Format(amount, current.CurrencyCode)} already known - ignored");
 
             return;
         }
 
-        var order = await FindOrderAsync(current);
+        var order = await GetOrderByTransactionAsync(current);
         var orderPaid = current.Status == NetopiaTransactionStatus.Paid || current.Status == NetopiaTransactionStatus.Refunded;
 
         //4.2. Compute the primary-currency mirror for the amount that is actually applied.
-        var primaryRate = await GetPrimaryCurrencyRateAsync(order, current.CurrencyCode, current.CurrencyRate);
+        var primaryRate = await GetTransactionCurrencyRateAsync(current.CurrencyCode, order, current.CurrencyRate);
 
         var refund = new NetopiaRefund
         {
@@ -131,7 +131,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         };
         await _transactionService.InsertRefundAsync(refund);
 
-        CopyProgress(current, data);
+        ApplyDataToTransaction(current, data);
         current.RefundedAmount += amount;
         if (current.RefundedAmount >= current.Amount - NetopiaDefaults.AmountTolerance)
             current.Status = NetopiaTransactionStatus.Refunded;
@@ -140,7 +140,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
         if (orderPaid)
         {
-            await LogRefundCompletedInAdminAsync(
+            await ApplyRefundAsync(
                 order,
                 current,
                 amount,
@@ -150,13 +150,13 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         {
             await SaveOrderNoteAsync(
                 order,
-                $"Refund for {FormatOrderRef(current)} of {NetopiaAmount.Format(amount, current.CurrencyCode)} applied from notification (no refund request match).",
+                $"Refund for {DescribeTransaction(current)} of {NetopiaAmount.Format(amount, current.CurrencyCode)} applied from notification (no refund request match).",
                 false,
                 false);
         }
 
-        await LogInfoAsync(
-            $"[NetopiaPlugin] {source}: {FormatOrderRef(current)} applied refund of {NetopiaAmount.Format(amount, current.CurrencyCode)} " +
+        await LogAsync(
+            $"[NetopiaPlugin] {source}: {DescribeTransaction(current)} applied refund of {NetopiaAmount.Format(amount, current.CurrencyCode)} " +
             $"(orderPaid={(orderPaid && order != null)}).");
     }
 }

@@ -27,9 +27,9 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             if (order == null)
                 return;
 
-            var conversionRate = await GetCurrencyConversionRateAsync(
-                order,
+            var conversionRate = await GetTransactionCurrencyRateAsync(
                 transaction.CurrencyCode,
+                order,
                 transaction.CurrencyRate);
 
             var raterTransaction = NetopiaAmount.Round(amount / conversionRate);
@@ -42,20 +42,20 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             {
                 await _orderProcessingService.RefundOfflineAsync(order);
                 await SaveOrderNoteAsync(order,
-                    $"{what}; Transaction ID {GetTransactionId(transaction)}; Amount {refundString}; Order marked as refunded manually because the OrderTotal was fully covered in the refund process.",
+                    $"{what}; Transaction ID {DescribeTransaction(transaction)}; Amount {refundString}; Order marked as refunded manually because the OrderTotal was fully covered in the refund process.",
                     false, false);
             }
             else if (_orderProcessingService.CanPartiallyRefundOffline(order, raterTransaction))
             {
                 await _orderProcessingService.PartiallyRefundOfflineAsync(order, raterTransaction);
                 await SaveOrderNoteAsync(order,
-                    $"{what}; Transaction ID {GetTransactionId(transaction)}; Amount {refundString}; Refunded now {raterTransaction:0.00}.",
+                    $"{what}; Transaction ID {DescribeTransaction(transaction)}; Amount {refundString}; Refunded now {raterTransaction:0.00}.",
                     false, false);
             }
             else
             {
                 await SaveOrderNoteAsync(order,
-                    $"{what}; Transaction ID {GetTransactionId(transaction)}; Amount {refundString}; Order.PaymentStatus {order.PaymentStatus}; refunded {order.RefundedAmount:0.00}/{order.OrderTotal:0.00}.",
+                    $"{what}; Transaction ID {DescribeTransaction(transaction)}; Amount {refundString}; Order.PaymentStatus {order.PaymentStatus}; refunded {order.RefundedAmount:0.00}/{order.OrderTotal:0.00}.",
                     true, false);
             }
         }

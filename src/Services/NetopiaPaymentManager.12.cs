@@ -38,7 +38,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
     public async Task<List<NtpProduct>> GetNetopiaProductsAsync(NetopiaCartQuote quote, IList<ShoppingCartItem> cart, Customer customer)
     {
         var products = new List<NtpProduct>();
-        var language = await GetLanguageByIdAsync(quote.LanguageId);
+        var language = await GetLanguageAsync(quote.LanguageId);
 
         foreach (var cartItem in cart)
         {
@@ -54,12 +54,12 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
             var priceConverted = quote.Currency != null && quote.Rate != 1.0m ? await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, quote.Currency) : price;
             var priceConvertedPerUnit = priceConverted / qty;
-            var taxValue = await AmountInDecimalAsync(priceConvertedPerUnit, quote.Currency);
+            var taxValue = await PrepareRefundAmountAsync(priceConvertedPerUnit, quote.Currency);
 
             var name = await _localizationService.GetLocalizedAsync(product, x => x.Name, language?.Id ?? 0);
             var code = !string.IsNullOrWhiteSpace(product.Sku) ? product.Sku : $"product-{product.Id}";
 
-            var attr = await GetProductCustomString(product.Id, language?.Id ?? 0);
+            var attr = await GetMappedCategoryNameAsync(product.Id, language?.Id ?? 0);
             products.Add(CreateNetopiaAorderItem(name, code, attr, taxValue, 0m, taxRate));
         }
 
@@ -83,9 +83,9 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 ? product.Sku
                 : $"product-{item.ProductId}";
 
-            var taxValue = await AmountInDecimalAsync(item.UnitPriceInclTax * rate, currency);
+            var taxValue = await PrepareRefundAmountAsync(item.UnitPriceInclTax * rate, currency);
 
-            var attr = await GetProductCustomString(item.ProductId, languageId);
+            var attr = await GetMappedCategoryNameAsync(item.ProductId, languageId);
             products.Add(CreateNetopiaAorderItem(name, code, attr, taxValue, item.UnitPriceExclTax * rate, null));
         }
 

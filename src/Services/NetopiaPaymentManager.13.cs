@@ -33,11 +33,11 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         if (email is null)
             throw new NopException(await _localizationService.GetResourceAsync(PluginLocales.CustomerEmailEmpty));
 
-        var ntpBilling = await PrepareAddressForNetAsync(billingAddress, email);
+        var ntpBilling = await CreateAddressAsync(email, billingAddress);
         NtpAddress ntpShipping;
         if (shippingAddress is not null)
-            ntpShipping = await PrepareAddressForNetAsync(shippingAddress,
-                NetopiaTextHelper.PickEmail(shippingAddress.Email, email) ?? email);
+            ntpShipping = await CreateAddressAsync(
+                NetopiaTextHelper.PickEmail(shippingAddress.Email, email) ?? email, shippingAddress);
         else
             ntpShipping = ntpBilling.Copy(); // identical for the use of Netopia
 

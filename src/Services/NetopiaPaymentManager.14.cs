@@ -41,7 +41,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 case NetopiaTransactionStatus.Paid:
                 {
                     //plata deja confirmată o dată (idempotență)
-                    var existingOrder = await GetTransactionOrderAsync(transaction);
+                    var existingOrder = await GetOrderByTransactionAsync(transaction);
                     return NetopiaConfirmResult.Paid(existingOrder);
                 }
                 case NetopiaTransactionStatus.Rejected:
@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 {
                     //statusul nu se mai poate schimba (tranzacție terminală)
                     var note = transaction.Note;
-                    var canceledOrder = await GetTransactionOrderAsync(transaction);
+                    var canceledOrder = await GetOrderByTransactionAsync(transaction);
                     return NetopiaConfirmResult.Final(note, canceledOrder, false);
                 }
                 case NetopiaTransactionStatus.OrderFailed when transaction.OrderAttempts >= NetopiaDefaults.MaxOrderAttempts:
@@ -58,15 +58,15 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                         new List<string> { transaction.Note }, false);
                 case NetopiaTransactionStatus.Authorized when data.IsAuthorized:
                 {
-                    var authorizedOrder = await GetTransactionOrderAsync(transaction);
+                    var authorizedOrder = await GetOrderByTransactionAsync(transaction);
                     return NetopiaConfirmResult.Authorized(authorizedOrder);
                 }
             }
 
-            if (!await ExamineNotificationAsync(transaction, data)
+            if (!await TryRecordStatusAsync(data, transaction)
                 || (!string.IsNullOrWhiteSpace(data.Currency) && !string.Equals(data.Currency.Trim(), transaction.CurrencyCode, StringComparison.OrdinalIgnoreCase)))
             {
-                RefreshTransaction(transaction, data);
+                ApplyDataToTransaction(transaction, data);
                 transaction.Status = NetopiaTransactionStatus.Rejected;
                 transaction.Note =
                     $"Moneda/suma raportată de NETOPIA ({NetopiaAmount.Format(data.Amount, data.Currency)})" +
@@ -77,15 +77,15 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 await _logger.ErrorAsync(rejectMessage);
                 await LogAsync(rejectMessage);
 
-                var order1 = await GetTransactionOrderAsync(transaction);
+                var order1 = await GetOrderByTransactionAsync(transaction);
                 if (order1 != null)
                     await SaveOrderNoteAsync(order1, rejectMessage, false, false);
-                var falseDefense = await MarkOrderAsPlaceholderAsync(transaction, data,
+                var falseDefense = await VoidIfFullyRefundedAsync(transaction, data,
                     "Potențială fraudă nerezolvată – sumele sunt diferite.", order1);
                 return NetopiaConfirmResult.Final(transaction.Note, order1, falseDefense);
             }
 
-            var order = await GetTransactionOrderAsync(transaction);
+            var order = await GetOrderByTransactionAsync(transaction);
             if (order == null && transaction.Mode == CreateOrderMode.BeforePayment)
             {
                 order = await GetNopCommerceOrderAsync(transaction.OrderGuid);
@@ -96,10 +96,10 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             if (order == null)
             {
                 //creare comandă după plată
-                var (resultOrder, details, _) = await AcceptAndPlaceOrderAsync(transaction);
+                var (resultOrder, details, _) = await PrepareOrderGuidCheckoutAsync(transaction);
                 if (resultOrder == null)
                 {
-                    RefreshTransaction(transaction, data);
+                    ApplyDataToTransaction(transaction, data);
                     transaction.Status = NetopiaTransactionStatus.OrderFailed;
                     transaction.OrderAttempts += 1;
                     transaction.Note = string.Join(" ", details.Where(w => !string.IsNullOrWhiteSpace(w)));
@@ -116,7 +116,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     if (transaction.OrderAttempts >= NetopiaDefaults.MaxOrderAttempts)
                     {
                         //prea multe eșecuri: comanda nu mai poate fi creată automat
-                        falseDefense = await MarkOrderAsPlaceholderAsync(transaction, data,
+                        falseDefense = await VoidIfFullyRefundedAsync(transaction, data,
                             "Potențială fraudă nerezolvată – nu s-a reușit crearea comenzii.", null);
                         log.AppendLine(falseDefense
                             ? "  → STOP definitiv: plata acceptată, dar comanda nu poate fi creată automat. Administratorul a fost notificat."
@@ -148,12 +148,12 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     $"Plata NETOPIA {DescribeTransaction(transaction)} ({NetopiaAmount.Format(transaction.Amount, transaction.CurrencyCode)}) a fost respinsă: " +
                     $"comanda {order.Id} are metoda de plată {order.PaymentMethodSystemName}.";
                 await _logger.WarningAsync("NETOPIA: " + statusMessage);
-                RefreshTransaction(transaction, data);
+                ApplyDataToTransaction(transaction, data);
                 transaction.Status = NetopiaTransactionStatus.Rejected;
                 transaction.Note = statusMessage;
                 transaction.OrderId = order.Id;
                 await _transactionService.UpdateTransactionAsync(transaction);
-                bool falseDefense2 = await MarkOrderAsPlaceholderAsync(transaction, data,
+                bool falseDefense2 = await VoidIfFullyRefundedAsync(transaction, data,
                     $"Comanda {order.Id} folosește altă metodă de plată.", order);
                 return NetopiaConfirmResult.Final(statusMessage, order, falseDefense2);
             }
@@ -176,13 +176,13 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 var reason = canceled
                     ? "Comanda a fost anulată sau ștearsă; plata necesită verificare administrativă manuală."
                     : "Comanda este deja plătită; plata suplimentară se rambursează manual din merchant.net.";
-                RefreshTransaction(transaction, data);
+                ApplyDataToTransaction(transaction, data);
                 transaction.Status = NetopiaTransactionStatus.Rejected;
                 transaction.Note = reason;
                 transaction.OrderId = order.Id;
                 await _transactionService.UpdateTransactionAsync(transaction);
 
-                var falseDefense = await MarkOrderAsPlaceholderAsync(transaction, data,
+                var falseDefense = await VoidIfFullyRefundedAsync(transaction, data,
                     canceled ? "Plată pentru o comandă anulată sau ștearsă." : "Plată dublă pentru o comandă deja plătită.",
                     order);
 
@@ -197,7 +197,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     : NetopiaConfirmResult.Final(reason, order, falseDefense);
             }
 
-            RefreshTransaction(transaction, data);
+            ApplyDataToTransaction(transaction, data);
             transaction.Status = data.IsPaid ? NetopiaTransactionStatus.Paid : NetopiaTransactionStatus.Authorized;
             if (data.IsPaid)
                 transaction.PaidOnUtc = DateTime.UtcNow;
@@ -218,18 +218,18 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 if (data.IsPaid)
                 {
                     order.CaptureTransactionId = transaction.NtpId;
-                    order.CaptureTransactionResult = BuildCaptureResult(data);
+                    order.CaptureTransactionResult = PaymentSummary(data);
                 }
                 await _orderService.UpdateOrderAsync(order);
 
-                await SaveCardTokenAsync(order, transaction, data, source, settings);
+                await SaveTransactionNoteAsync(order, transaction, data, settings, source);
 
                 //comentariu privind mecanismul prin care s-a confirmat plata
                 var paymentDetails = string.Join(" ",
                     new[] { data.Method, data.PanMasked }.Where(part => !string.IsNullOrWhiteSpace(part)));
-                await AppendConfirmationCommentAsync(string.IsNullOrWhiteSpace(paymentDetails)
+                await EnsureCustomOrderRowAsync(order, string.IsNullOrWhiteSpace(paymentDetails)
                     ? "Plata a fost confirmată prin NETOPIA Payments."
-                    : "Plata a fost confirmată prin NETOPIA Payments (" + paymentDetails + ").", order);
+                    : "Plata a fost confirmată prin NETOPIA Payments (" + paymentDetails + ").");
             }
             catch (Exception ex)
             {
@@ -241,7 +241,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             }
 
             order = await _orderService.GetOrderByIdAsync(order.Id);
-            var orderAmount = await GetOrderAmountAsync(order, transaction);
+            var orderAmount = await GetPricingOrderTotalAsync(transaction, order);
             var difference = Math.Abs(orderAmount - transaction.Amount);
             if (difference <= 0.0105m)
             {

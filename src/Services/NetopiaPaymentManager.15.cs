@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Requests;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
@@ -43,35 +42,16 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         var store = await _storeService.GetStoreByIdAsync(transaction.StoreId)
             ?? await _storeContext.GetCurrentStoreAsync();
 
-        var cartChanged = false;
-        var order2 = await WithWorkingCurrencyAsync(customer, transaction.LanguageId, transaction.CurrencyId, async () =>
+        var order2 = await ExecuteNetopiaOrderOperationAsync(customer, transaction.LanguageId, transaction.CurrencyId, async () =>
         {
-            var processPaymentRequest = new ProcessPaymentRequest
-            {
-                OrderGuid = transaction.OrderGuid,
-                OrderGuidGenerationEnabled = false,
-                StoreId = transaction.StoreId,
-                CustomerId = transaction.CustomerId,
-                PaymentMethodSystemName = transaction.PaymentMethodSystemName,
-                OrderTotal = transaction.OrderTotal,
-                CurrencyCode = transaction.CurrencyCode,
-                CustomerLanguageId = transaction.LanguageId,
-                CustomerTaxDisplayTypeId = (int)transaction.CustomerTaxDisplayType
-            };
-
-            return await PlaceOrderAtPaymentCallbackAsync(
+            return await ProcessCallbackAsync(
+                transaction,
                 customer,
                 store,
-                processPaymentRequest,
-                warnings,
-                changed =>
-                {
-                    cartChanged = changed;
-                    return Task.CompletedTask;
-                });
+                warnings);
         });
 
-        return (order2, warnings, cartChanged);
+        return (order2, warnings, false);
     }
     private async Task<NetopiaTransaction> FindOrderStatusTransactionAsync(string netopiaOrderId, string ntpId)
     {
@@ -140,6 +120,6 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             orderTotal *= storeRate;
         }
 
-        return await RoundPriceAsync(orderTotal, orderCurrency);
+        return await PrepareRefundAmountAsync(orderTotal, orderCurrency);
     }
 }

@@ -1,6 +1,5 @@
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Services.Api;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Orders;
@@ -78,7 +77,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             return;
 
         transaction = await _netopiaTransactionService.GetTransactionByIdAsync(transaction.Id) ?? transaction;
-        ApplyPaymentData(transaction, data);
+        ApplyDataToTransaction(transaction, data);
         transaction.Status = NetopiaTransactionStatus.Declined;
         transaction.Note = "Payment declined.";
         await _netopiaTransactionService.UpdateTransactionAsync(transaction);
@@ -90,7 +89,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             return;
 
         transaction = await _netopiaTransactionService.GetTransactionByIdAsync(transaction.Id) ?? transaction;
-        ApplyPaymentData(transaction, data);
+        ApplyDataToTransaction(transaction, data);
         transaction.Status = NetopiaTransactionStatus.Paid;
         transaction.PaidOnUtc = DateTime.UtcNow;
         transaction.Note = null;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.ApiModels;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
@@ -25,16 +24,16 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
         {
             var statusChanged = !(transaction.NetopiaStatus == data.NetopiaStatus);
 
-            transaction = await TrackNetopiaStatusAsync(transaction, data);
+            transaction = await UpdateTransactionDataAsync(transaction, data);
 
             if (!statusChanged)
                 return;
 
-            var message = $"NETOPIA actualizat pentru {PackageSource(transaction)}: status {transaction.NetopiaStatus} "
+            var message = $"NETOPIA actualizat pentru {DescribeTransaction(transaction)}: status {transaction.NetopiaStatus} "
                           + $"({NetopiaAmount.Format(transaction.Amount, transaction.CurrencyCode)}), {data.StatusText}" +
                                     $"{(string.IsNullOrWhiteSpace(data.Message) ? "" : $": {data.Message}")}. Sursa: {source}.";
 
-            var order = await GetOrderByTransactionIdAsync(transaction);
+            var order = await GetOrderByTransactionAsync(transaction);
 
             if (order != null)
                 await SaveOrderNoteAsync(order, message);
@@ -99,7 +98,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 
                         if (order != null)
                         {
-                            var message = $"NETOPIA: refund confirmat prin reconciliere pentru {PackageSource(transaction)}: {data.StatusText} "
+                            var message = $"NETOPIA: refund confirmat prin reconciliere pentru {DescribeTransaction(transaction)}: {data.StatusText} "
                                           + $"({NetopiaAmount.Format(refund.Amount, refund.CurrencyCode)}), solicitat la {refund.CreatedOnUtc:yyyy-MM-dd HH:mm} UTC.";
 
                             await SaveOrderNoteAsync(order, message);
@@ -107,11 +106,11 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     }
                     else
                     {
-                        var order = await GetOrderByTransactionIdAsync(transaction);
+                        var order = await GetOrderByTransactionAsync(transaction);
 
                         if (order != null)
                         {
-                            var message = $"NETOPIA: refund confirmat prin reconciliere pentru {PackageSource(transaction)}: {data.StatusText} "
+                            var message = $"NETOPIA: refund confirmat prin reconciliere pentru {DescribeTransaction(transaction)}: {data.StatusText} "
                                           + $"({NetopiaAmount.Format(refund.Amount, refund.CurrencyCode)}), solicitat la {refund.CreatedOnUtc:yyyy-MM-dd HH:mm} UTC.";
 
                             await SaveOrderNoteAsync(order, message);
@@ -120,7 +119,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 }
                 catch (Exception exception)
                 {
-                    await LogErrorAsync($"NETOPIA: nu am putut reconcilia refund-ul cu ID-ul {refund.Id} (NTP_ID: {refund.NtpId}). {exception.Message}");
+                    await logger.ErrorAsync($"NETOPIA: nu am putut reconcilia refund-ul cu ID-ul {refund.Id} (NTP_ID: {refund.NtpId}). {exception.Message}");
                 }
             }
         }

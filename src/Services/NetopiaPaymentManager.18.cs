@@ -43,8 +43,8 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             try
             {
                 var voidResponse = await netopiaApiClient.VoidAsync(settings, networkId);
-                if (!IsOneOf(voidResponse, new[] { 4 }))
-                    throw new NetopiaException(NetopiaError.Api, GetApiMessage(voidResponse), voidResponse?.Error?.Code, null);
+                if (!IsOperationSuccessful(voidResponse, new[] { 4 }))
+                    throw new NetopiaException(NetopiaError.Api, DescribeOperationResponse(voidResponse), voidResponse?.Error?.Code, null);
 
                 transaction.Note = reason + ". Authorization voided.";
                 await netopiaTransactionService.UpdateTransactionAsync(transaction);
@@ -58,7 +58,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             }
             catch (Exception ex)
             {
-                var error = ex is NetopiaException netopiaEx ? DescribeError("void", netopiaEx) : ex.Message;
+                var error = ex is NetopiaException netopiaEx ? DescribeOperationError("void", netopiaEx) : ex.Message;
 
                 await logger.ErrorAsync($"NETOPIA.VoidIfFullyRefunded. Void failed for {DescribeTransaction(transaction)}, amount {amount}, {reason}. Error: {error}. Please check the order manually.", ex);
 
@@ -95,8 +95,8 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         try
         {
             var creditResponse = await netopiaApiClient.CreditAsync(settings, networkId, remaining);
-            if (!IsOneOf(creditResponse, new[] { 8 }))
-                throw new NetopiaException(NetopiaError.Api, GetApiMessage(creditResponse), creditResponse?.Error?.Code, null);
+            if (!IsOperationSuccessful(creditResponse, new[] { 8 }))
+                throw new NetopiaException(NetopiaError.Api, DescribeOperationResponse(creditResponse), creditResponse?.Error?.Code, null);
 
             refund.Status = NetopiaRefundStatus.Completed;
             refund.Message = reason + ". NTP credited without fallback.";
@@ -117,9 +117,9 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         catch (Exception ex)
         {
             var isTransport = ex is NetopiaException transportEx && transportEx.IsTransport;
-            var error = ex is NetopiaException netopiaEx ? DescribeError("credit", netopiaEx) : ex.Message;
+            var error = ex is NetopiaException netopiaEx ? DescribeOperationError("credit", netopiaEx) : ex.Message;
 
-            refund.Status = isTransport ? NetopiaRefundStatus.Pending : NetopiaRefundStatus.Rejected;
+            refund.Status = isTransport ? NetopiaRefundStatus.Requested : NetopiaRefundStatus.Rejected;
             refund.Message = reason + ". NTP rejected credit request: " + error;
             await netopiaTransactionService.UpdateRefundAsync(refund);
 

@@ -31,7 +31,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
         try
         {
-            var (transaction, ntpId, netopiaOrderId) = await ResolveNetopiaReferencesAsync(order);
+            var (transaction, ntpId, netopiaOrderId) = await ResolveCodeAsync(order);
             if (string.IsNullOrWhiteSpace(ntpId))
             {
                 result.AddError("Plugins.Payments.NETOPIAPayments.Void.MissingTransaction");
@@ -45,12 +45,13 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 return result;
             }
 
-            var data = await FetchCurrentDataAsync(settings, transaction, ntpId, netopiaOrderId);
+            var data = await GetPaymentDataAsync(transaction, settings, ntpId, netopiaOrderId);
 
             // We only call the NETOPIA void endpoint when the transaction currently holds an authorization hold.
             if (data is { IsDeclined: true })
             {
-                await CommitNetopiaDataAsync(transaction, data);
+                orderLock.Dispose(); // UpdateTransactionDataAsync takes the order lock itself
+                await UpdateTransactionDataAsync(transaction, data);
 
                 result.NewPaymentStatus = PaymentStatus.Voided;
 
@@ -83,13 +84,13 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                     await LogAsync($"NETOPIA void failed order={order.Id} ntpId={ntpId} http={ex.Status}: {ex.Message}");
                 }
 
-                result.AddError(ApiError("Plugins.Payments.NETOPIAPayments.Void.Error", ex));
+                result.AddError(DescribeOperationError("Plugins.Payments.NETOPIAPayments.Void.Error", ex));
                 return result;
             }
 
-            if (!IsActionOk(voidResponse, new[] { 4 }))
+            if (!IsOperationSuccessful(voidResponse, new[] { 4 }))
             {
-                result.AddError("Plugins.Payments.NETOPIAPayments.Void.Failed: " + GetActionErrorMessage(voidResponse));
+                result.AddError("Plugins.Payments.NETOPIAPayments.Void.Failed: " + DescribeOperationResponse(voidResponse));
                 return result;
             }
 
@@ -107,7 +108,8 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 voidedData.NetopiaStatus = 4;
             }
 
-            await CommitNetopiaDataAsync(transaction, voidedData);
+            orderLock.Dispose();
+            await UpdateTransactionDataAsync(transaction, voidedData);
 
             result.NewPaymentStatus = PaymentStatus.Voided;
 
@@ -212,7 +214,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 {
                     try
                     {
-                        result = await ProcessConfirmApiAsync(transaction.Id, data, source);
+                        result = await ConfirmOrderAsync(transaction.Id, data, source);
                     }
                     catch (Exception ex)
                     {

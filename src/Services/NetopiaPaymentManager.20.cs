@@ -21,6 +21,9 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
     {
         public async Task<NetopiaTransaction> UpdateTransactionDataAsync(NetopiaTransaction transaction, NetopiaPaymentData data)
         {
+            if (transaction is null)
+                return null;
+
             using var h = await Helpers.NetopiaOrderLock.LockAsync(transaction.OrderGuid, NetopiaDefaults.OrderLockWaitMs);
             
             var current = await _netopiaTransactionService.GetTransactionByIdAsync(transaction.Id);
@@ -29,7 +32,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 return transaction;
             }
             
-            UpdateTransaction(current, data);
+            ApplyDataToTransaction(current, data);
             
             await _netopiaTransactionService.UpdateTransactionAsync(current);
             
@@ -45,11 +48,11 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     return await GetPaymentDataAsync(transaction);
                 }
                 
-                return await BuildPaymentDataAsync(settings, ntpId, netopiaOrderId);
+                return await GetPaymentStatusAsync(settings, ntpId, netopiaOrderId);
             }
             catch (Exception ex)
             {
-                await LogWarningAsync($"GetPaymentDataAsync: Failed to retrieve cache {ntpId}. Error: {ex.Message}");
+                await _logger.WarningAsync($"GetPaymentDataAsync: Failed to retrieve cache {ntpId}. Error: {ex.Message}");
                 return null;
             }
         }

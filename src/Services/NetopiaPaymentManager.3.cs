@@ -21,34 +21,34 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                     return;
                 }if (current.Status == NetopiaTransactionStatus.Paid || current.Status == NetopiaTransactionStatus.Refunded 
                 || current.Status == NetopiaTransactionStatus.Rejected) {
-                    ApplyStatus(current, data);
+                    ApplyDataToTransaction(current, data);
                     await _transactions.UpdateTransactionAsync(current);
-                    await LogIfEnabledAsync($"Notification ignored {source} – {TransactionRef(current)}, NETOPIA: {data.StatusText}, transactia nu mai accepta statusuri terminale: {current.Status}");
+                    await LogAsync($"Notification ignored {source} – {DescribeTransaction(current)}, NETOPIA: {data.StatusText}, transactia nu mai accepta statusuri terminale: {current.Status}");
                     return;
                 }bool wasAuthorized = current.Status == NetopiaTransactionStatus.Authorized;
                 bool first = current.Status != NetopiaTransactionStatus.Declined 
                 || !(current.NetopiaStatus == data.NetopiaStatus);
-                ApplyStatus(current, data);
+                ApplyDataToTransaction(current, data);
                 current.Status = NetopiaTransactionStatus.Declined;
                 current.Note = "NETOPIA: " + data.StatusText + (string.IsNullOrWhiteSpace(data.Message) ? "" : " – " + data.Message);
                 await _transactions.UpdateTransactionAsync(current);
                 if (log) {
-                    await LogIfEnabledAsync($"Notification ignored {source} – {TransactionRef(current)}, {current.Note}");
+                    await LogAsync($"Notification ignored {source} – {DescribeTransaction(current)}, {current.Note}");
                 }if (!first) {
                     return;
-                }Nop.Core.Domain.Orders.Order? order = await FindOrderAsync(current);
+                }Nop.Core.Domain.Orders.Order? order = await GetOrderByTransactionAsync(current);
                 if (order == null) {
                     return;
                 }if (wasAuthorized && _orders.CanVoidOffline(order)) {
                     await _orders.VoidOfflineAsync(order);
-                    await SaveOrderNoteAsync(order, $"NETOPIA: tranzactia {TransactionRef(current)} declinata ({data.StatusText}). Autorizarea a fost anulata automat" + ".",
-                    displayToCustomer: false, fromPayment: false);
+                    await SaveOrderNoteAsync(order, $"NETOPIA: tranzactia {DescribeTransaction(current)} declinata ({data.StatusText}). Autorizarea a fost anulata automat" + ".",
+                    displayToCustomer: false);
                     return;
-                }if (current.Mode == NetopiaPaymentMode.Standard && order.PaymentStatus == 
+                }if (current.Mode == CreateOrderMode.BeforePayment && order.PaymentStatus == 
                 Nop.Core.Domain.Payments.PaymentStatus.Pending) {
-                    await SaveOrderNoteAsync(order, $"NETOPIA: tranzactia {TransactionRef(current)} declinata la {current.Note} ({source})" +
+                    await SaveOrderNoteAsync(order, $"NETOPIA: tranzactia {DescribeTransaction(current)} declinata la {current.Note} ({source})" +
                     ". Autorizarea inca nu a putut fi anulata automat de la NETOPIA" + ".",
-                    displayToCustomer: false, fromPayment: false);
+                    displayToCustomer: false);
                 }
             }
         }public virtual async Task<NetopiaPaymentData?> GetPaymentDataAsync(NetopiaTransaction transaction) {
@@ -64,18 +64,18 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                     OrderId = transaction.NetopiaOrderId
                 });
             } catch (NetopiaException exc) when (exc.IsValidation || exc.IsNotFound) {
-                await LogIfEnabledAsync($"{TransactionRef(transaction)}: status NETOPIA indisponibil – {exc.Message}");
+                await LogAsync($"{DescribeTransaction(transaction)}: status NETOPIA indisponibil – {exc.Message}");
                 return null;
             }NetopiaPaymentData? data = NetopiaPaymentData.FromStatus(response);if (data == null) {
                 return null;
             }if (!string.IsNullOrWhiteSpace(data.NetopiaOrderId) && 
             !string.Equals(data.NetopiaOrderId, transaction.NetopiaOrderId, StringComparison.OrdinalIgnoreCase)) {
-                await _logger.WarningAsync($"{TransactionRef(transaction)}: NETOPIA a returnat date pentru comanda " +
+                await _logger.WarningAsync($"{DescribeTransaction(transaction)}: NETOPIA a returnat date pentru comanda " +
                     $"{data.NetopiaOrderId}/{data.NtpId} – nu se potrivesc cu tranzactia");
                 return null;
             }if (!string.IsNullOrWhiteSpace(transaction.NtpId) && !string.IsNullOrWhiteSpace(data.NtpId) && 
             !string.Equals(data.NtpId, transaction.NtpId, StringComparison.OrdinalIgnoreCase)) {
-                await _logger.WarningAsync($"{TransactionRef(transaction)}: ID plata diferit ({data.NtpId}) " +
+                await _logger.WarningAsync($"{DescribeTransaction(transaction)}: ID plata diferit ({data.NtpId}) " +
                     $"– probabil ca s-a facut plata cu alta tranzactie");
                 return null;
             }return data;
@@ -97,16 +97,16 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 if (!string.IsNullOrWhiteSpace(json)) {
                     ipn = JsonConvert.DeserializeObject<NtpNotifyRequest>(json, JsonSettings);
                 }} catch (Exception exc) {
-                await LogIfEnabledAsync("IPN: JSON malformat – " + exc.Message);
+                await LogAsync("IPN: JSON malformat – " + exc.Message);
                 ipn = null;
-            }NetopiaTransaction? transaction = ipn == null ? null : await FindTransactionByIpnAsync(ipn.Order?.OrderId, 
+            }NetopiaTransaction? transaction = ipn == null ? null : await FindOrderStatusTransactionAsync(ipn.Order?.OrderId, 
             ipn.Payment?.NtpId);
             int storeId = transaction?.StoreId ?? (await _storeContext.GetCurrentStoreAsync()).Id;
             NetopiaPaymentSettings settings = await LoadSettingsAsync(storeId);
             NetopiaJwtHelper.Result verification = NetopiaJwtHelper.Verify(token, rawBody, settings.PosSignature,
             GetPublicKeyPem(settings),
                 NetopiaDefaults.IpnIssuer, NetopiaDefaults.IpnExpLeewaySeconds, DateTime.UtcNow);if (log) {
-                await LogIfEnabledAsync($"Store {storeId} – {TransactionRef(transaction)}" +
+                await LogAsync($"Store {storeId} – {DescribeTransaction(transaction)}" +
                     $", cheie {(string.IsNullOrWhiteSpace(settings.PublicKey) ? "NETOPIA" 
                     : NetopiaTextHelper.MaskLong(settings.PublicKey))} -> {verification}");
             }if (!verification.IsValid) {
@@ -118,28 +118,28 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             if (ipn?.Payment == null) {
                 await _logger.ErrorAsync($"IPN: date lipsa, comanda: {remoteIp} – {raw}");
                 return NetopiaIpnResult.Ok();
-            }NetopiaTransaction? transaction = await FindTransactionByIpnAsync(netopiaOrderId, ntpId);
+            }NetopiaTransaction? transaction = await FindOrderStatusTransactionAsync(netopiaOrderId, ntpId);
             if (transaction == null) {
-                await LogIfEnabledAsync($"IPN: tranzactie inexistenta – order: {netopiaOrderId} / ntpID: {ntpId}");
+                await LogAsync($"IPN: tranzactie inexistenta – order: {netopiaOrderId} / ntpID: {ntpId}");
                 return NetopiaIpnResult.Ok();
             }NetopiaPaymentSettings settings = await LoadSettingsAsync(transaction.StoreId);
             if(!HasCredentials(settings)) {
-                await LogIfEnabledAsync($"IPN: plata fara credentiale merchant NETOPIA – order nop: {TransactionRef(transaction)} – tratata doar dupa verificarea tranzactiei. "
+                await LogAsync($"IPN: plata fara credentiale merchant NETOPIA – order nop: {DescribeTransaction(transaction)} – tratata doar dupa verificarea tranzactiei. "
                 +$"StoreId: {transaction.StoreId}");
                 return NetopiaIpnResult.Ok();
             }NetopiaPaymentData data = NetopiaPaymentData.FromIpn(ipn);if (data.IsPaid || data.IsAuthorized) {
                 NetopiaConfirmResult confirm = await ProcessConfirmedPaymentAsync(transaction, data, 
                 "IPN");
                 if (log) {
-                    await LogIfEnabledAsync($"Notificare tranzactie: {TransactionRef(transaction)}, NETOPIA: { data.StatusText}, Rezultat: {confirm.State}, Comanda: {confirm.Order?.Id}");
+                    await LogAsync($"Notificare tranzactie: {DescribeTransaction(transaction)}, NETOPIA: { data.StatusText}, Rezultat: {confirm.State}, Comanda: {confirm.Order?.Id}");
                 }} else if (data.IsDeclined) {
                 await ProcessDeclinedPaymentAsync(transaction, data, "IPN");
             } else if (data.IsRefund) {
-                await ProcessRefundPaymentAsync(transaction, data, "IPN");
+                await HandleOrderRefundedAsync(transaction, data, "IPN");
             } else if (data.IsChargeback) {
                 await ProcessChargebackPaymentAsync(transaction, data, "IPN");
             } else {
-                await ApplyStatusSilentAsync(transaction, data);
-                await LogIfEnabledAsync($"Notificare tranzactie: {TransactionRef(transaction)}, NETOPIA: {data.StatusText} (inca in curs inca)");
+                await UpdateTransactionDataAsync(transaction, data);
+                await LogAsync($"Notificare tranzactie: {DescribeTransaction(transaction)}, NETOPIA: {data.StatusText} (inca in curs inca)");
             }return NetopiaIpnResult.Ok();
         }}

@@ -167,7 +167,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             var rate = chargeCurrency.Id == primaryCurrency.Id || primaryCurrency.Rate <= decimal.Zero
                 ? decimal.One
                 : chargeCurrency.Rate / primaryCurrency.Rate;
-            amount = await ApplyRoundingAsync(amount, chargeCurrency);
+            amount = await PrepareRefundAmountAsync(amount, chargeCurrency);
 
             var currencyCode = chargeCurrency.CurrencyCode.Trim().ToUpperInvariant();
 
@@ -178,7 +178,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 Currency = chargeCurrency,
                 CurrencyCode = currencyCode,
                 Rate = rate,
-                Fingerprint = await ComputeFingerprintAsync(cart, customer, store.Id, orderTotal.Value, currencyCode),
+                Fingerprint = await ComputeCartFingerprintAsync(customer, store.Id, cart, orderTotal.Value, currencyCode),
                 LanguageId = language?.Id ?? 0,
                 CurrencyId = workingCurrency?.Id ?? 0,
                 Language = NetopiaLanguageHelper.Map(language?.LanguageCulture, settings.PaymentPageLanguage)

@@ -68,23 +68,23 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             CurrencyId = currency.Id
         };
 
-        var request = await BuildStartRequestAsync(
-            settings,
-            transaction,
+        var request = await CreateStartRequestAsync(
+            customer?.Email,
             billingAddress,
             shippingAddress,
-            customer?.Email,
-            language,
-            store,
-            order.CustomOrderNumber,
             returnUrl,
-            cancelUrl);
+            cancelUrl,
+            language,
+            settings,
+            order.CustomOrderNumber,
+            store,
+            transaction);
 
         if (settings.SendOrderLines)
-            request.Order.Products = await BuildOrderProductsAsync(order, currency, rate, language?.Id ?? 0);
+            request.Order.Products = await GetNetopiaProductsAsync(order, language?.Id ?? 0, rate, currency);
 
         if (_diagnosticsVerboseLogging)
-            await LogNotificationAsync($"NETOPIA order start #{order.Id}: {transaction.NetopiaOrderId}, amount: {NetopiaAmount.Format(amount, transaction.CurrencyCode)}, language: {request.Config.Language}, products: {request.Order.Products?.Count ?? 0}");
+            await LogAsync($"NETOPIA order start #{order.Id}: {transaction.NetopiaOrderId}, amount: {NetopiaAmount.Format(amount, transaction.CurrencyCode)}, language: {request.Config.Language}, products: {request.Order.Products?.Count ?? 0}");
 
         var paymentUrl = await StartWithRetryAsync(settings, transaction, request, prefix);
 
@@ -135,23 +135,23 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             CurrencyId = quote.CurrencyId
         };
 
-        var request = await BuildStartRequestAsync(
-            settings,
-            transaction,
+        var request = await CreateStartRequestAsync(
+            customer.Email,
             billingAddress,
             shippingAddress,
-            customer.Email,
-            language,
-            store,
-            prefix,
             returnUrl,
-            cancelUrl);
+            cancelUrl,
+            language,
+            settings,
+            prefix,
+            store,
+            transaction);
 
         if (settings.SendOrderLines)
-            request.Order.Products = await BuildOrderProductsAsync(cart, customer, quote);
+            request.Order.Products = await GetNetopiaProductsAsync(quote, cart, customer);
 
         if (_diagnosticsVerboseLogging)
-            await LogNotificationAsync($"NETOPIA cart start for customer #{customer.Id}, order guid: {quote.OrderGuid}, reused draft: {quote.Reused}, ref: {transaction.NetopiaOrderId}, amount: {NetopiaAmount.Format(quote.Amount, quote.CurrencyCode)}, language: {request.Config.Language}, products: {request.Order.Products?.Count ?? 0}");
+            await LogAsync($"NETOPIA cart start for customer #{customer.Id}, order guid: {quote.OrderGuid}, reused draft: {quote.Reused}, ref: {transaction.NetopiaOrderId}, amount: {NetopiaAmount.Format(quote.Amount, quote.CurrencyCode)}, language: {request.Config.Language}, products: {request.Order.Products?.Count ?? 0}");
 
         var paymentUrl = await StartWithRetryAsync(settings, transaction, request, prefix);
         return (transaction, paymentUrl);

@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     return result;
                 }
 
-                var currencyObj = await _currencyService.GetCurrencyByCodeAsync(currencyCode) ?? await GetPrimaryCurrencyAsync();
+                var currencyObj = await _currencyService.GetCurrencyByCodeAsync(currencyCode) ?? await GetPrimaryStoreCurrencyAsync();
 
                 using var orderLock = await NetopiaOrderLock.LockAsync(order.OrderGuid, NetopiaDefaults.OrderLockWaitMs);
                 if (!orderLock.Entered)
@@ -100,8 +100,8 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 }
                 else
                 {
-                    var orderRate = await GetOrderCurrencyRateAsync(order, currencyCode, transactionRate);
-                    refundAmount = await RoundAmountAsync(
+                    var orderRate = await GetTransactionCurrencyRateAsync(currencyCode, order, transactionRate);
+                    refundAmount = await PrepareRefundAmountAsync(
                         refundPaymentRequest.AmountToRefund * orderRate, currencyObj);
                 }
 
@@ -112,7 +112,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     return result;
                 }
 
-                var duplicate = refunds.Any(r => r.Source == "Refund"
+                var duplicate = refunds.Any(r => r.Source == NetopiaDefaults.BackOfficeRefundSource
                     && r.Status != NetopiaRefundStatus.Rejected
                     && NetopiaAmount.AreEqual(r.Amount, refundAmount)
                     && (DateTime.UtcNow - r.CreatedOnUtc).TotalSeconds < NetopiaDefaults.RefundDoubleClickSeconds);
@@ -145,7 +145,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 }
                 catch (NetopiaException exc)
                 {
-                    var error = BubbleError("PaymentNetopia.Refund.Error.Api", exc);
+                    var error = DescribeOperationError("PaymentNetopia.Refund.Error.Api", exc);
                     await LogAsync($"Refund not accepted by Netopia: order {order.Id}, ntpID {ntpId}, amount {refundAmount}, HTTP {exc.Status} {exc.Message}");
                     if (exc.IsTransport)
                     {
@@ -159,9 +159,9 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     return result;
                 }
 
-                if (!IsOk(response, new[] { 8 }))
+                if (!IsOperationSuccessful(response, new[] { 8 }))
                 {
-                    var error = ResponseError(response);
+                    var error = DescribeOperationResponse(response);
                     await LogAsync($"Refund not accepted by Netopia: order {order.Id}, ntpID {ntpId}, amount {refundAmount}, credit response {error}");
                     result.AddError("PaymentNetopia.Refund.Error.Rejected " + error);
                     return result;
@@ -219,7 +219,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
         {
             result.CaptureTransactionId = data?.NtpId ?? context.ntpId;
             result.CaptureTransactionResult = data != null
-                ? PaymentText(data)
+                ? PaymentSummary(data)
                 : "NETOPIA transaction";
             result.NewPaymentStatus = PaymentStatus.Paid;
         }

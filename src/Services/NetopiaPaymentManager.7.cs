@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Enums;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Models;
 using Microsoft.AspNetCore.Http;
@@ -23,7 +22,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
     public async Task<NetopiaRefund?> FindPendingBankRefundAsync(Order order)
     {
-        var refunds = await _refundService.GetByOrderAsync(order.Id);
+        var refunds = await _refundService.GetRefundsByOrderIdAsync(order.Id);
         var now = DateTime.UtcNow;
         return refunds
             .Where(r => (r.Source == "ConfirmOrderPage" || r.Source == "ConfirmCustomerPage")
@@ -36,13 +35,13 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
     public async Task<bool> IsNetopiaRefundRecordedAsync(Order order, decimal reported)
     {
-        var refunds = await _refundService.GetByOrderAsync(order.Id);
+        var refunds = await _refundService.GetRefundsByOrderIdAsync(order.Id);
         return refunds.Any(r => reported > 0 && NetopiaAmount.AreEqual(r.Amount, reported));
     }
 
     public async Task<bool> HasRecentHistoricalRefundInRequestAsync(Order order, decimal amount)
     {
-        var recent = await _refundService.GetRecentHistoryAsync(order.Id, DateTime.UtcNow.AddMinutes(-30), 10);
+        var recent = await _refundService.GetRefundsByOrderIdAsync(order.Id);
         var now = DateTime.UtcNow;
         return recent.Any(r => r.Source == NetopiaDefaults.BackOfficeRefundSource
                                && NetopiaAmount.AreEqual(r.Amount, amount)

@@ -46,8 +46,8 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             return null;
         }
 
-        string currentFingerprint = await BuildFingerprintAsync(
-            cart, customer, store.Id, orderTotal.Value, transaction.CurrencyCode);
+        string currentFingerprint = await ComputeCartFingerprintAsync(
+            customer, store.Id, cart, orderTotal.Value, transaction.CurrencyCode);
         bool cartChanged = !string.Equals(
             currentFingerprint, transaction.CartFingerprint, StringComparison.Ordinal);
 
@@ -74,7 +74,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             warnings.Add(await _localizationService.GetResourceAsync(
                 $"Plugins.{PluginLog.SystemName}.Errors.PlaceOrderException"));
             await _logger.WarningAsync(
-                $"NETOPIA callback could not access the session for transaction {Id(transaction)}.");
+                $"NETOPIA callback could not access the session for transaction {DescribeTransaction(transaction)}.");
             return null;
         }
 
@@ -116,22 +116,22 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         {
             await _orderProcessingService.SetProcessPaymentRequestAsync(null, false);
             await SaveOrderNoteAsync(order,
-                $"NETOPIA transaction {Id(transaction)} finalized by gateway callback.",
+                $"NETOPIA transaction {DescribeTransaction(transaction)} finalized by gateway callback.",
                 false, false);
 
             if (cartChanged || Math.Abs(order.OrderTotal - transaction.OrderTotal) >= 0.005m)
             {
                 await SaveOrderNoteAsync(order,
-                    $"NETOPIA transaction {Id(transaction)} was finalized by the gateway, but the shopping cart changed after payment started. Paid amount={NetopiaAmount.Format(transaction.Amount, transaction.CurrencyCode)}; payment-time total={transaction.OrderTotal:0.00}; order total at creation={order.OrderTotal:0.00}. Verify stock and fulfillment before continuing.",
+                    $"NETOPIA transaction {DescribeTransaction(transaction)} was finalized by the gateway, but the shopping cart changed after payment started. Paid amount={NetopiaAmount.Format(transaction.Amount, transaction.CurrencyCode)}; payment-time total={transaction.OrderTotal:0.00}; order total at creation={order.OrderTotal:0.00}. Verify stock and fulfillment before continuing.",
                     true, false);
             }
 
             if (_isDebugLoggingEnabled)
             {
-                await LogDebugAsync(
+                await LogAsync(
                     $"NETOPIA callback processed for order {order.Id} ({order.CustomOrderNumber}), " +
                     $"order GUID {transaction.OrderGuid}, " +
-                    $"transaction {Id(transaction)}, " +
+                    $"transaction {DescribeTransaction(transaction)}, " +
                     $"order total {order.OrderTotal}, " +
                     $"payment-time total {transaction.OrderTotal}, " +
                     $"cart changed {cartChanged}, " +
@@ -142,7 +142,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         catch (Exception ex)
         {
             await _logger.ErrorAsync(
-                $"NETOPIA callback could not finish order {order.Id} for transaction {Id(transaction)}: {ex.Message}",
+                $"NETOPIA callback could not finish order {order.Id} for transaction {DescribeTransaction(transaction)}: {ex.Message}",
                 ex);
         }
 

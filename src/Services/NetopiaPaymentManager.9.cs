@@ -15,7 +15,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
         {
             if (data.Amount <= 0)
             {
-                await MarkRefundedAsync($"IPN with no amount for transaction {Describe(transaction)}.");
+                await LogAsync($"IPN with no amount for transaction {DescribeTransaction(transaction)}.");
                 return true;
             }
 
@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             if (Math.Abs(data.Amount - (transaction.Amount * 100)) < 0.5m)
             {
                 await _logger.WarningAsync(
-                    $"NETOPIA amount inconsistency density for transaction {Describe(transaction)}: " +
+                    $"NETOPIA amount inconsistency density for transaction {DescribeTransaction(transaction)}: " +
                     $"IPN Amount={data.Amount} RON (likely 100x the expected). Expected={NetopiaAmount.Format(transaction.Amount, transaction.CurrencyCode)}.");
                 return true;
             }

@@ -11,6 +11,7 @@ using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
 using Nop.Services.Common;
 using Nop.Services.Catalog;
@@ -61,7 +62,7 @@ public partial class NetopiaPaymentManager(
     OrderSettings orderSettings,
     ShippingSettings shippingSettings,
     ShoppingCartSettings shoppingCartSettings,
-    bool isAuthorize,
+    NetopiaPaymentSettings netopiaPaymentSettings,
     ZENDATRALogger zendatraLogger) : INetopiaPaymentManager
 {
     private const string SourceApi = "api";
@@ -70,20 +71,67 @@ public partial class NetopiaPaymentManager(
     private const string ConfirmedByNetopiaMark = "[confirmed by NETOPIA]";
     private const string ManualOperationMessage = "NETOPIA does not offer this operation through the API for your POS (yet): do it in the NETOPIA admin, then use the offline button in nopCommerce.";
 
+    private bool isAuthorize => netopiaPaymentSettings.showDebugInfo;
+    private bool _verboseLog => netopiaPaymentSettings.showDebugInfo;
+    private bool _debug => netopiaPaymentSettings.showDebugInfo;
+    private bool _debugLogging => netopiaPaymentSettings.showDebugInfo;
+    private bool _diagnosticsVerboseLogging => netopiaPaymentSettings.showDebugInfo;
+    private bool _isDebugLoggingEnabled => netopiaPaymentSettings.showDebugInfo;
+    private bool _detailedLogging => netopiaPaymentSettings.showDebugInfo;
+    private bool log => netopiaPaymentSettings.showDebugInfo;
+    private INetopiaApiClient _apiClient => netopiaApiClient;
+    private INetopiaApiClient _api => netopiaApiClient;
+    private INetopiaApiClient _transactionApiProcessingService => netopiaApiClient;
+    private INetopiaTransactionService _transactions => netopiaTransactionService;
+    private INetopiaTransactionService _transactionService => netopiaTransactionService;
+    private INetopiaTransactionService _netopiaTransactionService => netopiaTransactionService;
+    private INetopiaTransactionService _netopiaService => netopiaTransactionService;
+    private INetopiaTransactionService _refundService => netopiaTransactionService;
+    private IOrderProcessingService _orders => orderProcessingService;
+    private IOrderProcessingService _orderProcessingService => orderProcessingService;
+    private IOrderService _nopOrders => orderService;
+    private IOrderService _orderService => orderService;
+    private ZENDATRALogger _customerActivityService => zendatraLogger;
+    private ILogger _logger => logger;
+    private IAddressService _addressService => addressService;
+    private ICategoryService _categoryService => categoryService;
+    private ICountryService _countryService => countryService;
+    private IStateProvinceService _stateProvinceService => stateProvinceService;
+    private ICustomerService _customerService => customerService;
+    private IGenericAttributeService _genericAttributeService => genericAttributeService;
+    private IProductService _productService => productService;
+    private ICurrencyService _currencyService => currencyService;
+    private IShoppingCartService _shoppingCartService => shoppingCartService;
+    private IOrderTotalCalculationService _orderTotalCalculationService => orderTotalCalculationService;
+    private IPriceFormatter _priceFormatter => priceFormatter;
+    private ITaxService _taxService => taxService;
+    private ILocalizationService _localizationService => localizationService;
+    private ILanguageService _languageService => languageService;
+    private IStoreService _storeService => storeService;
+    private ILocker _locker => locker;
+    private IHttpContextAccessor _httpContextAccessor => httpContextAccessor;
+    private IWorkContext _workContext => workContext;
+    private IStoreContext _storeContext => storeContext;
+    private IWebHelper _webHelper => webHelper;
+    private CurrencySettings _currencySettings => currencySettings;
+    private OrderSettings _orderSettings => orderSettings;
+    private ShippingSettings _shippingSettings => shippingSettings;
+    private ShoppingCartSettings _shoppingCartSettings => shoppingCartSettings;
+
     private async Task<(NetopiaTransaction transaction, string? ntpId, string? netopiaOrderId)> ResolveTransactionAsync(Order order)
     {
-        var transaction = await netopiaTransactionService.GetByOrderIdAsync(order.Id);
+        var transaction = (await netopiaTransactionService.GetTransactionsByOrderIdAsync(order.Id)).FirstOrDefault();
         if (transaction == null)
         {
-            var related = await netopiaTransactionService.GetRelatedRowByOrderAsync(order.OrderGuid);
+            var related = (await netopiaTransactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid)).FirstOrDefault();
             if (related != null)
-                transaction = await netopiaTransactionService.GetByNpnIdAsync("NTP", related.NetopiaOrderId);
+                transaction = await netopiaTransactionService.GetTransactionByNetopiaOrderIdAsync(related.NetopiaOrderId);
         }
 
         var ntpId = transaction?.NtpId ?? order.AuthorizationTransactionId;
         var netopiaOrderId = transaction?.NetopiaOrderId;
         if (string.IsNullOrWhiteSpace(netopiaOrderId))
-            netopiaOrderId = (await netopiaTransactionService.GetRelatedRowByOrderAsync(order.OrderGuid))?.NetopiaOrderId;
+            netopiaOrderId = (await netopiaTransactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid)).FirstOrDefault()?.NetopiaOrderId;
 
         return (transaction, ntpId, netopiaOrderId);
     }
@@ -94,14 +142,14 @@ public partial class NetopiaPaymentManager(
         {
             try
             {
-                var response = await netopiaApiClient.GetStatusAsync(settings, ntpId);
-                if (response.ErrorCode == 0)
+                var response = await netopiaApiClient.GetStatusAsync(settings, new NtpStatusRequest { PosId = settings.PosSignature.Trim(), NtpId = ntpId });
+                if (response.Error == null || NetopiaCodes.IsApproved(response.Error.Code))
                     return NetopiaPaymentData.FromPayment(response.Payment, netopiaOrderId, null)
                         ?? new NetopiaPaymentData { NetopiaStatus = 0, NtpId = ntpId };
             }
             catch (NetopiaException whole) when (zendatraLogger != null)
             {
-                await zendatraLogger.LogAsync($"NETOPIA status check failed for '{ntpId}' (HTTP {whole.Status}): {whole.Message}");
+                await zendatraLogger.LogMessageAsync($"NETOPIA status check failed for '{ntpId}' (HTTP {whole.Status}): {whole.Message}");
             }
         }
 
@@ -109,13 +157,13 @@ public partial class NetopiaPaymentManager(
         {
             try
             {
-                var response = await netopiaApiClient.GetStatusByOrderIdAsync(settings, netopiaOrderId);
-                if (response.ErrorCode == 0)
+                var response = await netopiaApiClient.GetStatusAsync(settings, new NtpStatusRequest { PosId = settings.PosSignature.Trim(), OrderId = netopiaOrderId });
+                if (response.Error == null || NetopiaCodes.IsApproved(response.Error.Code))
                     return NetopiaPaymentData.FromPayment(response.Payment, netopiaOrderId, null);
             }
             catch (NetopiaException whole) when (zendatraLogger != null)
             {
-                await zendatraLogger.LogAsync($"NETOPIA status check failed for order ID '{netopiaOrderId}' (HTTP {whole.Status}): {whole.Message}");
+                await zendatraLogger.LogMessageAsync($"NETOPIA status check failed for order ID '{netopiaOrderId}' (HTTP {whole.Status}): {whole.Message}");
             }
         }
 
@@ -150,10 +198,11 @@ public partial class NetopiaPaymentManager(
             }
 
             // reconcile the live status first
-            var current = await ReconcileStatusAsync(settings, transaction, ntpId, netopiaOrderId);
+            var current = await GetPaymentDataAsync(transaction, settings, ntpId, netopiaOrderId);
             if (current is { IsPaid: true })
             {
-                await PersistStatusAsync(transaction, current);
+                orderLock.Dispose(); // UpdateTransactionDataAsync takes the order lock itself
+                await UpdateTransactionDataAsync(transaction, current);
                 ApplyResult(current, result, ref ntpId);
                 await SaveOrderNoteAsync(order, $"NETOPIA capture: ntpID={ntpId} — operation already completed ({current.StatusText}).");
                 return result;
@@ -169,7 +218,7 @@ public partial class NetopiaPaymentManager(
             string? currencyCode;
             if (transaction != null)
             {
-                amount = await CaptureAmountAsync(order, transaction);
+                amount = await GetPricingOrderTotalAsync(transaction, order);
                 currencyCode = transaction.CurrencyCode;
             }
             else
@@ -189,14 +238,14 @@ public partial class NetopiaPaymentManager(
             catch (NetopiaException captureException)
             {
                 if (isAuthorize)
-                    await LogMessageSilentAsync($"Capture: order {order.Id}, ntpID={ntpId} - error_code={captureException.Status}. " +
+                    await LogAsync($"Capture: order {order.Id}, ntpID={ntpId} - error_code={captureException.Status}. " +
                                                 $"{captureException.Message}");
-                result.AddError(FriendlyMessage("NETOPIA could not collect the amount from the cardholder", captureException));
+                result.AddError(DescribeOperationError("NETOPIA could not collect the amount from the cardholder", captureException));
                 return result;
             }
             if (!IsOperationSuccessful(response, 3, 5))
             {
-                result.AddError("NETOPIA could not collect the amount from the cardholder: " + DescribeResponse(response));
+                result.AddError("NETOPIA could not collect the amount from the cardholder: " + DescribeOperationResponse(response));
                 return result;
             }
             var captured = NetopiaPaymentData.FromPayment(response.Payment, netopiaOrderId, null)
@@ -204,20 +253,152 @@ public partial class NetopiaPaymentManager(
             if (captured.NetopiaStatus == 0)
                 captured.NetopiaStatus = 3; // a successful capture returns PAID; tolerate its absence
 
-            await PersistStatusAsync(transaction, captured);
+            orderLock.Dispose();
+            await UpdateTransactionDataAsync(transaction, captured);
             ApplyResult(captured, result, ref ntpId);
             await SaveOrderNoteAsync(order,
                 $"NETOPIA capture: ntpID={ntpId} — collected {NetopiaAmount.Format(amount, currencyCode)} ({captured.StatusText}).");
             if (isAuthorize)
-                await LogMessageSilentAsync($"Capture: order {order.Id}, ntpID={ntpId} - amount={amount} - {captured.StatusText}");
+                await LogAsync($"Capture: order {order.Id}, ntpID={ntpId} - amount={amount} - {captured.StatusText}");
         }
         catch (Exception exc)
         {
             if (isAuthorize)
-                await LogMessageSilentAsync($"Capture: order {order.Id} - {exc.Message}");
+                await LogAsync($"Capture: order {order.Id} - {exc.Message}");
             result.AddError(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
         }
 
         return result;
     }
+
+    public virtual Task<NetopiaPaymentSettings> LoadSettingsAsync(int storeId) =>
+        settingService.LoadSettingAsync<NetopiaPaymentSettings>(storeId);
+
+    public virtual bool HasCredentials(NetopiaPaymentSettings settings) =>
+        !string.IsNullOrWhiteSpace(settings?.PosSignature) && !string.IsNullOrWhiteSpace(settings.ApiKey);
+
+    public virtual string GetBaseUrl(NetopiaPaymentSettings settings) => netopiaApiClient.GetBaseUrl(settings);
+
+    public virtual string GetIpnUrl() => _webHelper.GetStoreLocation() + NetopiaDefaults.IpnRoute;
+
+    public virtual string GetPublicKeyPem(NetopiaPaymentSettings settings) =>
+        string.IsNullOrWhiteSpace(settings?.PublicKey) ? NetopiaDefaults.DefaultPublicKeyPem : settings.PublicKey.Trim();
+
+    public virtual IList<string> GetSupportedCurrencies(NetopiaPaymentSettings settings) =>
+        (string.IsNullOrWhiteSpace(settings?.SupportedCurrencies) ? NetopiaDefaults.DefaultSupportedCurrencies : settings.SupportedCurrencies)
+            .Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(code => code.Trim().ToUpperInvariant()).Distinct().ToList();
+
+    public virtual bool IsCurrencySupported(NetopiaPaymentSettings settings, string currencyCode) =>
+        !string.IsNullOrWhiteSpace(currencyCode) && GetSupportedCurrencies(settings).Contains(currencyCode.Trim().ToUpperInvariant());
+
+    public virtual async Task<Currency> GetChargeCurrencyAsync(NetopiaPaymentSettings settings, Currency workingCurrency)
+    {
+        if (settings.SupportMultiCurrency && workingCurrency != null && IsCurrencySupported(settings, workingCurrency.CurrencyCode))
+            return workingCurrency;
+
+        var primaryCurrency = await GetPrimaryStoreCurrencyAsync();
+        return primaryCurrency != null && IsCurrencySupported(settings, primaryCurrency.CurrencyCode) ? primaryCurrency : null;
+    }
+
+    public virtual async Task<(decimal chargeAmount, Currency order2ChargeCurrency, decimal exchangeRate)>
+        GetOrderAmountAsync(Order order, NetopiaPaymentSettings settings, decimal? primaryAmount = null)
+    {
+        var currency = await GetChargeCurrencyAsync(settings, await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode));
+        var rate = currency == null ? decimal.One : await GetTransactionCurrencyRateAsync(currency.CurrencyCode, order, decimal.One);
+
+        return (await PrepareRefundAmountAsync((primaryAmount ?? order.OrderTotal) * rate, currency), currency, rate);
+    }
+
+    public virtual async Task ReconcileAsync()
+    {
+        var now = DateTime.UtcNow;
+        var expired = await netopiaTransactionService.ExpireTransactionsAsync(now.AddHours(-NetopiaDefaults.ReconcileMaxAgeHours));
+        var transactions = await netopiaTransactionService.GetTransactionsToReconcileAsync(now.AddHours(-NetopiaDefaults.ReconcileMaxAgeHours),
+            now.AddMinutes(-NetopiaDefaults.ReconcileMinAgeMinutes), NetopiaDefaults.ReconcileBatchSize);
+        await LogAsync($"Reconcile: {expired} expired, {transactions.Count} to check");
+
+        foreach (var transaction in transactions)
+        {
+            try
+            {
+                var data = await GetPaymentDataAsync(transaction);
+                if (data == null)
+                    continue;
+
+                // a payment that no order can take is given back (AutoRefundUnusedPayments) by the confirm path
+                if (data.IsPaid || data.IsAuthorized)
+                    await ProcessConfirmedPaymentAsync(transaction, data, SourceAuto);
+                else if (data.IsDeclined)
+                    await ProcessDeclinedPaymentAsync(transaction, data, SourceAuto);
+                else if (data.IsRefund)
+                    await HandleOrderRefundedAsync(transaction, data, SourceAuto);
+                else
+                    await SyncOrderFromNetopiaAsync(transaction, data, SourceAuto);
+            }
+            catch (Exception exception)
+            {
+                await logger.ErrorAsync($"NETOPIA: reconcile of {DescribeTransaction(transaction)} failed. {exception.Message}", exception);
+            }
+        }
+
+        await ReconcileRequestedRefundsAsync(now, LoadSettingsAsync);
+    }
+
+    private async Task<string> StartWithRetryAsync(NetopiaPaymentSettings settings, NetopiaTransaction transaction, NtpStartRequest request, string prefix)
+    {
+        await netopiaTransactionService.InsertTransactionAsync(transaction);
+        for (var attempt = 1; ; attempt++)
+        {
+            NtpStartResponse response;
+            try
+            {
+                response = await netopiaApiClient.StartAsync(settings, request);
+            }
+            catch (NetopiaException exception) when (exception.Status == 409 && attempt < NetopiaDefaults.MaxOrderAttempts)
+            {
+                // NETOPIA already knows this orderID: send the payment again under a new one
+                await RenewNetopiaOrderIdAsync(transaction, prefix, request);
+                continue;
+            }
+
+            var paymentUrl = response.Payment?.PaymentUrl ?? response.CustomerAction?.Url;
+            if (string.IsNullOrWhiteSpace(paymentUrl))
+                throw new NetopiaException(NetopiaError.Api, $"NETOPIA start: no payment URL. {response.Error?.Code} {response.Error?.Message}", response.Error?.Code, null);
+
+            transaction.NtpId = response.Payment?.NtpId;
+            transaction.PaymentUrl = paymentUrl;
+            transaction.NetopiaStatus = response.Payment?.Status ?? transaction.NetopiaStatus;
+            transaction.Status = NetopiaTransactionStatus.Started;
+            await netopiaTransactionService.UpdateTransactionAsync(transaction);
+
+            return paymentUrl;
+        }
+    }
+
+    private static void ApplyResult(NetopiaPaymentData data, CapturePaymentResult result, ref string ntpId)
+    {
+        ntpId = data.NtpId ?? ntpId;
+        result.CaptureTransactionId = ntpId;
+        result.CaptureTransactionResult = PaymentSummary(data);
+        result.NewPaymentStatus = PaymentStatus.Paid;
+    }
+
+    private Task ProcessChargebackPaymentAsync(NetopiaTransaction transaction, NetopiaPaymentData data, string source) =>
+        SyncOrderFromNetopiaAsync(transaction, data, source);
+
+    private static bool IsOpenAsyncRefund(NetopiaRefund refund, DateTime now) =>
+        refund.Status == NetopiaRefundStatus.Requested && refund.CreatedOnUtc >= now.AddDays(-NetopiaDefaults.RefundReconcileMaxAgeDays);
+
+    private static NtpProduct CreateNetopiaAorderItem(string name, string code, string category, decimal price, decimal net, decimal? taxRate) => new()
+    {
+        Name = NetopiaTextHelper.Truncate(name, NetopiaDefaults.ProductNameMaxLength) ?? code,
+        Code = NetopiaTextHelper.Truncate(code, NetopiaDefaults.ProductCodeMaxLength),
+        Category = category,
+        Price = NetopiaAmount.Round(price),
+        Vat = NetopiaAmount.Round(taxRate ?? (net > decimal.Zero ? (price / net - decimal.One) * 100 : decimal.Zero))
+    };
+
+    private static string DescribeTransaction(NetopiaTransaction transaction) =>
+        transaction == null ? "(no transaction)" : $"#{transaction.Id} (orderID {transaction.NetopiaOrderId}, ntpID {transaction.NtpId})";
 }

@@ -133,7 +133,7 @@ public class NetopiaTransactionService : INetopiaTransactionService
         if (customerId <= 0 || string.IsNullOrWhiteSpace(fingerprint))
             return null;
 
-        var modeId = (int)NetopiaCheckoutMode.AfterPayment;
+        var modeId = (int)CreateOrderMode.AfterPayment;
         var statusId = (int)NetopiaTransactionStatus.Started;
 
         return await _transactionRepository.Table
