@@ -110,6 +110,8 @@ public static class InstallLocaleResources
         [Errors + "PlaceOrderFailed"] = "The order could not be created after the payment: {0}",
         [PluginLocales.CustomerEmailEmpty] = "The customer has no email address: NETOPIA needs one to take the payment.",
         ["NTP.CustomValuesXML"] = "NETOPIA card payment",
+        [$"Enums.{typeof(CreateOrderMode)}.{CreateOrderMode.BeforePayment}"] = "Place the order, then pay",
+        [$"Enums.{typeof(CreateOrderMode)}.{CreateOrderMode.AfterPayment}"] = "Pay, then place the order",
     };
 
     /// <summary>

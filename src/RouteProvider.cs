@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
 using Nop.Web.Infrastructure;
 using Nop.Web.Framework.Mvc.Routing;

@@ -15,6 +15,7 @@ using Nop.Core.Domain.Stores;
 using Nop.Core.Http;
 using Nop.Core.Infrastructure;
 using Nop.Services.Configuration;
+using Nop.Services.Localization;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
 using Nop.Web.Framework.Infrastructure.Extensions;
@@ -38,23 +39,29 @@ builder.Services.AddControllersWithViews().ConfigureApplicationPartManager(manag
 });
 builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie();
 // the shop's HTTP client trusts the NETOPIA sandbox's own certificate besides the publicly trusted ones
-var sandboxCertificate = builder.Configuration["Netopia:SandboxCertificate"];
-builder.Services.AddHttpClient(NopHttpDefaults.DefaultHttpClient).ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler
+builder.Services.AddHttpClient(NopHttpDefaults.DefaultHttpClient).ConfigurePrimaryHttpMessageHandler(services => new SocketsHttpHandler
 {
     SslOptions = { RemoteCertificateValidationCallback = (_, certificate, _, errors) => errors == SslPolicyErrors.None
-        || certificate != null && File.Exists(sandboxCertificate)
-        && X509Certificate2.CreateFromPem(File.ReadAllText(sandboxCertificate)).RawData.SequenceEqual(certificate.GetRawCertData()) }
+        || certificate != null && services.GetRequiredService<IConfiguration>()["Netopia:SandboxCertificate"] is { } path && File.Exists(path)
+        && X509Certificate2.CreateFromPem(File.ReadAllText(path)).RawData.SequenceEqual(certificate.GetRawCertData()) }
 });
+builder.Services.AddScoped<NopHost.Controllers.Money>();
 builder.Services.AddHostedService<ScheduleTaskTimer>();
 
 var app = builder.Build();
 EngineContext.Current.ServiceProvider = app.Services;
+Directory.CreateDirectory(Path.Combine(app.Environment.ContentRootPath, "App_Data"));
 using (var scope = app.Services.CreateScope())
 {
     var ron = shop.Insert(new Currency { CurrencyCode = "RON" });
     shop.Insert(new Currency { CurrencyCode = "EUR", Rate = 0.2m });
     await scope.ServiceProvider.GetRequiredService<ISettingService>().SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = ron.Id });
     shop.Insert(new Language { Name = "English", LanguageCulture = "en-US" });
+    await scope.ServiceProvider.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
+    {
+        ["Admin.Plugins.Saved"] = "The plug-in's settings have been saved.",
+        ["ShoppingCart.CannotLoadCustomer"] = "The customer cannot be loaded."
+    });
     shop.Insert(new Store { Name = "Demo shop", Url = "http://localhost/" });
     var country = shop.Insert(new Country { Name = "Romania", NumericIsoCode = 642 });
     var state = shop.Insert(new StateProvince { Name = "Bucuresti" });
