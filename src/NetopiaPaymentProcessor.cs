@@ -145,6 +145,8 @@ public class NetopiaPaymentProcessor : BasePlugin, IPaymentMethod
     /// </summary>
     public override async Task InstallAsync()
     {
+        // a reinstallation keeps the trial that the first installation started
+        var trialStartUtc = (await _settingService.LoadSettingAsync<NetopiaPaymentSettings>()).TrialStartUtc;
         await _settingService.SaveSettingAsync(new NetopiaPaymentSettings
         {
             UseSandbox = true,
@@ -160,7 +162,7 @@ public class NetopiaPaymentProcessor : BasePlugin, IPaymentMethod
             ApiBaseUrlLive = NetopiaDefaults.ApiBaseUrlLiveDefault,
             ApiBaseUrlSandbox = NetopiaDefaults.ApiBaseUrlSandboxDefault,
             SerialNumber = "",
-            TrialStartUtc = DateTime.UtcNow
+            TrialStartUtc = trialStartUtc == default ? DateTime.UtcNow : trialStartUtc
         });
 
         await InstallLocaleResources.UpdateAsync(_localizationService);
@@ -180,7 +182,9 @@ public class NetopiaPaymentProcessor : BasePlugin, IPaymentMethod
 
     public override async Task UninstallAsync()
     {
+        var trialStartUtc = (await _settingService.LoadSettingAsync<NetopiaPaymentSettings>()).TrialStartUtc;
         await _settingService.DeleteSettingAsync<NetopiaPaymentSettings>();
+        await _settingService.SaveSettingAsync(new NetopiaPaymentSettings { TrialStartUtc = trialStartUtc }, x => x.TrialStartUtc, 0, false);
         await InstallLocaleResources.DeleteAsync(_localizationService);
 
         var task = await _scheduleTaskService.GetTaskByTypeAsync(NetopiaDefaults.TaskType);
