@@ -123,7 +123,7 @@ public class NetopiaPaymentController : BasePaymentController
 
     private string BuildCancelUrl(Guid customerGuid, Guid orderGuid) =>
         Url.RouteUrl(NetopiaDefaults.ReturnHandlerRoute,
-            new { customerGuid, orderGuid, cancel = 1 }, _webHelper.GetCurrentRequestProtocol());
+            new { customerGuid, orderGuid, cancel = true }, _webHelper.GetCurrentRequestProtocol());
 
     private string OrderUrl(int orderId) =>
         Url.RouteUrl("OrderDetails", new { orderId });
