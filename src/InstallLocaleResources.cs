@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Services;
 using Nop.Core.Infrastructure;
 using Nop.Services.Localization;
 

@@ -11,10 +11,10 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Data
         public override void MapEntity(CreateTableExpressionBuilder table)
         {
             table
+                .WithColumn(nameof(NetopiaTransaction.OrderId)).AsInt32()
                 .WithColumn(nameof(NetopiaTransaction.StoreId)).AsInt32()
                 .WithColumn(nameof(NetopiaTransaction.CustomerId)).AsInt32()
                 .WithColumn(nameof(NetopiaTransaction.OrderGuid)).AsGuid()
-                .WithColumn(nameof(NetopiaTransaction.OrderId)).AsInt32()
                 .WithColumn(nameof(NetopiaTransaction.ModeId)).AsInt32()
                 .WithColumn(nameof(NetopiaTransaction.NetopiaOrderId)).AsString(64).Nullable()
                 .WithColumn(nameof(NetopiaTransaction.NtpId)).AsString(64).Nullable()
