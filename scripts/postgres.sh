@@ -3,7 +3,7 @@
 # connection string to it. Usage: scripts/postgres.sh  ->  Host=127.0.0.1;Port=5432;Username=postgres;Password=...
 set -euo pipefail
 PGPASS="${NOP_PG_PASSWORD:-postgres}"
-if ! command -v pg_ctlcluster >/dev/null 2>&1; then
+if ! compgen -G "/usr/lib/postgresql/*/bin/postgres" >/dev/null; then
   (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql) >&2
 fi
 if ! pg_isready -q -h 127.0.0.1 -p 5432; then
