@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
 using Nop.Web.Infrastructure;
 using Nop.Web.Framework.Mvc.Routing;
