@@ -80,8 +80,10 @@ public class JobTests(Shop shop)
         form["ApiBaseUrlLive"] = "http://live.example";
         form["Description"] = " ";
         form["CreateOrderModeId"] = "2";
+        form["PosSignature"] = "";
         form["save"] = "save";
-        Assert.Equal(System.Net.HttpStatusCode.OK, (await admin.Go(Configure, form)).Status);
+        var saved = await admin.Go(Configure, form);
+        Assert.Equal(System.Net.HttpStatusCode.OK, saved.Status);
 
         var settings = await Settings();
         Assert.Equal("EUR,RON,USD", settings.SupportedCurrencies);
@@ -89,9 +91,9 @@ public class JobTests(Shop shop)
         Assert.Equal("Payment {orderGuid}", settings.Description);
         Assert.Equal(CreateOrderMode.AfterPayment, settings.CreateOrderMode);
         Assert.Equal((Shop.ApiKey, shop.SandboxUrl, true), (settings.ApiKey, settings.ApiBaseUrlSandbox, settings.UseSandbox));
-        var notes = await admin.Notifications();
-        Assert.Contains("The plug-in's settings have been saved.", notes);
-        Assert.Contains("The API base URL 'http://live.example' is not a valid https URL", notes);
+        Assert.Contains("The plug-in's settings have been saved.", saved.Text);
+        Assert.Contains("The API base URL 'http://live.example' is not a valid https URL", saved.Text);
+        Assert.Contains("Enter the POS signature and the API key to take card payments.", saved.Text);
     }
 
     [Fact]
@@ -101,12 +103,10 @@ public class JobTests(Shop shop)
         using var admin = shop.Customer();
         var form = Browser.Form((await admin.Go(Configure)).Html);
         form["testconnection"] = "testconnection";
-        await admin.Go(Configure, form);
-        Assert.Contains("NETOPIA is reachable and accepts the API key", await admin.Notifications());
+        Assert.Contains("NETOPIA is reachable and accepts the API key", (await admin.Go(Configure, form)).Text);
 
         form["ApiKey"] = "wrong-key";
-        await admin.Go(Configure, form);
-        Assert.Contains("The connection to NETOPIA failed: 401 invalid or missing API key", await admin.Notifications());
+        Assert.Contains("The connection to NETOPIA failed: 401 invalid or missing API key", (await admin.Go(Configure, form)).Text);
         Assert.Equal(Shop.ApiKey, (await Settings()).ApiKey);
     }
 
@@ -141,9 +141,9 @@ public class JobTests(Shop shop)
         Assert.Contains(started.AddDays(30).ToString("yyyy-MM-dd HH:mm") + " UTC", page.Text);
         Assert.Contains("No warnings.", (await admin.Go("/Admin/Warnings")).Text);
 
-        var extend = await admin.Go("/Admin/NetopiaPaymentSettings/ExtendTrial", follow: false);
-        Assert.Equal(Configure, extend.Location!.AbsolutePath);
-        Assert.Contains("The licence server refused the request: trial refused", await admin.Notifications());
+        var extend = await admin.Go("/Admin/NetopiaPaymentSettings/ExtendTrial");
+        Assert.Equal(Configure, extend.Url.AbsolutePath);
+        Assert.Contains("The licence server refused the request: trial refused", extend.Text);
         Assert.Equal(started, (await Settings()).TrialStartUtc);
 
         try

@@ -268,8 +268,5 @@ public sealed class Browser : IDisposable
         return form;
     }
 
-    /// <summary>The admin's notifications, as the next admin page shows them.</summary>
-    public async Task<string> Notifications() => (await Go("/Admin/Orders")).Text;
-
     public void Dispose() => _http.Dispose();
 }
