@@ -84,9 +84,6 @@ public class NetopiaPaymentProcessor : BasePlugin, IPaymentMethod
     public async Task PostProcessPaymentAsync(PostProcessPaymentRequest postProcessPaymentRequest)
     {
         var order = postProcessPaymentRequest.Order;
-        if ((await _manager.LoadSettingsAsync(order.StoreId)).CreateOrderMode != CreateOrderMode.BeforePayment)
-            return;
-
         var httpContext = _httpContextAccessor.HttpContext;
         httpContext.Response.Redirect(_linkGenerator.GetPathByRouteValues(httpContext, NetopiaDefaults.RedirectHandlerRoute, new { orderId = order.Id }));
     }

@@ -342,12 +342,15 @@ public class JobTests(Shop shop)
         Assert.Equal(4, (await shop.NetopiaStatus(order.AuthorizationTransactionCode))!["status"]!.GetValue<int>());
     }
 
-    [Fact]
-    public async Task ResumePendingOrderPayment()
+    [Theory]
+    [InlineData(CreateOrderMode.BeforePayment)]
+    [InlineData(CreateOrderMode.AfterPayment)] // the shop's own "Confirm order" beside "Pay by card"
+    public async Task ResumePendingOrderPayment(CreateOrderMode mode)
     {
-        await shop.Configure();
+        await shop.Configure(s => s.CreateOrderMode = mode);
         using var customer = shop.Customer();
         var (order, first) = await customer.PlaceOrder(Shop.Ebook);
+        Assert.StartsWith(shop.SandboxUrl + "/pay/", first.Url.ToString());
         Assert.Contains("Retry payment", (await customer.Go($"/orderdetails/{order.Id}")).Text);
 
         var card = await customer.Post($"/orderdetails/{order.Id}/retrypayment");
