@@ -127,6 +127,28 @@ public class RuleTests(Shop shop)
         var refunds = await shop.Run(s => s.GetRequiredService<INetopiaTransactionService>().GetRefundsByOrderIdAsync(order.Id));
         Assert.Equal([30m, 59m], refunds.Select(r => r.Amount).Order());
         Assert.StartsWith("PaymentNetopia.Refund.Error.ExceedsCaptured 10.00 RON / 0.00 RON", Assert.Single((await Refund(10m)).Errors));
+
+        // NETOPIA unreachable: the refund waits as Requested; NETOPIA's later credit notification applies it to the order
+        var (late, lateCard) = await admin.PlaceOrder(Shop.Shirt);
+        await admin.PayCard(lateCard, "4111111111111111");
+        var closed = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        await shop.Configure(s => s.ApiBaseUrlSandbox = $"https://127.0.0.1:{closedPort}");
+        await admin.Post($"/Admin/Orders/{late.Id}/partialrefund", true, ("amountToRefund", "20.00"));
+        var waiting = Assert.Single(await shop.Run(s => s.GetRequiredService<INetopiaTransactionService>().GetRefundsByOrderIdAsync(late.Id)));
+        Assert.Equal((NetopiaRefundStatus.Requested, 20m), (waiting.Status, waiting.Amount));
+        Assert.Equal((PaymentStatus.Paid, 0m), (late.PaymentStatus, late.RefundedAmount));
+
+        await shop.Configure();
+        using var netopia = new Browser(shop, null);
+        var credit = await netopia.Go(shop.SandboxUrl + "/" + NetopiaDefaults.CreditPath, json: $$"""{"ntpID":"{{waiting.NtpId}}","amount":20}""",
+            headers: new Dictionary<string, string> { ["Authorization"] = Shop.ApiKey });
+        Assert.Equal(HttpStatusCode.OK, credit.Status);
+        await Task.Delay(1500); // NETOPIA's credit notification follows the answer
+        Assert.Equal((PaymentStatus.PartiallyRefunded, 20m), (late.PaymentStatus, late.RefundedAmount));
+        Assert.Equal(20m, (await Single(late)).RefundedAmount);
     }
 
     private sealed class Answers(params Func<HttpResponseMessage>[] answers) : HttpMessageHandler, IHttpClientFactory

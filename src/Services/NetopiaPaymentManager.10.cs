@@ -52,7 +52,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
                 await _transactionService.UpdateTransactionAsync(current);
 
-                if (notification.Source == "Admin")
+                if (notification.Source == NetopiaDefaults.BackOfficeRefundSource)
                 {
                     var adminOrder = await GetOrderByTransactionAsync(current);
                     await ApplyRefundAsync(
