@@ -142,9 +142,7 @@ public class RuleTests(Shop shop)
         Assert.Equal((PaymentStatus.Paid, 0m), (late.PaymentStatus, late.RefundedAmount));
 
         await shop.Configure();
-        using var netopia = new Browser(shop, null);
-        var credit = await netopia.Go(shop.SandboxUrl + "/" + NetopiaDefaults.CreditPath, json: $$"""{"ntpID":"{{waiting.NtpId}}","amount":20}""",
-            headers: new Dictionary<string, string> { ["Authorization"] = Shop.ApiKey });
+        var credit = await shop.NetopiaApi(NetopiaDefaults.CreditPath, $$"""{"ntpID":"{{waiting.NtpId}}","amount":20}""");
         Assert.Equal(HttpStatusCode.OK, credit.Status);
         await Task.Delay(1500); // NETOPIA's credit notification follows the answer
         Assert.Equal((PaymentStatus.PartiallyRefunded, 20m), (late.PaymentStatus, late.RefundedAmount));

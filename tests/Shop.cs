@@ -183,12 +183,14 @@ public sealed class Shop : WebApplicationFactory<Program>, IAsyncLifetime
     });
 
     /// <summary>NETOPIA's own view of a payment (status API).</summary>
-    public async Task<JsonNode> NetopiaStatus(string ntpId)
+    public async Task<JsonNode> NetopiaStatus(string ntpId) =>
+        JsonNode.Parse((await NetopiaApi(NetopiaDefaults.StatusPath, $$"""{"ntpID":"{{ntpId}}"}""")).Html)!["payment"];
+
+    /// <summary>Calls NETOPIA's API as the shop's API key.</summary>
+    public async Task<Page> NetopiaApi(string path, string json)
     {
         using var browser = new Browser(this, null);
-        var page = await browser.Go(SandboxUrl + "/api/payment/card/status", json: $$"""{"ntpID":"{{ntpId}}"}""",
-            headers: new Dictionary<string, string> { ["Authorization"] = ApiKey });
-        return JsonNode.Parse(page.Html)!["payment"];
+        return await browser.Go(SandboxUrl + "/" + path, json: json, headers: new Dictionary<string, string> { ["Authorization"] = ApiKey });
     }
 }
 
