@@ -393,5 +393,24 @@ public class JobTests(Shop shop)
         Assert.Equal(NetopiaTransactionStatus.Paid, (await shop.Transactions(paid.OrderGuid)).Single().Status);
         Assert.Equal(NetopiaTransactionStatus.Expired, (await shop.Transactions(abandoned.OrderGuid)).Single().Status);
         Assert.Equal(PaymentStatus.Pending, abandoned.PaymentStatus);
+
+        // a refund NETOPIA could not be reached for, credited there later: the next run confirms it and counts it on the payment
+        await shop.Configure(s => (s.PublicKey, s.ApiBaseUrlSandbox) = (other.ExportSubjectPublicKeyInfoPem(), Shop.UnreachableUrl()));
+        await customer.Post($"/Admin/Orders/{paid.Id}/partialrefund", true, ("amountToRefund", "10.00"));
+        await shop.Configure(s => s.PublicKey = other.ExportSubjectPublicKeyInfoPem());
+        var ntpId = (await shop.Transactions(paid.OrderGuid)).Single().NtpId;
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await shop.NetopiaApi(NetopiaDefaults.CreditPath, $$"""{"ntpID":"{{ntpId}}","amount":10}""")).Status);
+        var refund = await shop.Run(async s =>
+        {
+            var service = s.GetRequiredService<MelveVo.Plugin.Payments.NETOPIAPayments.Services.INetopiaTransactionService>();
+            var refund = (await service.GetRefundsByOrderIdAsync(paid.Id)).Single();
+            refund.CreatedOnUtc = DateTime.UtcNow.AddMinutes(-31);
+            await service.UpdateRefundAsync(refund);
+            await customer.Post($"/Admin/Tasks/{task.Id}/run");
+            return (await service.GetRefundsByOrderIdAsync(paid.Id)).Single();
+        });
+        Assert.Equal(NetopiaRefundStatus.Completed, refund.Status);
+        var transaction = (await shop.Transactions(paid.OrderGuid)).Single();
+        Assert.Equal((NetopiaTransactionStatus.Paid, 10m), (transaction.Status, transaction.RefundedAmount));
     }
 }

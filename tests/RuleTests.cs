@@ -131,11 +131,7 @@ public class RuleTests(Shop shop)
         // NETOPIA unreachable: the refund waits as Requested; NETOPIA's later credit notification applies it to the order
         var (late, lateCard) = await admin.PlaceOrder(Shop.Shirt);
         await admin.PayCard(lateCard, "4111111111111111");
-        var closed = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        var closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
-        await shop.Configure(s => s.ApiBaseUrlSandbox = $"https://127.0.0.1:{closedPort}");
+        await shop.Configure(s => s.ApiBaseUrlSandbox = Shop.UnreachableUrl());
         await admin.Post($"/Admin/Orders/{late.Id}/partialrefund", true, ("amountToRefund", "20.00"));
         var waiting = Assert.Single(await shop.Run(s => s.GetRequiredService<INetopiaTransactionService>().GetRefundsByOrderIdAsync(late.Id)));
         Assert.Equal((NetopiaRefundStatus.Requested, 20m), (waiting.Status, waiting.Amount));

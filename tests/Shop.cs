@@ -182,6 +182,16 @@ public sealed class Shop : WebApplicationFactory<Program>, IAsyncLifetime
         order = new { orderID = t.NetopiaOrderId }
     });
 
+    /// <summary>An https URL on a loopback port that nothing listens on: NETOPIA unreachable.</summary>
+    public static string UnreachableUrl()
+    {
+        var closed = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        return $"https://127.0.0.1:{port}";
+    }
+
     /// <summary>NETOPIA's own view of a payment (status API).</summary>
     public async Task<JsonNode> NetopiaStatus(string ntpId) =>
         JsonNode.Parse((await NetopiaApi(NetopiaDefaults.StatusPath, $$"""{"ntpID":"{{ntpId}}"}""")).Html)!["payment"];

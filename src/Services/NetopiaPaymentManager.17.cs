@@ -92,6 +92,11 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 
                     await netopiaTransactionService.UpdateRefundAsync(refund);
 
+                    transaction.RefundedAmount += refund.Amount;
+                    if (transaction.RefundedAmount >= transaction.Amount - NetopiaDefaults.AmountTolerance)
+                        transaction.Status = NetopiaTransactionStatus.Refunded;
+                    await netopiaTransactionService.UpdateTransactionAsync(transaction);
+
                     if (refund.OrderId > 0)
                     {
                         var order = await _orderService.GetOrderByIdAsync(refund.OrderId);
