@@ -114,7 +114,7 @@ public static class NetopiaJwtHelper
                 .FromUnixTimeMilliseconds((long)Math.Round(v * 1000m, 0, MidpointRounding.AwayFromZero))
                 .UtcDateTime;
         }
-        catch (ArgumentOutOfRangeException) { return null; }
+        catch (Exception ex) when (ex is ArgumentOutOfRangeException or OverflowException) { return null; }
     }
 
     private static string ExtractBlock(string pem, string type)

@@ -60,7 +60,7 @@ public static class NetopiaTextHelper
 
     public static string Details(string address1, string address2)
     {
-        var joined = address1 + ", " + address2;
+        var joined = string.Join(", ", new[] { address1, address2 }.Where(part => !string.IsNullOrWhiteSpace(part)));
         return Field(joined, NetopiaDefaults.DetailsMaxLength);
     }
 
