@@ -186,7 +186,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 
             // One reusable attempt per fingerprint and store: a recent attempt
             // for the same cart gets the same order number back.
-            var reuse = await _netopiaTransactionService.GetReusableAfterPaymentTransactionAsync(customer.Id, store.Id, quote.Fingerprint, DateTime.UtcNow.AddMinutes(-NetopiaDefaults.OrderGuidReuseMinutes));
+            var reuse = await _transactionService.GetReusableAfterPaymentTransactionAsync(customer.Id, store.Id, quote.Fingerprint, DateTime.UtcNow.AddMinutes(-NetopiaDefaults.OrderGuidReuseMinutes));
 
             // Never return an attempt whose order already exists.
             var reusable = reuse != null && await _orderService.GetOrderByGuidAsync(reuse.OrderGuid) == null;
@@ -194,7 +194,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             quote.OrderGuid = reusable ? reuse.OrderGuid : Guid.NewGuid();
             quote.Reused = reusable;
 
-            if (_debug)
+            if (_showDebugInfo)
             {
                 await LogAsync($"BuildCartQuote: customer {customer.Id}, store {store.Id}, total {orderTotal.Value} {primaryCurrency.CurrencyCode} -> {NetopiaAmount.Format(quote.Amount, currencyCode)} at rate {rate}, multi-currency {settings.SupportMultiCurrency}, language {quote.Language}, fingerprint {quote.Fingerprint}, guid {quote.OrderGuid}, reused {quote.Reused}");
             }

@@ -28,7 +28,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             var settings = await LoadSettingsAsync(transaction.StoreId);
 
             //nu serializăm obiectul data complet – conține datele cardului
-            if (_debugLogging)
+            if (_showDebugInfo)
             {
                 await LogAsync($"Confirmare NETOPIA (sursă: {source}), {DescribeTransaction(transaction)}, " +
                                $"status local={transaction.Status}, mod={transaction.Mode}, " +
@@ -277,7 +277,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     true, false);
             }
 
-            if (_debugLogging)
+            if (_showDebugInfo)
             {
                 var currentOrder = await _orderService.GetOrderByIdAsync(order.Id);
                 await LogAsync(string.Format(

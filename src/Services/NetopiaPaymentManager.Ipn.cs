@@ -15,14 +15,14 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             ArgumentNullException.ThrowIfNull(data);
             using (await NetopiaOrderLock.LockAsync(
             transaction.OrderGuid, NetopiaDefaults.OrderLockWaitMs)) {
-                NetopiaTransaction? current = await _transactions.GetTransactionByIdAsync(
+                NetopiaTransaction? current = await _transactionService.GetTransactionByIdAsync(
                 transaction.Id);
                 if (current == null) {
                     return;
                 }if (current.Status == NetopiaTransactionStatus.Paid || current.Status == NetopiaTransactionStatus.Refunded 
                 || current.Status == NetopiaTransactionStatus.Rejected) {
                     ApplyDataToTransaction(current, data);
-                    await _transactions.UpdateTransactionAsync(current);
+                    await _transactionService.UpdateTransactionAsync(current);
                     await LogAsync($"Notification ignored {source} – {DescribeTransaction(current)}, NETOPIA: {data.StatusText}, transactia nu mai accepta statusuri terminale: {current.Status}");
                     return;
                 }bool wasAuthorized = current.Status == NetopiaTransactionStatus.Authorized;
@@ -31,16 +31,16 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 ApplyDataToTransaction(current, data);
                 current.Status = NetopiaTransactionStatus.Declined;
                 current.Note = "NETOPIA: " + data.StatusText + (string.IsNullOrWhiteSpace(data.Message) ? "" : " – " + data.Message);
-                await _transactions.UpdateTransactionAsync(current);
-                if (log) {
+                await _transactionService.UpdateTransactionAsync(current);
+                if (_showDebugInfo) {
                     await LogAsync($"Notification ignored {source} – {DescribeTransaction(current)}, {current.Note}");
                 }if (!first) {
                     return;
                 }Nop.Core.Domain.Orders.Order? order = await GetOrderByTransactionAsync(current);
                 if (order == null) {
                     return;
-                }if (wasAuthorized && _orders.CanVoidOffline(order)) {
-                    await _orders.VoidOfflineAsync(order);
+                }if (wasAuthorized && _orderProcessingService.CanVoidOffline(order)) {
+                    await _orderProcessingService.VoidOfflineAsync(order);
                     await SaveOrderNoteAsync(order, $"NETOPIA: tranzactia {DescribeTransaction(current)} declinata ({data.StatusText}). Autorizarea a fost anulata automat" + ".",
                     displayToCustomer: false);
                     return;
@@ -58,7 +58,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 return null;
             }NtpStatusResponse response;
             try {
-                response = await _api.GetStatusAsync(settings, new NtpStatusRequest {
+                response = await _apiClient.GetStatusAsync(settings, new NtpStatusRequest {
                     PosId = settings.PosSignature.Trim(),
                     NtpId = transaction.NtpId ?? "",
                     OrderId = transaction.NetopiaOrderId
@@ -82,12 +82,12 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         }public virtual async Task<Nop.Core.Domain.Orders.Order?> GetNopCommerceOrderAsync(Guid orderGuid) {
             if (orderGuid == Guid.Empty) {
                 return null;
-            }Nop.Core.Domain.Orders.Order? order = await _nopOrders.GetOrderByGuidAsync(orderGuid);
+            }Nop.Core.Domain.Orders.Order? order = await _orderService.GetOrderByGuidAsync(orderGuid);
             for (int attempt = 0; order == null && attempt < NetopiaDefaults.OrderLookupRetries; attempt++) {
                 await Task.Delay(NetopiaDefaults.OrderLookupDelayMs);
-                order = await _nopOrders.GetOrderByGuidAsync(orderGuid);
+                order = await _orderService.GetOrderByGuidAsync(orderGuid);
             }if (order != null) {
-                order = await _nopOrders.GetOrderByIdAsync(order.Id);
+                order = await _orderService.GetOrderByIdAsync(order.Id);
             }return order;
         }public virtual async Task<(NetopiaIpnResult? Result, NtpNotifyRequest? Ipn, NetopiaJwtHelper.Result Verification)> 
         VerifyIpnAsync (string? token, byte[] rawBody) {
@@ -105,7 +105,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             NetopiaPaymentSettings settings = await LoadSettingsAsync(storeId);
             NetopiaJwtHelper.Result verification = NetopiaJwtHelper.Verify(token, rawBody, settings.PosSignature,
             GetPublicKeyPem(settings),
-                NetopiaDefaults.IpnIssuer, NetopiaDefaults.IpnExpLeewaySeconds, DateTime.UtcNow);if (log) {
+                NetopiaDefaults.IpnIssuer, NetopiaDefaults.IpnExpLeewaySeconds, DateTime.UtcNow);if (_showDebugInfo) {
                 await LogAsync($"Store {storeId} – {DescribeTransaction(transaction)}" +
                     $", cheie {(string.IsNullOrWhiteSpace(settings.PublicKey) ? "NETOPIA" 
                     : NetopiaTextHelper.MaskLong(settings.PublicKey))} -> {verification}");
@@ -130,7 +130,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             }NetopiaPaymentData data = NetopiaPaymentData.FromIpn(ipn);if (data.IsPaid || data.IsAuthorized) {
                 NetopiaConfirmResult confirm = await ProcessConfirmedPaymentAsync(transaction, data, 
                 "IPN");
-                if (log) {
+                if (_showDebugInfo) {
                     await LogAsync($"Notificare tranzactie: {DescribeTransaction(transaction)}, NETOPIA: { data.StatusText}, Rezultat: {confirm.State}, Comanda: {confirm.Order?.Id}");
                 }} else if (data.IsDeclined) {
                 await ProcessDeclinedPaymentAsync(transaction, data, "IPN");

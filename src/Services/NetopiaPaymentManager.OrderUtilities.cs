@@ -18,7 +18,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         transaction.NetopiaOrderId = NetopiaOrderIdHelper.New(prefix);
         request.Order.OrderId = transaction.NetopiaOrderId;
 
-        await _netopiaService.UpdateTransactionAsync(transaction);
+        await _transactionService.UpdateTransactionAsync(transaction);
     }
 
     private async Task<T> ExecuteNetopiaOrderOperationAsync<T>(

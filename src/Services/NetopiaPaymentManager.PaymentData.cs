@@ -26,7 +26,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 
             using var h = await Helpers.NetopiaOrderLock.LockAsync(transaction.OrderGuid, NetopiaDefaults.OrderLockWaitMs);
             
-            var current = await _netopiaTransactionService.GetTransactionByIdAsync(transaction.Id);
+            var current = await _transactionService.GetTransactionByIdAsync(transaction.Id);
             if (current is null)
             {
                 return transaction;
@@ -34,7 +34,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             
             ApplyDataToTransaction(current, data);
             
-            await _netopiaTransactionService.UpdateTransactionAsync(current);
+            await _transactionService.UpdateTransactionAsync(current);
             
             return current;
         }

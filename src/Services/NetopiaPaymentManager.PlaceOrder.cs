@@ -126,7 +126,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                     true, false);
             }
 
-            if (_isDebugLoggingEnabled)
+            if (_showDebugInfo)
             {
                 await LogAsync(
                     $"NETOPIA callback processed for order {order.Id} ({order.CustomOrderNumber}), " +

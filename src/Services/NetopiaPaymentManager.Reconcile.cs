@@ -38,7 +38,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             if (order != null)
                 await SaveOrderNoteAsync(order, message);
             else
-                await logger.ErrorAsync($"NETOPIA: actualizare pentru o comanda ne-afisata. {message}");
+                await _logger.ErrorAsync($"NETOPIA: actualizare pentru o comanda ne-afisata. {message}");
         }
 
         /// <summary>
@@ -58,12 +58,12 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 var maxCreatedOnUtc = now.AddMinutes(-NetopiaDefaults.RefundReconcileMinAgeMinutes);
                 var minCreatedOnUtc = now.AddDays(-NetopiaDefaults.RefundReconcileMaxAgeDays);
 
-                pending = await netopiaTransactionService.GetRequestedRefundsAsync(
+                pending = await _transactionService.GetRequestedRefundsAsync(
                     maxCreatedOnUtc, minCreatedOnUtc, NetopiaDefaults.ReconcileBatchSize);
             }
             catch (Exception exception)
             {
-                await logger.ErrorAsync($"NETOPIA: nu am putut citi refund-urile in asteptare. {exception.Message}", exception);
+                await _logger.ErrorAsync($"NETOPIA: nu am putut citi refund-urile in asteptare. {exception.Message}", exception);
                 return;
             }
 
@@ -76,7 +76,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     if (!HasCredentials(settings))
                         continue;
 
-                    var transaction = await netopiaTransactionService.GetTransactionByIdAsync(refund.TransactionId);
+                    var transaction = await _transactionService.GetTransactionByIdAsync(refund.TransactionId);
 
                     if (transaction == null)
                         continue;
@@ -90,12 +90,12 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     refund.Status = NetopiaRefundStatus.Completed;
                     refund.Message = $"{refund.Message} Confirmat de NETOPIA prin reconciliere. {data.StatusText}.".Trim(new[] { ' ', ';' });
 
-                    await netopiaTransactionService.UpdateRefundAsync(refund);
+                    await _transactionService.UpdateRefundAsync(refund);
 
                     transaction.RefundedAmount += refund.Amount;
                     if (transaction.RefundedAmount >= transaction.Amount - NetopiaDefaults.AmountTolerance)
                         transaction.Status = NetopiaTransactionStatus.Refunded;
-                    await netopiaTransactionService.UpdateTransactionAsync(transaction);
+                    await _transactionService.UpdateTransactionAsync(transaction);
 
                     if (refund.OrderId > 0)
                     {
@@ -124,7 +124,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 }
                 catch (Exception exception)
                 {
-                    await logger.ErrorAsync($"NETOPIA: nu am putut reconcilia refund-ul cu ID-ul {refund.Id} (NTP_ID: {refund.NtpId}). {exception.Message}");
+                    await _logger.ErrorAsync($"NETOPIA: nu am putut reconcilia refund-ul cu ID-ul {refund.Id} (NTP_ID: {refund.NtpId}). {exception.Message}");
                 }
             }
         }

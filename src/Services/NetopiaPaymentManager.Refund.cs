@@ -190,12 +190,12 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 await SaveOrderNoteAsync(order,
                     $"PaymentNetopia.Note.Refund {NetopiaAmount.Format(refundAmount, currencyCode)}, " +
                     $"{netopiaOrderId}, ntpID: {ntpId}, {refund.Message}.", false, false);
-                if (_debug)
+                if (_showDebugInfo)
                     await LogAsync($"Refund done in Netopia: order {order.Id}, ntpID {ntpId}, amount {refundAmount} {currencyCode}, full {isFull}, already refunded {remaining}");
             }
             catch (Exception exc)
             {
-                if (_debug)
+                if (_showDebugInfo)
                     await LogAsync($"Refund not accepted by Netopia: order {order.Id}, error {exc.Message}");
                 result.AddError(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
             }

@@ -22,7 +22,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
     public async Task<NetopiaRefund?> FindPendingBankRefundAsync(Order order)
     {
-        var refunds = await _refundService.GetRefundsByOrderIdAsync(order.Id);
+        var refunds = await _transactionService.GetRefundsByOrderIdAsync(order.Id);
         var now = DateTime.UtcNow;
         return refunds
             .Where(r => (r.Source == "ConfirmOrderPage" || r.Source == "ConfirmCustomerPage")
@@ -35,13 +35,13 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
     public async Task<bool> IsNetopiaRefundRecordedAsync(Order order, decimal reported)
     {
-        var refunds = await _refundService.GetRefundsByOrderIdAsync(order.Id);
+        var refunds = await _transactionService.GetRefundsByOrderIdAsync(order.Id);
         return refunds.Any(r => reported > 0 && NetopiaAmount.AreEqual(r.Amount, reported));
     }
 
     public async Task<bool> HasRecentHistoricalRefundInRequestAsync(Order order, decimal amount)
     {
-        var recent = await _refundService.GetRefundsByOrderIdAsync(order.Id);
+        var recent = await _transactionService.GetRefundsByOrderIdAsync(order.Id);
         var now = DateTime.UtcNow;
         return recent.Any(r => r.Source == NetopiaDefaults.BackOfficeRefundSource
                                && NetopiaAmount.AreEqual(r.Amount, amount)

@@ -83,7 +83,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         if (settings.SendOrderLines)
             request.Order.Products = await GetNetopiaProductsAsync(order, language?.Id ?? 0, rate, currency);
 
-        if (_diagnosticsVerboseLogging)
+        if (_showDebugInfo)
             await LogAsync($"NETOPIA order start #{order.Id}: {transaction.NetopiaOrderId}, amount: {NetopiaAmount.Format(amount, transaction.CurrencyCode)}, language: {request.Config.Language}, products: {request.Order.Products?.Count ?? 0}");
 
         var paymentUrl = await StartWithRetryAsync(settings, transaction, request, prefix);
@@ -150,7 +150,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         if (settings.SendOrderLines)
             request.Order.Products = await GetNetopiaProductsAsync(quote, cart, customer);
 
-        if (_diagnosticsVerboseLogging)
+        if (_showDebugInfo)
             await LogAsync($"NETOPIA cart start for customer #{customer.Id}, order guid: {quote.OrderGuid}, reused draft: {quote.Reused}, ref: {transaction.NetopiaOrderId}, amount: {NetopiaAmount.Format(quote.Amount, quote.CurrencyCode)}, language: {request.Config.Language}, products: {request.Order.Products?.Count ?? 0}");
 
         var paymentUrl = await StartWithRetryAsync(settings, transaction, request, prefix);

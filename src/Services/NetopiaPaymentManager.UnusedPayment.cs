@@ -22,7 +22,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
         if (!settings.AutoRefundUnusedPayments || string.IsNullOrWhiteSpace(networkId) || !HasCredentials(settings))
         {
-            await logger.ErrorAsync("NETOPIA.Void. Automatic void was not completed. " + msg);
+            await _logger.ErrorAsync("NETOPIA.Void. Automatic void was not completed. " + msg);
 
             if (order != null)
                 await SaveOrderNoteAsync(order, msg, false, false);
@@ -30,7 +30,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             return false;
         }
 
-        var refunds = await netopiaTransactionService.GetRefundsByTransactionIdAsync(transaction.Id);
+        var refunds = await _transactionService.GetRefundsByTransactionIdAsync(transaction.Id);
         if (refunds.Any(r => r.Status != NetopiaRefundStatus.Rejected))
         {
             await LogAsync($"NETOPIA.Refund. Void requested for NTP order {DescribeTransaction(transaction)}, but NTP has an existing refund for the order. Void NOT attempted. Refunds: {string.Join(", ", refunds.Select(r => r.Id + ":" + r.Status))}.");
@@ -42,14 +42,14 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         {
             try
             {
-                var voidResponse = await netopiaApiClient.VoidAsync(settings, networkId);
+                var voidResponse = await _apiClient.VoidAsync(settings, networkId);
                 if (!IsOperationSuccessful(voidResponse, new[] { 4 }))
                     throw new NetopiaException(NetopiaError.Api, DescribeOperationResponse(voidResponse), voidResponse?.Error?.Code, null);
 
                 transaction.Note = reason + ". Authorization voided.";
-                await netopiaTransactionService.UpdateTransactionAsync(transaction);
+                await _transactionService.UpdateTransactionAsync(transaction);
 
-                await logger.WarningAsync($"NETOPIA.VoidIfFullyRefunded. Authorization voided for {DescribeTransaction(transaction)}, amount {amount}. Reason for void: {reason}.");
+                await _logger.WarningAsync($"NETOPIA.VoidIfFullyRefunded. Authorization voided for {DescribeTransaction(transaction)}, amount {amount}. Reason for void: {reason}.");
 
                 if (order != null)
                     await SaveOrderNoteAsync(order, $"NETOPIA.VoidIfFullyRefunded. NTP orderId {DescribeTransaction(transaction)}, amount {amount}. Void reason: {reason}. Authorization voided.", false, false);
@@ -60,7 +60,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             {
                 var error = ex is NetopiaException netopiaEx ? DescribeOperationError("void", netopiaEx) : ex.Message;
 
-                await logger.ErrorAsync($"NETOPIA.VoidIfFullyRefunded. Void failed for {DescribeTransaction(transaction)}, amount {amount}, {reason}. Error: {error}. Please check the order manually.", ex);
+                await _logger.ErrorAsync($"NETOPIA.VoidIfFullyRefunded. Void failed for {DescribeTransaction(transaction)}, amount {amount}, {reason}. Error: {error}. Please check the order manually.", ex);
 
                 if (order != null)
                     await SaveOrderNoteAsync(order, msg + " Void failed: " + error, false, false);
@@ -90,24 +90,24 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         refund.Source = "AutoVoid";
         refund.Message = reason;
 
-        await netopiaTransactionService.InsertRefundAsync(refund);
+        await _transactionService.InsertRefundAsync(refund);
 
         try
         {
-            var creditResponse = await netopiaApiClient.CreditAsync(settings, networkId, remaining);
+            var creditResponse = await _apiClient.CreditAsync(settings, networkId, remaining);
             if (!IsOperationSuccessful(creditResponse, new[] { 8 }))
                 throw new NetopiaException(NetopiaError.Api, DescribeOperationResponse(creditResponse), creditResponse?.Error?.Code, null);
 
             refund.Status = NetopiaRefundStatus.Completed;
             refund.Message = reason + ". NTP credited without fallback.";
-            await netopiaTransactionService.UpdateRefundAsync(refund);
+            await _transactionService.UpdateRefundAsync(refund);
 
             transaction.RefundedAmount += remaining;
             transaction.Status = NetopiaTransactionStatus.Refunded;
             transaction.Note = reason + ". NTP credited without fallback.";
-            await netopiaTransactionService.UpdateTransactionAsync(transaction);
+            await _transactionService.UpdateTransactionAsync(transaction);
 
-            await logger.WarningAsync($"NETOPIA.VoidIfFullyRefunded. Remaining amount credited for {DescribeTransaction(transaction)}, amount {amount}. Reason for credit: {reason}.");
+            await _logger.WarningAsync($"NETOPIA.VoidIfFullyRefunded. Remaining amount credited for {DescribeTransaction(transaction)}, amount {amount}. Reason for credit: {reason}.");
 
             if (order != null)
                 await SaveOrderNoteAsync(order, $"NETOPIA.VoidIfFullyRefunded. NTP orderId {DescribeTransaction(transaction)}, amount {amount}. Reason: {reason}. Remaining amount credited.", false, false);
@@ -121,9 +121,9 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
             refund.Status = isTransport ? NetopiaRefundStatus.Requested : NetopiaRefundStatus.Rejected;
             refund.Message = reason + ". NTP rejected credit request: " + error;
-            await netopiaTransactionService.UpdateRefundAsync(refund);
+            await _transactionService.UpdateRefundAsync(refund);
 
-            await logger.ErrorAsync("NETOPIA.Void. Automatic void was not completed. " + msg + " Credit failed: " + error, ex);
+            await _logger.ErrorAsync("NETOPIA.Void. Automatic void was not completed. " + msg + " Credit failed: " + error, ex);
 
             if (order != null)
                 await SaveOrderNoteAsync(order, msg + " Credit failed: " + error, false, false);

@@ -31,7 +31,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
     {
         try
         {
-            var response = await _transactionApiProcessingService.GetStatusAsync(settings, new NtpStatusRequest
+            var response = await _apiClient.GetStatusAsync(settings, new NtpStatusRequest
             {
                 PosId = settings.PosSignature.Trim(),
                 NtpId = ntpId ?? string.Empty,
@@ -65,10 +65,10 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
     public async Task LogAsync(string message)
     {
-        if (!_detailedLogging || _customerActivityService == null)
+        if (!_showDebugInfo || _zendatraLogger == null)
             return;
 
-        await _customerActivityService.LogMessageAsync(message);
+        await _zendatraLogger.LogMessageAsync(message);
     }
 
     public async Task MarkPaymentAsDeclinedAsync(NetopiaTransaction transaction, NetopiaPaymentData data)
@@ -76,11 +76,11 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         if (transaction == null)
             return;
 
-        transaction = await _netopiaTransactionService.GetTransactionByIdAsync(transaction.Id) ?? transaction;
+        transaction = await _transactionService.GetTransactionByIdAsync(transaction.Id) ?? transaction;
         ApplyDataToTransaction(transaction, data);
         transaction.Status = NetopiaTransactionStatus.Declined;
         transaction.Note = "Payment declined.";
-        await _netopiaTransactionService.UpdateTransactionAsync(transaction);
+        await _transactionService.UpdateTransactionAsync(transaction);
     }
 
     public async Task MarkPaymentAsPaidAsync(NetopiaTransaction transaction, NetopiaPaymentData data)
@@ -88,11 +88,11 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         if (transaction == null)
             return;
 
-        transaction = await _netopiaTransactionService.GetTransactionByIdAsync(transaction.Id) ?? transaction;
+        transaction = await _transactionService.GetTransactionByIdAsync(transaction.Id) ?? transaction;
         ApplyDataToTransaction(transaction, data);
         transaction.Status = NetopiaTransactionStatus.Paid;
         transaction.PaidOnUtc = DateTime.UtcNow;
         transaction.Note = null;
-        await _netopiaTransactionService.UpdateTransactionAsync(transaction);
+        await _transactionService.UpdateTransactionAsync(transaction);
     }
 }

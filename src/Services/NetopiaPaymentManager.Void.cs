@@ -79,7 +79,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             }
             catch (NetopiaException ex)
             {
-                if (_verboseLog)
+                if (_showDebugInfo)
                 {
                     await LogAsync($"NETOPIA void failed order={order.Id} ntpId={ntpId} http={ex.Status}: {ex.Message}");
                 }
@@ -115,14 +115,14 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
             await SaveOrderNoteAsync(order, $"Plugins.Payments.NETOPIAPayments.Void.Note ({ntpId}, {voidedData.StatusText})", false, false);
 
-            if (_verboseLog)
+            if (_showDebugInfo)
             {
                 await LogAsync($"NETOPIA voided order={order.Id} ntpId={ntpId} status={voidedData.StatusText}");
             }
         }
         catch (Exception ex)
         {
-            if (_verboseLog)
+            if (_showDebugInfo)
             {
                 await LogAsync($"NETOPIA void error order={order.Id}: {ex.Message}");
             }

@@ -71,27 +71,12 @@ public partial class NetopiaPaymentManager(
     private const string ConfirmedByNetopiaMark = "[confirmed by NETOPIA]";
     private const string ManualOperationMessage = "NETOPIA does not offer this operation through the API for your POS (yet): do it in the NETOPIA admin, then use the offline button in nopCommerce.";
 
-    private bool isAuthorize => netopiaPaymentSettings.showDebugInfo;
-    private bool _verboseLog => netopiaPaymentSettings.showDebugInfo;
-    private bool _debug => netopiaPaymentSettings.showDebugInfo;
-    private bool _debugLogging => netopiaPaymentSettings.showDebugInfo;
-    private bool _diagnosticsVerboseLogging => netopiaPaymentSettings.showDebugInfo;
-    private bool _isDebugLoggingEnabled => netopiaPaymentSettings.showDebugInfo;
-    private bool _detailedLogging => netopiaPaymentSettings.showDebugInfo;
-    private bool log => netopiaPaymentSettings.showDebugInfo;
+    private bool _showDebugInfo => netopiaPaymentSettings.showDebugInfo;
     private INetopiaApiClient _apiClient => netopiaApiClient;
-    private INetopiaApiClient _api => netopiaApiClient;
-    private INetopiaApiClient _transactionApiProcessingService => netopiaApiClient;
-    private INetopiaTransactionService _transactions => netopiaTransactionService;
     private INetopiaTransactionService _transactionService => netopiaTransactionService;
-    private INetopiaTransactionService _netopiaTransactionService => netopiaTransactionService;
-    private INetopiaTransactionService _netopiaService => netopiaTransactionService;
-    private INetopiaTransactionService _refundService => netopiaTransactionService;
-    private IOrderProcessingService _orders => orderProcessingService;
     private IOrderProcessingService _orderProcessingService => orderProcessingService;
-    private IOrderService _nopOrders => orderService;
     private IOrderService _orderService => orderService;
-    private ZENDATRALogger _customerActivityService => zendatraLogger;
+    private ZENDATRALogger _zendatraLogger => zendatraLogger;
     private ILogger _logger => logger;
     private IAddressService _addressService => addressService;
     private ICategoryService _categoryService => categoryService;
@@ -120,18 +105,18 @@ public partial class NetopiaPaymentManager(
 
     private async Task<(NetopiaTransaction transaction, string? ntpId, string? netopiaOrderId)> ResolveTransactionAsync(Order order)
     {
-        var transaction = (await netopiaTransactionService.GetTransactionsByOrderIdAsync(order.Id)).FirstOrDefault();
+        var transaction = (await _transactionService.GetTransactionsByOrderIdAsync(order.Id)).FirstOrDefault();
         if (transaction == null)
         {
-            var related = (await netopiaTransactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid)).FirstOrDefault();
+            var related = (await _transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid)).FirstOrDefault();
             if (related != null)
-                transaction = await netopiaTransactionService.GetTransactionByNetopiaOrderIdAsync(related.NetopiaOrderId);
+                transaction = await _transactionService.GetTransactionByNetopiaOrderIdAsync(related.NetopiaOrderId);
         }
 
         var ntpId = transaction?.NtpId ?? order.AuthorizationTransactionId;
         var netopiaOrderId = transaction?.NetopiaOrderId;
         if (string.IsNullOrWhiteSpace(netopiaOrderId))
-            netopiaOrderId = (await netopiaTransactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid)).FirstOrDefault()?.NetopiaOrderId;
+            netopiaOrderId = (await _transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid)).FirstOrDefault()?.NetopiaOrderId;
 
         return (transaction, ntpId, netopiaOrderId);
     }
@@ -142,14 +127,14 @@ public partial class NetopiaPaymentManager(
         {
             try
             {
-                var response = await netopiaApiClient.GetStatusAsync(settings, new NtpStatusRequest { PosId = settings.PosSignature.Trim(), NtpId = ntpId });
+                var response = await _apiClient.GetStatusAsync(settings, new NtpStatusRequest { PosId = settings.PosSignature.Trim(), NtpId = ntpId });
                 if (response.Error == null || NetopiaCodes.IsApproved(response.Error.Code))
                     return NetopiaPaymentData.FromPayment(response.Payment, netopiaOrderId, null)
                         ?? new NetopiaPaymentData { NetopiaStatus = 0, NtpId = ntpId };
             }
-            catch (NetopiaException whole) when (zendatraLogger != null)
+            catch (NetopiaException exception) when (_zendatraLogger != null)
             {
-                await zendatraLogger.LogMessageAsync($"NETOPIA status check failed for '{ntpId}' (HTTP {whole.Status}): {whole.Message}");
+                await _zendatraLogger.LogMessageAsync($"NETOPIA status check failed for '{ntpId}' (HTTP {exception.Status}): {exception.Message}");
             }
         }
 
@@ -157,13 +142,13 @@ public partial class NetopiaPaymentManager(
         {
             try
             {
-                var response = await netopiaApiClient.GetStatusAsync(settings, new NtpStatusRequest { PosId = settings.PosSignature.Trim(), OrderId = netopiaOrderId });
+                var response = await _apiClient.GetStatusAsync(settings, new NtpStatusRequest { PosId = settings.PosSignature.Trim(), OrderId = netopiaOrderId });
                 if (response.Error == null || NetopiaCodes.IsApproved(response.Error.Code))
                     return NetopiaPaymentData.FromPayment(response.Payment, netopiaOrderId, null);
             }
-            catch (NetopiaException whole) when (zendatraLogger != null)
+            catch (NetopiaException exception) when (_zendatraLogger != null)
             {
-                await zendatraLogger.LogMessageAsync($"NETOPIA status check failed for order ID '{netopiaOrderId}' (HTTP {whole.Status}): {whole.Message}");
+                await _zendatraLogger.LogMessageAsync($"NETOPIA status check failed for order ID '{netopiaOrderId}' (HTTP {exception.Status}): {exception.Message}");
             }
         }
 
@@ -233,11 +218,11 @@ public partial class NetopiaPaymentManager(
             NtpOperationResponse response;
             try
             {
-                response = await netopiaApiClient.CaptureAsync(settings, ntpId, amount);
+                response = await _apiClient.CaptureAsync(settings, ntpId, amount);
             }
             catch (NetopiaException captureException)
             {
-                if (isAuthorize)
+                if (_showDebugInfo)
                     await LogAsync($"Capture: order {order.Id}, ntpID={ntpId} - error_code={captureException.Status}. " +
                                                 $"{captureException.Message}");
                 result.AddError(DescribeOperationError("NETOPIA could not collect the amount from the cardholder", captureException));
@@ -258,12 +243,12 @@ public partial class NetopiaPaymentManager(
             ApplyResult(captured, result, ref ntpId);
             await SaveOrderNoteAsync(order,
                 $"NETOPIA capture: ntpID={ntpId} — collected {NetopiaAmount.Format(amount, currencyCode)} ({captured.StatusText}).");
-            if (isAuthorize)
+            if (_showDebugInfo)
                 await LogAsync($"Capture: order {order.Id}, ntpID={ntpId} - amount={amount} - {captured.StatusText}");
         }
         catch (Exception exc)
         {
-            if (isAuthorize)
+            if (_showDebugInfo)
                 await LogAsync($"Capture: order {order.Id} - {exc.Message}");
             result.AddError(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
         }
@@ -277,7 +262,7 @@ public partial class NetopiaPaymentManager(
     public virtual bool HasCredentials(NetopiaPaymentSettings settings) =>
         !string.IsNullOrWhiteSpace(settings?.PosSignature) && !string.IsNullOrWhiteSpace(settings.ApiKey);
 
-    public virtual string GetBaseUrl(NetopiaPaymentSettings settings) => netopiaApiClient.GetBaseUrl(settings);
+    public virtual string GetBaseUrl(NetopiaPaymentSettings settings) => _apiClient.GetBaseUrl(settings);
 
     public virtual string GetIpnUrl() => _webHelper.GetStoreLocation() + NetopiaDefaults.IpnRoute;
 
@@ -313,8 +298,8 @@ public partial class NetopiaPaymentManager(
     public virtual async Task ReconcileAsync()
     {
         var now = DateTime.UtcNow;
-        var expired = await netopiaTransactionService.ExpireTransactionsAsync(now.AddHours(-NetopiaDefaults.ReconcileMaxAgeHours));
-        var transactions = await netopiaTransactionService.GetTransactionsToReconcileAsync(now.AddHours(-NetopiaDefaults.ReconcileMaxAgeHours),
+        var expired = await _transactionService.ExpireTransactionsAsync(now.AddHours(-NetopiaDefaults.ReconcileMaxAgeHours));
+        var transactions = await _transactionService.GetTransactionsToReconcileAsync(now.AddHours(-NetopiaDefaults.ReconcileMaxAgeHours),
             now.AddMinutes(-NetopiaDefaults.ReconcileMinAgeMinutes), NetopiaDefaults.ReconcileBatchSize);
         await LogAsync($"Reconcile: {expired} expired, {transactions.Count} to check");
 
@@ -338,7 +323,7 @@ public partial class NetopiaPaymentManager(
             }
             catch (Exception exception)
             {
-                await logger.ErrorAsync($"NETOPIA: reconcile of {DescribeTransaction(transaction)} failed. {exception.Message}", exception);
+                await _logger.ErrorAsync($"NETOPIA: reconcile of {DescribeTransaction(transaction)} failed. {exception.Message}", exception);
             }
         }
 
@@ -347,13 +332,13 @@ public partial class NetopiaPaymentManager(
 
     private async Task<string> StartWithRetryAsync(NetopiaPaymentSettings settings, NetopiaTransaction transaction, NtpStartRequest request, string prefix)
     {
-        await netopiaTransactionService.InsertTransactionAsync(transaction);
+        await _transactionService.InsertTransactionAsync(transaction);
         for (var attempt = 1; ; attempt++)
         {
             NtpStartResponse response;
             try
             {
-                response = await netopiaApiClient.StartAsync(settings, request);
+                response = await _apiClient.StartAsync(settings, request);
             }
             catch (NetopiaException exception) when (exception.Status == 409 && attempt < NetopiaDefaults.MaxOrderAttempts)
             {
@@ -370,7 +355,7 @@ public partial class NetopiaPaymentManager(
             transaction.PaymentUrl = paymentUrl;
             transaction.NetopiaStatus = response.Payment?.Status ?? transaction.NetopiaStatus;
             transaction.Status = NetopiaTransactionStatus.Started;
-            await netopiaTransactionService.UpdateTransactionAsync(transaction);
+            await _transactionService.UpdateTransactionAsync(transaction);
 
             return paymentUrl;
         }
