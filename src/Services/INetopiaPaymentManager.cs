@@ -30,7 +30,7 @@ public interface INetopiaPaymentManager
 
     Task<Currency> GetChargeCurrencyAsync(NetopiaPaymentSettings settings, Currency workingCurrency);
 
-    Task<(decimal chargeAmount, Currency order2ChargeCurrency, decimal exchangeRate)>
+    Task<(decimal chargeAmount, Currency chargeCurrency, decimal exchangeRate)>
         GetOrderAmountAsync(Order order, NetopiaPaymentSettings settings, decimal? primaryAmount = null);
 
     Task<IList<string>> GetCartWarningsAsync(IList<ShoppingCartItem> cart, Customer customer, Store store,

@@ -9,7 +9,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 {
     public partial class NetopiaPaymentManager : INetopiaPaymentManager
     {
-        private async Task<bool> TryRecordStatusAsync(
+        private async Task<bool> IsPaidAmountAcceptedAsync(
             NetopiaPaymentData data,
             NetopiaTransaction transaction)
         {

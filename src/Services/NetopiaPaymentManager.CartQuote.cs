@@ -167,7 +167,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             var rate = chargeCurrency.Id == primaryCurrency.Id || primaryCurrency.Rate <= decimal.Zero
                 ? decimal.One
                 : chargeCurrency.Rate / primaryCurrency.Rate;
-            amount = await PrepareRefundAmountAsync(amount, chargeCurrency);
+            amount = await RoundAmountAsync(amount, chargeCurrency);
 
             var currencyCode = chargeCurrency.CurrencyCode.Trim().ToUpperInvariant();
 

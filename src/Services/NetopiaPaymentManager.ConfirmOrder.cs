@@ -63,7 +63,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 }
             }
 
-            if (!await TryRecordStatusAsync(data, transaction)
+            if (!await IsPaidAmountAcceptedAsync(data, transaction)
                 || (!string.IsNullOrWhiteSpace(data.Currency) && !string.Equals(data.Currency.Trim(), transaction.CurrencyCode, StringComparison.OrdinalIgnoreCase)))
             {
                 ApplyDataToTransaction(transaction, data);
@@ -77,12 +77,12 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 await _logger.ErrorAsync(rejectMessage);
                 await LogAsync(rejectMessage);
 
-                var order1 = await GetOrderByTransactionAsync(transaction);
-                if (order1 != null)
-                    await SaveOrderNoteAsync(order1, rejectMessage, false, false);
-                var falseDefense = await VoidIfFullyRefundedAsync(transaction, data,
-                    "Potențială fraudă nerezolvată – sumele sunt diferite.", order1);
-                return NetopiaConfirmResult.Final(transaction.Note, order1, falseDefense);
+                var transactionOrder = await GetOrderByTransactionAsync(transaction);
+                if (transactionOrder != null)
+                    await SaveOrderNoteAsync(transactionOrder, rejectMessage, false, false);
+                var refunded = await RefundUnusedPaymentAsync(transaction, data,
+                    "Potențială fraudă nerezolvată – sumele sunt diferite.", transactionOrder);
+                return NetopiaConfirmResult.Final(transaction.Note, transactionOrder, refunded);
             }
 
             var order = await GetOrderByTransactionAsync(transaction);
@@ -96,7 +96,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             if (order == null)
             {
                 //creare comandă după plată
-                var (resultOrder, details, _) = await PrepareOrderGuidCheckoutAsync(transaction);
+                var (resultOrder, details, _) = await PlaceOrderAfterPaymentAsync(transaction);
                 if (resultOrder == null)
                 {
                     ApplyDataToTransaction(transaction, data);
@@ -112,13 +112,13 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     foreach (var detail in details)
                         log.AppendLine($"  - {detail}");
 
-                    var falseDefense = false;
+                    var refunded = false;
                     if (transaction.OrderAttempts >= NetopiaDefaults.MaxOrderAttempts)
                     {
                         //prea multe eșecuri: comanda nu mai poate fi creată automat
-                        falseDefense = await VoidIfFullyRefundedAsync(transaction, data,
+                        refunded = await RefundUnusedPaymentAsync(transaction, data,
                             "Potențială fraudă nerezolvată – nu s-a reușit crearea comenzii.", null);
-                        log.AppendLine(falseDefense
+                        log.AppendLine(refunded
                             ? "  → STOP definitiv: plata acceptată, dar comanda nu poate fi creată automat. Administratorul a fost notificat."
                             : "  → STOP definitiv: plata acceptată, dar comanda nu poate fi creată automat. Risc de stornare – necesită verificare administrativă manuală.");
                     }
@@ -132,7 +132,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     else
                         await _logger.ErrorAsync("NETOPIA: " + log);
                     await LogAsync(log.ToString());
-                    return NetopiaConfirmResult.Failed(details, falseDefense);
+                    return NetopiaConfirmResult.Failed(details, refunded);
                 }
 
                 order = resultOrder;
@@ -153,9 +153,9 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 transaction.Note = statusMessage;
                 transaction.OrderId = order.Id;
                 await _transactionService.UpdateTransactionAsync(transaction);
-                bool falseDefense2 = await VoidIfFullyRefundedAsync(transaction, data,
+                bool refunded = await RefundUnusedPaymentAsync(transaction, data,
                     $"Comanda {order.Id} folosește altă metodă de plată.", order);
-                return NetopiaConfirmResult.Final(statusMessage, order, falseDefense2);
+                return NetopiaConfirmResult.Final(statusMessage, order, refunded);
             }
 
             var transactionsByGuid = await _transactionService.GetTransactionsByOrderGuidAsync(transaction.OrderGuid);
@@ -182,11 +182,11 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 transaction.OrderId = order.Id;
                 await _transactionService.UpdateTransactionAsync(transaction);
 
-                var falseDefense = await VoidIfFullyRefundedAsync(transaction, data,
+                var refunded = await RefundUnusedPaymentAsync(transaction, data,
                     canceled ? "Plată pentru o comandă anulată sau ștearsă." : "Plată dublă pentru o comandă deja plătită.",
                     order);
 
-                var notice = falseDefense ? " Administratorul a fost notificat." : " Administratorul nu a fost notificat.";
+                var notice = refunded ? " Administratorul a fost notificat." : " Administratorul nu a fost notificat.";
                 var note = !canceled
                     ? $"Plată suplimentară NETOPIA {DescribeTransaction(transaction)} ({NetopiaAmount.Format(transaction.Amount, transaction.CurrencyCode)}; {data.StatusText}): comanda este deja plătită, rambursarea se face manual din merchant.net.{notice}"
                     : $"Plata NETOPIA {DescribeTransaction(transaction)} ({NetopiaAmount.Format(transaction.Amount, transaction.CurrencyCode)}; {data.StatusText}): comanda este anulată sau ștearsă, nu se restabilește.{notice}";
@@ -194,7 +194,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 
                 return alreadyPaid || paidByOtherTransaction
                     ? NetopiaConfirmResult.Paid(order)
-                    : NetopiaConfirmResult.Final(reason, order, falseDefense);
+                    : NetopiaConfirmResult.Final(reason, order, refunded);
             }
 
             ApplyDataToTransaction(transaction, data);
@@ -227,7 +227,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 //comentariu privind mecanismul prin care s-a confirmat plata
                 var paymentDetails = string.Join(" ",
                     new[] { data.Method, data.PanMasked }.Where(part => !string.IsNullOrWhiteSpace(part)));
-                await EnsureCustomOrderRowAsync(order, string.IsNullOrWhiteSpace(paymentDetails)
+                await SaveConfirmationCustomValueAsync(order, string.IsNullOrWhiteSpace(paymentDetails)
                     ? "Plata a fost confirmată prin NETOPIA Payments."
                     : "Plata a fost confirmată prin NETOPIA Payments (" + paymentDetails + ").");
             }
@@ -241,7 +241,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             }
 
             order = await _orderService.GetOrderByIdAsync(order.Id);
-            var orderAmount = await GetPricingOrderTotalAsync(transaction, order);
+            var orderAmount = await GetOrderTotalInTransactionCurrencyAsync(transaction, order);
             var difference = Math.Abs(orderAmount - transaction.Amount);
             if (difference <= 0.0105m)
             {

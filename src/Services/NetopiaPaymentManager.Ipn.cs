@@ -99,7 +99,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 }} catch (Exception exc) {
                 await LogAsync("IPN: JSON malformat – " + exc.Message);
                 ipn = null;
-            }NetopiaTransaction? transaction = ipn == null ? null : await FindOrderStatusTransactionAsync(ipn.Order?.OrderId, 
+            }NetopiaTransaction? transaction = ipn == null ? null : await FindTransactionAsync(ipn.Order?.OrderId, 
             ipn.Payment?.NtpId);
             int storeId = transaction?.StoreId ?? (await _storeContext.GetCurrentStoreAsync()).Id;
             NetopiaPaymentSettings settings = await LoadSettingsAsync(storeId);
@@ -118,7 +118,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             if (ipn?.Payment == null) {
                 await _logger.ErrorAsync($"IPN: date lipsa, comanda: {remoteIp} – {raw}");
                 return NetopiaIpnResult.Ok();
-            }NetopiaTransaction? transaction = await FindOrderStatusTransactionAsync(netopiaOrderId, ntpId);
+            }NetopiaTransaction? transaction = await FindTransactionAsync(netopiaOrderId, ntpId);
             if (transaction == null) {
                 await LogAsync($"IPN: tranzactie inexistenta – order: {netopiaOrderId} / ntpID: {ntpId}");
                 return NetopiaIpnResult.Ok();

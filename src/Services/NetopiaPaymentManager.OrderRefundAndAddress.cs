@@ -32,11 +32,11 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 order,
                 transaction.CurrencyRate);
 
-            var raterTransaction = NetopiaAmount.Round(amount / conversionRate);
+            var primaryAmount = NetopiaAmount.Round(amount / conversionRate);
             order = await _orderService.GetOrderByIdAsync(order.Id);
 
             var refundString = NetopiaAmount.Format(amount, transaction.CurrencyCode);
-            var isTotalRefund = Math.Abs(order.OrderTotal - order.RefundedAmount - raterTransaction) < 0.01m;
+            var isTotalRefund = Math.Abs(order.OrderTotal - order.RefundedAmount - primaryAmount) < 0.01m;
 
             if (isTotalRefund && _orderProcessingService.CanRefundOffline(order))
             {
@@ -45,11 +45,11 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     $"{what}; Transaction ID {DescribeTransaction(transaction)}; Amount {refundString}; Order marked as refunded manually because the OrderTotal was fully covered in the refund process.",
                     false, false);
             }
-            else if (_orderProcessingService.CanPartiallyRefundOffline(order, raterTransaction))
+            else if (_orderProcessingService.CanPartiallyRefundOffline(order, primaryAmount))
             {
-                await _orderProcessingService.PartiallyRefundOfflineAsync(order, raterTransaction);
+                await _orderProcessingService.PartiallyRefundOfflineAsync(order, primaryAmount);
                 await SaveOrderNoteAsync(order,
-                    $"{what}; Transaction ID {DescribeTransaction(transaction)}; Amount {refundString}; Refunded now {raterTransaction:0.00}.",
+                    $"{what}; Transaction ID {DescribeTransaction(transaction)}; Amount {refundString}; Refunded now {primaryAmount:0.00}.",
                     false, false);
             }
             else

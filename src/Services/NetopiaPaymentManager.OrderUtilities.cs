@@ -21,7 +21,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         await _transactionService.UpdateTransactionAsync(transaction);
     }
 
-    private async Task<T> ExecuteNetopiaOrderOperationAsync<T>(
+    private async Task<T> RunAsCustomerAsync<T>(
         Customer customer,
         int languageId,
         int currencyId,
@@ -85,30 +85,30 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
         return result;
     }
-    private async Task<decimal> PrepareRefundAmountAsync(decimal amount, Currency currency)
+    private async Task<decimal> RoundAmountAsync(decimal amount, Currency currency)
     {
         if (_shoppingCartSettings.RoundPricesDuringCalculation && currency is not null)
             amount = await _priceFormatter.RoundPriceAsync(amount, currency);
 
         return NetopiaAmount.Round(amount);
     }
-    private async Task EnsureCustomOrderRowAsync(Order order, string methodName)
+    private async Task SaveConfirmationCustomValueAsync(Order order, string confirmation)
     {
-        if (string.IsNullOrWhiteSpace(methodName))
+        if (string.IsNullOrWhiteSpace(confirmation))
             return;
 
         order = await _orderService.GetOrderByIdAsync(order.Id);
         var customValues = new CustomValues();
         customValues.FillByXml(order.CustomValuesXml, tryToDecode: false);
 
-        var customname = await _localizationService.GetResourceAsync("NTP.CustomValuesXML");
-        if (string.IsNullOrWhiteSpace(customname))
-            customname = "Proces Card";
+        var customValueName = await _localizationService.GetResourceAsync("NTP.CustomValuesXML");
+        if (string.IsNullOrWhiteSpace(customValueName))
+            customValueName = "Proces Card";
 
-        if (customValues.Any(x => x.Name == customname))
+        if (customValues.Any(x => x.Name == customValueName))
             return;
 
-        customValues[customname] = methodName;
+        customValues[customValueName] = confirmation;
         order.CustomValuesXml = customValues.SerializeToXml();
         await _orderService.UpdateOrderAsync(order);
     }

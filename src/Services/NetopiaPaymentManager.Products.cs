@@ -54,13 +54,13 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
             var priceConverted = quote.Currency != null && quote.Rate != 1.0m ? await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, quote.Currency) : price;
             var priceConvertedPerUnit = priceConverted / qty;
-            var taxValue = await PrepareRefundAmountAsync(priceConvertedPerUnit, quote.Currency);
+            var taxValue = await RoundAmountAsync(priceConvertedPerUnit, quote.Currency);
 
             var name = await _localizationService.GetLocalizedAsync(product, x => x.Name, language?.Id ?? 0);
             var code = !string.IsNullOrWhiteSpace(product.Sku) ? product.Sku : $"product-{product.Id}";
 
-            var attr = await GetMappedCategoryNameAsync(product.Id, language?.Id ?? 0);
-            products.Add(CreateNetopiaAorderItem(name, code, attr, taxValue, 0m, taxRate));
+            var attr = await GetCategoryNameAsync(product.Id, language?.Id ?? 0);
+            products.Add(CreateNetopiaProduct(name, code, attr, taxValue, 0m, taxRate));
         }
 
         return products;
@@ -83,10 +83,10 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 ? product.Sku
                 : $"product-{item.ProductId}";
 
-            var taxValue = await PrepareRefundAmountAsync(item.UnitPriceInclTax * rate, currency);
+            var taxValue = await RoundAmountAsync(item.UnitPriceInclTax * rate, currency);
 
-            var attr = await GetMappedCategoryNameAsync(item.ProductId, languageId);
-            products.Add(CreateNetopiaAorderItem(name, code, attr, taxValue, item.UnitPriceExclTax * rate, null));
+            var attr = await GetCategoryNameAsync(item.ProductId, languageId);
+            products.Add(CreateNetopiaProduct(name, code, attr, taxValue, item.UnitPriceExclTax * rate, null));
         }
 
         return products;

@@ -55,12 +55,12 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 else if (!string.IsNullOrWhiteSpace(order.CaptureTransactionId))
                 {
                     //no stored transaction: fall back to the order's capture data and amount
-                    var ord = await GetOrderAmountAsync(order, settings, null);
+                    var (orderAmount, orderCurrency, orderRate) = await GetOrderAmountAsync(order, settings);
                     ntpId = order.CaptureTransactionId.Trim();
                     netopiaOrderId = order.AuthorizationTransactionId?.Trim();
-                    currencyCode = ord.Item2?.CurrencyCode;
-                    transactionRate = ord.Item3;
-                    paid = ord.Item1;
+                    currencyCode = orderCurrency?.CurrencyCode;
+                    transactionRate = orderRate;
+                    paid = orderAmount;
                 }
                 else
                 {
@@ -101,7 +101,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                 else
                 {
                     var orderRate = await GetTransactionCurrencyRateAsync(currencyCode, order, transactionRate);
-                    refundAmount = await PrepareRefundAmountAsync(
+                    refundAmount = await RoundAmountAsync(
                         refundPaymentRequest.AmountToRefund * orderRate, currencyObj);
                 }
 

@@ -23,7 +23,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
 
 public partial class NetopiaPaymentManager : INetopiaPaymentManager
 {
-    private async Task<(Order Order, IList<string> Warnings, bool CartChanged)> PrepareOrderGuidCheckoutAsync(NetopiaTransaction transaction)
+    private async Task<(Order Order, IList<string> Warnings, bool CartChanged)> PlaceOrderAfterPaymentAsync(NetopiaTransaction transaction)
     {
         var warnings = new List<string>();
         var order = await _orderService.GetOrderByGuidAsync(transaction.OrderGuid);
@@ -42,7 +42,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         var store = await _storeService.GetStoreByIdAsync(transaction.StoreId)
             ?? await _storeContext.GetCurrentStoreAsync();
 
-        var order2 = await ExecuteNetopiaOrderOperationAsync(customer, transaction.LanguageId, transaction.CurrencyId, async () =>
+        var placedOrder = await RunAsCustomerAsync(customer, transaction.LanguageId, transaction.CurrencyId, async () =>
         {
             return await ProcessCallbackAsync(
                 transaction,
@@ -51,9 +51,9 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 warnings);
         });
 
-        return (order2, warnings, false);
+        return (placedOrder, warnings, false);
     }
-    private async Task<NetopiaTransaction> FindOrderStatusTransactionAsync(string netopiaOrderId, string ntpId)
+    private async Task<NetopiaTransaction> FindTransactionAsync(string netopiaOrderId, string ntpId)
     {
         var transaction = await _transactionService.GetTransactionByNetopiaOrderIdAsync(netopiaOrderId);
         if (transaction != null)
@@ -61,7 +61,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
         return await _transactionService.GetTransactionByNtpIdAsync(ntpId);
     }
-    private async Task<(NetopiaTransaction Source, string NtpId, string NetopiaOrderId)> ResolveCodeAsync(Order order)
+    private async Task<(NetopiaTransaction Source, string NtpId, string NetopiaOrderId)> ResolveAuthorizedTransactionAsync(Order order)
     {
         var transactions = await _transactionService.GetTransactionsByOrderIdAsync(order.Id);
         transactions = transactions
@@ -80,7 +80,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         return (null, null, null);
     }
 
-    private async Task<string> GetMappedCategoryNameAsync(int productId, int languageId)
+    private async Task<string> GetCategoryNameAsync(int productId, int languageId)
     {
         try
         {
@@ -102,7 +102,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         }
     }
 
-    private async Task<decimal> GetPricingOrderTotalAsync(NetopiaTransaction transaction, Order order)
+    private async Task<decimal> GetOrderTotalInTransactionCurrencyAsync(NetopiaTransaction transaction, Order order)
     {
         var primaryCurrency = await GetPrimaryStoreCurrencyAsync();
         var orderCurrency = await _currencyService.GetCurrencyByCodeAsync(transaction.CurrencyCode) ?? primaryCurrency;
@@ -120,6 +120,6 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             orderTotal *= storeRate;
         }
 
-        return await PrepareRefundAmountAsync(orderTotal, orderCurrency);
+        return await RoundAmountAsync(orderTotal, orderCurrency);
     }
 }

@@ -13,14 +13,14 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 {
     #region Void
 
-    private async Task<bool> VoidIfFullyRefundedAsync(NetopiaTransaction transaction, NetopiaPaymentData data, string reason, Order order)
+    private async Task<bool> RefundUnusedPaymentAsync(NetopiaTransaction transaction, NetopiaPaymentData data, string reason, Order order)
     {
         var settings = await LoadSettingsAsync(transaction.StoreId);
         var amount = NetopiaAmount.Format(transaction.Amount, transaction.CurrencyCode);
-        var networkId = !string.IsNullOrWhiteSpace(transaction.NtpId) ? transaction.NtpId : data?.NtpId;
-        var msg = $"NETOPIA.VoidIfFullyRefunded. NTP orderId {transaction.NetopiaOrderId}, amount {amount}. Reason: {reason}. networkId: {networkId}.";
+        var ntpId = !string.IsNullOrWhiteSpace(transaction.NtpId) ? transaction.NtpId : data?.NtpId;
+        var msg = $"NETOPIA.VoidIfFullyRefunded. NTP orderId {transaction.NetopiaOrderId}, amount {amount}. Reason: {reason}. networkId: {ntpId}.";
 
-        if (!settings.AutoRefundUnusedPayments || string.IsNullOrWhiteSpace(networkId) || !HasCredentials(settings))
+        if (!settings.AutoRefundUnusedPayments || string.IsNullOrWhiteSpace(ntpId) || !HasCredentials(settings))
         {
             await _logger.ErrorAsync("NETOPIA.Void. Automatic void was not completed. " + msg);
 
@@ -42,7 +42,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         {
             try
             {
-                var voidResponse = await _apiClient.VoidAsync(settings, networkId);
+                var voidResponse = await _apiClient.VoidAsync(settings, ntpId);
                 if (!IsOperationSuccessful(voidResponse, new[] { 4 }))
                     throw new NetopiaException(NetopiaError.Api, DescribeOperationResponse(voidResponse), voidResponse?.Error?.Code, null);
 
@@ -78,7 +78,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             TransactionId = transaction.Id,
             OrderId = transaction.OrderId,
             StoreId = transaction.StoreId,
-            NtpId = networkId,
+            NtpId = ntpId,
             NetopiaOrderId = transaction.NetopiaOrderId,
             Amount = remaining,
             CurrencyCode = transaction.CurrencyCode
@@ -94,7 +94,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
         try
         {
-            var creditResponse = await _apiClient.CreditAsync(settings, networkId, remaining);
+            var creditResponse = await _apiClient.CreditAsync(settings, ntpId, remaining);
             if (!IsOperationSuccessful(creditResponse, new[] { 8 }))
                 throw new NetopiaException(NetopiaError.Api, DescribeOperationResponse(creditResponse), creditResponse?.Error?.Code, null);
 

@@ -31,7 +31,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
 
         try
         {
-            var (transaction, ntpId, netopiaOrderId) = await ResolveCodeAsync(order);
+            var (transaction, ntpId, netopiaOrderId) = await ResolveAuthorizedTransactionAsync(order);
             if (string.IsNullOrWhiteSpace(ntpId))
             {
                 result.AddError("Plugins.Payments.NETOPIAPayments.Void.MissingTransaction");

@@ -203,7 +203,7 @@ public partial class NetopiaPaymentManager(
             string? currencyCode;
             if (transaction != null)
             {
-                amount = await GetPricingOrderTotalAsync(transaction, order);
+                amount = await GetOrderTotalInTransactionCurrencyAsync(transaction, order);
                 currencyCode = transaction.CurrencyCode;
             }
             else
@@ -286,13 +286,13 @@ public partial class NetopiaPaymentManager(
         return primaryCurrency != null && IsCurrencySupported(settings, primaryCurrency.CurrencyCode) ? primaryCurrency : null;
     }
 
-    public virtual async Task<(decimal chargeAmount, Currency order2ChargeCurrency, decimal exchangeRate)>
+    public virtual async Task<(decimal chargeAmount, Currency chargeCurrency, decimal exchangeRate)>
         GetOrderAmountAsync(Order order, NetopiaPaymentSettings settings, decimal? primaryAmount = null)
     {
         var currency = await GetChargeCurrencyAsync(settings, await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode));
         var rate = currency == null ? decimal.One : await GetTransactionCurrencyRateAsync(currency.CurrencyCode, order, decimal.One);
 
-        return (await PrepareRefundAmountAsync((primaryAmount ?? order.OrderTotal) * rate, currency), currency, rate);
+        return (await RoundAmountAsync((primaryAmount ?? order.OrderTotal) * rate, currency), currency, rate);
     }
 
     public virtual async Task ReconcileAsync()
@@ -375,7 +375,7 @@ public partial class NetopiaPaymentManager(
     private static bool IsOpenAsyncRefund(NetopiaRefund refund, DateTime now) =>
         refund.Status == NetopiaRefundStatus.Requested && refund.CreatedOnUtc >= now.AddDays(-NetopiaDefaults.RefundReconcileMaxAgeDays);
 
-    private static NtpProduct CreateNetopiaAorderItem(string name, string code, string category, decimal price, decimal net, decimal? taxRate) => new()
+    private static NtpProduct CreateNetopiaProduct(string name, string code, string category, decimal price, decimal net, decimal? taxRate) => new()
     {
         Name = NetopiaTextHelper.Truncate(name, NetopiaDefaults.ProductNameMaxLength) ?? code,
         Code = NetopiaTextHelper.Truncate(code, NetopiaDefaults.ProductCodeMaxLength),
