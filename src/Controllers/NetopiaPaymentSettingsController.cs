@@ -85,7 +85,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Controllers
 
         private string GetViewPath(string viewName)
         {
-            return PluginLog.Folder + "/Views/" + viewName + ".cshtml";
+            return PluginLog.Folder + NetopiaDefaults.Forms.PluginViewsRoot + viewName + NetopiaDefaults.Forms.ViewExtension;
         }
 
         private async Task ShowLicenseMessageAsync()
@@ -273,7 +273,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Controllers
             settings.RedirectionTip = (model.RedirectionTip ?? "").Trim();
             settings.Description = (model.Description ?? "").Replace('<', ' ').Replace('>', ' ').Trim();
             if (string.IsNullOrWhiteSpace(settings.Description))
-                settings.Description = "Payment {orderGuid}";
+                settings.Description = NetopiaDefaults.DefaultDescriptionTemplate;
             if (settings.Description.Length > NetopiaDefaults.DescriptionMaxLength)
                 settings.Description = settings.Description.Substring(0, NetopiaDefaults.DescriptionMaxLength);
             settings.PaymentPageLanguage = NetopiaLanguageHelper.Normalize(model.PaymentPageLanguage) ?? "";

@@ -27,7 +27,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                     return;
                 }bool wasAuthorized = current.Status == NetopiaTransactionStatus.Authorized;
                 bool first = current.Status != NetopiaTransactionStatus.Declined 
-                || !(current.NetopiaStatus == data.NetopiaStatus);
+                || current.NetopiaStatus != data.NetopiaStatus;
                 ApplyDataToTransaction(current, data);
                 current.Status = NetopiaTransactionStatus.Declined;
                 current.Note = "NETOPIA: " + data.StatusText + (string.IsNullOrWhiteSpace(data.Message) ? "" : " – " + data.Message);

@@ -1,3 +1,4 @@
+using System.Runtime.ExceptionServices;
 using System.Text;
 
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
@@ -30,7 +31,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         var previousCustomer = await _workContext.GetCurrentCustomerAsync();
         var switchedCustomer = previousCustomer is null || previousCustomer.Id != customer.Id;
 
-        object exception = null;
+        Exception exception = null;
         T result = default;
 
         try
@@ -80,8 +81,8 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 await _workContext.SetCurrentCustomerAsync(previousCustomer);
         }
 
-        if (exception is Exception capturedException)
-            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(capturedException).Throw();
+        if (exception != null)
+            ExceptionDispatchInfo.Capture(exception).Throw();
 
         return result;
     }
@@ -142,7 +143,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         if (settings.UseSandbox)
             sb.AppendLine("TEST MODE");
 
-        await _orderService.InsertOrderNoteAsync(new Nop.Core.Domain.Orders.OrderNote
+        await _orderService.InsertOrderNoteAsync(new OrderNote
         {
             OrderId = order.Id,
             Note = sb.ToString(),

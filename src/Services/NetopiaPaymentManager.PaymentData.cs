@@ -24,7 +24,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
             if (transaction is null)
                 return null;
 
-            using var h = await Helpers.NetopiaOrderLock.LockAsync(transaction.OrderGuid, NetopiaDefaults.OrderLockWaitMs);
+            using var h = await NetopiaOrderLock.LockAsync(transaction.OrderGuid, NetopiaDefaults.OrderLockWaitMs);
             
             var current = await _transactionService.GetTransactionByIdAsync(transaction.Id);
             if (current is null)

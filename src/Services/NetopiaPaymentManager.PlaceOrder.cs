@@ -119,7 +119,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 $"NETOPIA transaction {DescribeTransaction(transaction)} finalized by gateway callback.",
                 false, false);
 
-            if (cartChanged || Math.Abs(order.OrderTotal - transaction.OrderTotal) >= 0.005m)
+            if (cartChanged || Math.Abs(order.OrderTotal - transaction.OrderTotal) >= NetopiaDefaults.AmountTolerance)
             {
                 await SaveOrderNoteAsync(order,
                     $"NETOPIA transaction {DescribeTransaction(transaction)} was finalized by the gateway, but the shopping cart changed after payment started. Paid amount={NetopiaAmount.Format(transaction.Amount, transaction.CurrencyCode)}; payment-time total={transaction.OrderTotal:0.00}; order total at creation={order.OrderTotal:0.00}. Verify stock and fulfillment before continuing.",

@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
         /// <param name="source">Sursa pentru nota (metoda + documentare).</param>
         private async Task SyncOrderFromNetopiaAsync(NetopiaTransaction transaction, NetopiaPaymentData data, string source)
         {
-            var statusChanged = !(transaction.NetopiaStatus == data.NetopiaStatus);
+            var statusChanged = transaction.NetopiaStatus != data.NetopiaStatus;
 
             transaction = await UpdateTransactionDataAsync(transaction, data);
 

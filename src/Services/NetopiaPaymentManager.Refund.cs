@@ -135,7 +135,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     CurrencyCode = currencyCode,
                     AmountPrimary = refundPaymentRequest.AmountToRefund,
                     Status = NetopiaRefundStatus.Requested,
-                    Source = "Api"
+                    Source = NetopiaDefaults.BackOfficeRefundSource
                 };
 
                 NtpOperationResponse response;
@@ -207,12 +207,12 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 
         #region Helpers
 
-        private static readonly Newtonsoft.Json.JsonSerializerSettings JsonSettings = new()
+        private static readonly JsonSerializerSettings JsonSettings = new()
         {
             Error = (_, args) => args.ErrorContext.Handled = true,
-            MissingMemberHandling = Newtonsoft.Json.MissingMemberHandling.Ignore,
-            DateParseHandling = Newtonsoft.Json.DateParseHandling.None,
-            FloatParseHandling = Newtonsoft.Json.FloatParseHandling.Decimal
+            MissingMemberHandling = MissingMemberHandling.Ignore,
+            DateParseHandling = DateParseHandling.None,
+            FloatParseHandling = FloatParseHandling.Decimal
         };
 
         private static void SetResult(NetopiaPaymentData data, ref ProcessPaymentResult result, (int? transactionId, string ntpId, int? orderId) context)

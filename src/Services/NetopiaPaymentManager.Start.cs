@@ -202,10 +202,10 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             return $"NETOPIA {operation} was refused as unauthorized (HTTP {exception.Status}). Check the API key and the POS signature configured for the selected environment.";
 
         if (exception.IsOperationUnavailable)
-            return $"NETOPIA {operation}: {"check the transaction in the NETOPIA admin panel"} ({exception.Message})";
+            return $"NETOPIA {operation}: check the transaction in the NETOPIA admin panel ({exception.Message})";
 
         if (exception.IsValidation)
-            return $"NETOPIA {operation}: {exception.Message}. {"check the transaction in the NETOPIA admin panel"}";
+            return $"NETOPIA {operation}: {exception.Message}. check the transaction in the NETOPIA admin panel";
 
         if (exception.IsTransport)
             return $"NETOPIA {operation} could not reach the payment server ({exception.Message}). Verify the transaction status later.";

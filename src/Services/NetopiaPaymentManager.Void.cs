@@ -199,8 +199,8 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
     /// </summary>
     public virtual async Task<NetopiaConfirmResult> ProcessConfirmedPaymentAsync(NetopiaTransaction transaction, NetopiaPaymentData data, string source)
     {
-        ArgumentNullException.ThrowIfNull(transaction, nameof(transaction));
-        ArgumentNullException.ThrowIfNull(data, nameof(data));
+        ArgumentNullException.ThrowIfNull(transaction);
+        ArgumentNullException.ThrowIfNull(data);
 
         using (await NetopiaOrderLock.LockAsync(transaction.OrderGuid, NetopiaDefaults.OrderLockWaitMs))
         {
