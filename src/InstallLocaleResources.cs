@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 using Nop.Core.Infrastructure;
 using Nop.Services.Localization;

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Nop.Core.Domain.Payments;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments;
 

@@ -1,4 +1,3 @@
-using Nop.Core.Domain.Customers;
 using Nop.Services.Logging;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;

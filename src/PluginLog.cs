@@ -1,5 +1,3 @@
-using System;
-
 namespace MelveVo.Plugin.Payments.NETOPIAPayments {
     public static class PluginLog {
         public const int ReleaseVersion = 100;

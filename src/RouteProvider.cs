@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Routing;
-using Nop.Web.Infrastructure;
 using Nop.Web.Framework.Mvc.Routing;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments;

@@ -1,28 +1,22 @@
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Models;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Services;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Directory;
-using Nop.Data;
 using Nop.Services.Configuration;
 using Nop.Services.Directory;
 using Nop.Services.Extensions;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Messages;
-using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
-using static Nop.Web.Framework.Mvc.Filters.CheckPermissionAttribute;
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Controllers
 
 {

@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 using Nop.Data.Mapping;
 

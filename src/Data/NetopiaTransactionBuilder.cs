@@ -1,7 +1,5 @@
-using System;
 using FluentMigrator.Builders.Create.Table;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
-using Nop.Data;
 using Nop.Data.Mapping.Builders;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Data

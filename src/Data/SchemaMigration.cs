@@ -1,8 +1,6 @@
 using FluentMigrator;
-using Nop.Data;
 using Nop.Data.Extensions;
 using Nop.Data.Migrations;
-using Nop.Services.Plugins;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Data;

@@ -1,6 +1,4 @@
-using System;
 using Nop.Core.Domain.Directory;
-using Nop.Core.Domain.Orders;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 

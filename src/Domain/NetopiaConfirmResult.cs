@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Nop.Core.Domain.Orders;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Domain;

@@ -1,6 +1,3 @@
-using System;
-using System.Linq;
-
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 
 public static class NetopiaLanguageHelper

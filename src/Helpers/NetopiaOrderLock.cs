@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 
 public static class NetopiaOrderLock

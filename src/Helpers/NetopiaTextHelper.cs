@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 
 public static class NetopiaTextHelper

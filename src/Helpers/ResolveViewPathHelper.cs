@@ -2,7 +2,6 @@ using MelveVo.Plugin.Payments.NETOPIAPayments.Infrastructure.Cache;
 using Nop.Core.Caching;
 using Nop.Core.Infrastructure;
 using Nop.Services.Themes;
-using System.Threading.Tasks;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 public class ResolveViewPathHelper

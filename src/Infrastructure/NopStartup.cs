@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Payments.NETOPIAPayments.Services;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Infrastructure;

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Nop.Web.Framework.Models;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Models;

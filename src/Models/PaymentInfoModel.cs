@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 using Nop.Web.Framework.Models;
 

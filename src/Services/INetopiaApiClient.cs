@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;

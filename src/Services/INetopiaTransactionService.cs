@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;

@@ -1,9 +1,4 @@
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
-using Nop.Core;
-using Nop.Services.Logging;
-using System;
-using System.Threading.Tasks;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 {

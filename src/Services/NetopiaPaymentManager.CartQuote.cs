@@ -1,23 +1,10 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
-using Microsoft.AspNetCore.Http;
 using Nop.Core;
-using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
 using Nop.Core.Domain.Stores;
-using Nop.Services.Catalog;
-using Nop.Services.Customers;
-using Nop.Services.Common;
-using Nop.Services.Directory;
-using Nop.Services.Localization;
-using Nop.Services.Orders;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 {

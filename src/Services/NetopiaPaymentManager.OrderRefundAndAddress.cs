@@ -1,22 +1,8 @@
-using System;
-using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
-using Microsoft.Extensions.Primitives;
-using Newtonsoft.Json.Linq;
-using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
-using Nop.Core.Domain.Directory;
-using Nop.Core.Domain.Discounts;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Tax;
-using Nop.Services.Affiliates;
-using Nop.Services.Catalog;
-using Nop.Services.Common;
-using Nop.Services.Directory;
-using Nop.Services.Orders;
-using Nop.Services.Payments;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 {

@@ -8,7 +8,6 @@ using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
-using Nop.Services.Orders;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
 

@@ -1,19 +1,5 @@
-using System;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Http;
-using Nop.Core;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
-using Microsoft.AspNetCore.Http.Features;
-using Nop.Services.Catalog;
-using Nop.Services.Logging;
-using Nop.Services.Orders;
-using Nop.Services.Payments;
-using Nop.Services.Security;
-using Nop.Services.Customers;
-using Nop.Services.Messages;
-using Nop.Services.Common;
-using Nop.Services.Directory;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 {

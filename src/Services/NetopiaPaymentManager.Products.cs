@@ -1,27 +1,8 @@
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Xml.Serialization;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
-using Microsoft.AspNetCore.Http;
-using Nop.Core;
-using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
-using Nop.Data;
-using Nop.Services.Catalog;
-using Nop.Services.Configuration;
-using Nop.Services.Directory;
-using Nop.Services.Localization;
-using Nop.Services.Logging;
-using Nop.Services.Payments;
-using Nop.Services.Security;
-using Microsoft.Extensions.Primitives;
-using Microsoft.AspNetCore.Http.Extensions;
-using Nop.Services.Discounts;
-using Nop.Services.Orders;
-using Nop.Web.Framework.Extensions;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
 

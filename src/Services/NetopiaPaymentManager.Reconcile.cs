@@ -1,13 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
-using Nop.Core;
-using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Orders;
-using Nop.Services.Logging;
-using Nop.Services.Orders;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 {

@@ -1,19 +1,8 @@
-using System;
-using System.Linq;
-using System.Net.Http;
-using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 using Newtonsoft.Json;
-using Nop.Core;
-using Nop.Core.Domain.Directory;
-using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
-using Nop.Core.Http;
-using Nop.Services;
-using Nop.Services.Directory;
-using Nop.Services.Orders;
 using Nop.Services.Payments;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services

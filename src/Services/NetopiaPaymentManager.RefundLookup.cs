@@ -1,18 +1,5 @@
-using System.Collections.Concurrent;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Models;
-using Microsoft.AspNetCore.Http;
-using Nop.Core;
-using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Shipping;
-using Nop.Services.Common;
-using Nop.Services.Configuration;
-using Nop.Services.Logging;
-using Nop.Services.Orders;
-using Nop.Services.Shipping;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
 

@@ -1,28 +1,10 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
-using Microsoft.Extensions.Primitives;
 using Nop.Core;
-using Nop.Core.Domain;
-using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Stores;
-using Nop.Services.Catalog;
-using Nop.Services.Common;
-using Nop.Services.Customers;
-using Nop.Services.Directory;
-using Nop.Services.Localization;
-using Nop.Services.Logging;
-using Nop.Services.Orders;
-using Nop.Services.Stores;
-using Nop.Web.Framework.Models.Extensions;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
 

@@ -1,23 +1,7 @@
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
-using Nop.Core;
 using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Common;
-using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Shipping;
-using Nop.Services.Common;
-using Nop.Services.Configuration;
-using Nop.Services.Customers;
-using Nop.Services.Catalog;
-using Nop.Services.Directory;
-using Nop.Services.Localization;
-using Nop.Services.Orders;
-using Nop.Services.Plugins;
-using Nop.Services.Shipping;
-using Nop.Services.Stores;
-using Nop.Web.Framework.Models.Extensions;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
 

@@ -1,9 +1,4 @@
-using System;
-using System.Linq;
-using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.NETOPIAPayments.Domain;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
-using MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 using Nop.Core.Domain.Orders;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;

@@ -3,8 +3,6 @@ using MelveVo.Plugin.Payments.NETOPIAPayments.Domain.Api;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Orders;
-using System;
-using System.Threading.Tasks;
 
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
 

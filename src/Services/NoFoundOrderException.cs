@@ -2,8 +2,6 @@
  * Declares a dedicated exception type, so a missing order can be caught apart from other
  * exceptions.
  */
-using System;
-
 namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
 {
     public class NoFoundOrderException : Exception
