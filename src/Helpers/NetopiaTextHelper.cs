@@ -3,7 +3,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Helpers;
 public static class NetopiaTextHelper
 {
     /// <summary>
-    /// Муняє стрічку рамер чподстаде бользий, чом нотопая.  
+    /// Trims the text and cuts it to the length NETOPIA takes; null when there is no text.
     /// </summary>
     public static string Truncate(string value, int maxLength)
     {
@@ -19,8 +19,8 @@ public static class NetopiaTextHelper
     }
 
     /// <summary>
-    /// Стрічка ор емпти если артност null.
-    /// Используется для полей с обязательностью required.
+    /// The trimmed and cut text, or an empty string when there is none.
+    /// Used for the fields that NETOPIA requires.
     /// </summary>
     public static string Field(string value, int maxLength)
     {
@@ -29,7 +29,7 @@ public static class NetopiaTextHelper
 
     public static string PickEmail(params string[] candidates)
     {
-        foreach (var raw in candidates ?? System.Array.Empty<string>())
+        foreach (var raw in candidates ?? Array.Empty<string>())
         {
             var email = raw?.Trim();
             if (!string.IsNullOrEmpty(email) && email.Length <= NetopiaDefaults.EmailMaxLength && Nop.Core.CommonHelper.IsValidEmail(email))
@@ -51,9 +51,9 @@ public static class NetopiaTextHelper
         if (digits.Length == 0)
             return string.Empty;
 
-        var normalized = phone.StartsWith("+", System.StringComparison.Ordinal) ? "+" + digits : digits;
+        var normalized = phone.StartsWith("+", StringComparison.Ordinal) ? "+" + digits : digits;
 
-        return normalized[..System.Math.Min(normalized.Length, NetopiaDefaults.PhoneMaxLength)];
+        return normalized[..Math.Min(normalized.Length, NetopiaDefaults.PhoneMaxLength)];
     }
 
     public static string Details(string address1, string address2)
@@ -67,7 +67,7 @@ public static class NetopiaTextHelper
         if (string.IsNullOrWhiteSpace(template))
             template = NetopiaDefaults.DefaultDescriptionTemplate;
 
-        var withOrder = template.Contains(NetopiaDefaults.OrderNumberTemplate, System.StringComparison.Ordinal)
+        var withOrder = template.Contains(NetopiaDefaults.OrderNumberTemplate, StringComparison.Ordinal)
             ? template.Replace(NetopiaDefaults.OrderNumberTemplate, orderNumber ?? string.Empty)
             : template + NetopiaDefaults.Space + orderNumber;
 
