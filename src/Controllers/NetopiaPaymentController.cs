@@ -439,7 +439,7 @@ public class NetopiaPaymentController : BasePaymentController
 
         try
         {
-            var results = transactions
+            var unsettled = transactions
                 .Where(t => t.Status == NetopiaTransactionStatus.Started ||
                             t.Status == NetopiaTransactionStatus.OrderFailed ||
                             t.Status == NetopiaTransactionStatus.Expired ||
@@ -451,7 +451,7 @@ public class NetopiaPaymentController : BasePaymentController
             var newest = transactions.First();
             NetopiaPaymentData? declined = null;
 
-            foreach (var transaction in results)
+            foreach (var transaction in unsettled)
             {
                 var data = await _netopiaPaymentManager.GetPaymentDataAsync(transaction);
 

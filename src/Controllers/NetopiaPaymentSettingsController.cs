@@ -17,8 +17,8 @@ using Nop.Services.Security;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
-namespace MelveVo.Plugin.Payments.NETOPIAPayments.Controllers
 
+namespace MelveVo.Plugin.Payments.NETOPIAPayments.Controllers
 {
     public class NetopiaPaymentSettingsController : Nop.Web.Areas.Admin.Controllers.BaseAdminController
     {
@@ -32,8 +32,8 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Controllers
         private readonly ILocalizationService localizationService;
         private readonly INotificationService notificationService;
         private readonly IStoreContext storeContext;
-        private readonly ILogger logger;      
-        bool showDebugInfo;
+        private readonly ILogger logger;
+        private readonly bool showDebugInfo;
         private readonly TestDataPlugin trialManager;
         private readonly ZENDATRALogger zendatraLogger;
 
@@ -73,7 +73,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Controllers
         {
             if (showDebugInfo)
             {
-                await  zendatraLogger.LogMessageAsync(message);
+                await zendatraLogger.LogMessageAsync(message);
             }
         }
 
