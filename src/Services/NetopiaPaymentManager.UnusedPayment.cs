@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services;
 /// <inheritdoc cref="INetopiaPaymentManager"/>
 public partial class NetopiaPaymentManager : INetopiaPaymentManager
 {
-    #region Void
+    #region Unused payments
 
     private async Task<bool> RefundUnusedPaymentAsync(NetopiaTransaction transaction, NetopiaPaymentData data, string reason, Order order)
     {
