@@ -59,7 +59,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             if (wasAuthorized && _orderProcessingService.CanVoidOffline(order))
             {
                 await _orderProcessingService.VoidOfflineAsync(order);
-                await SaveOrderNoteAsync(order, $"NETOPIA: tranzactia {DescribeTransaction(current)} declinata ({data.StatusText}). Autorizarea a fost anulata automat" + ".",
+                await SaveOrderNoteAsync(order, $"NETOPIA: tranzactia {DescribeTransaction(current)} declinata ({data.StatusText}). Autorizarea a fost anulata automat.",
                     displayToCustomer: false);
                 return;
             }
@@ -67,7 +67,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             if (current.Mode == CreateOrderMode.BeforePayment && order.PaymentStatus == PaymentStatus.Pending)
             {
                 await SaveOrderNoteAsync(order, $"NETOPIA: tranzactia {DescribeTransaction(current)} declinata la {current.Note} ({source})" +
-                    ". Autorizarea inca nu a putut fi anulata automat de la NETOPIA" + ".",
+                    ". Autorizarea inca nu a putut fi anulata automat de la NETOPIA.",
                     displayToCustomer: false);
             }
         }

@@ -148,7 +148,7 @@ namespace MelveVo.Plugin.Payments.NETOPIAPayments.Services
                     return result;
                 }
 
-                if (!IsOperationSuccessful(response, new[] { 8 }))
+                if (!IsOperationSuccessful(response, 8))
                 {
                     var error = DescribeOperationResponse(response);
                     await LogAsync($"Refund not accepted by Netopia: order {order.Id}, ntpID {ntpId}, amount {refundAmount}, credit response {error}");

@@ -38,7 +38,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
             try
             {
                 var voidResponse = await _apiClient.VoidAsync(settings, ntpId);
-                if (!IsOperationSuccessful(voidResponse, new[] { 4 }))
+                if (!IsOperationSuccessful(voidResponse, 4))
                     throw new NetopiaException(NetopiaError.Api, DescribeOperationResponse(voidResponse), voidResponse?.Error?.Code, null);
 
                 transaction.Note = reason + ". Authorization voided.";
@@ -90,7 +90,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         try
         {
             var creditResponse = await _apiClient.CreditAsync(settings, ntpId, remaining);
-            if (!IsOperationSuccessful(creditResponse, new[] { 8 }))
+            if (!IsOperationSuccessful(creditResponse, 8))
                 throw new NetopiaException(NetopiaError.Api, DescribeOperationResponse(creditResponse), creditResponse?.Error?.Code, null);
 
             refund.Status = NetopiaRefundStatus.Completed;

@@ -88,7 +88,7 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
                 return result;
             }
 
-            if (!IsOperationSuccessful(voidResponse, new[] { 4 }))
+            if (!IsOperationSuccessful(voidResponse, 4))
             {
                 result.AddError("Plugins.Payments.NETOPIAPayments.Void.Failed: " + DescribeOperationResponse(voidResponse));
                 return result;
