@@ -77,18 +77,15 @@ public partial class NetopiaPaymentManager : INetopiaPaymentManager
         PlaceOrderResult placeResult;
         try
         {
-            try
-            {
-                placeResult = await _orderProcessingService.PlaceOrderAsync(request);
-            }
-            catch (Exception ex)
-            {
-                string format = await _localizationService.GetResourceAsync(
-                    $"Plugins.{PluginLog.SystemName}.Errors.PlaceOrderFailed");
-                warnings.Add(string.Format(format,
-                    ex.InnerException != null ? ex.InnerException.Message : ex.Message));
-                return null;
-            }
+            placeResult = await _orderProcessingService.PlaceOrderAsync(request);
+        }
+        catch (Exception ex)
+        {
+            string format = await _localizationService.GetResourceAsync(
+                $"Plugins.{PluginLog.SystemName}.Errors.PlaceOrderFailed");
+            warnings.Add(string.Format(format,
+                ex.InnerException != null ? ex.InnerException.Message : ex.Message));
+            return null;
         }
         finally
         {
