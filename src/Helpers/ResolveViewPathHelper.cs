@@ -30,7 +30,7 @@ public class ResolveViewPathHelper
 
         return await cacheManager.GetAsync(cacheKey, () =>
         {
-            var fileProvider = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>();
+            var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
             
             var currentPath = NetopiaDefaults.Forms.ThemesRoot + currentThemeName + NetopiaDefaults.Forms.ViewsFolder + file;
             if (!fileProvider.FileExists(fileProvider.MapPath(currentPath)))
